@@ -1,0 +1,319 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DiagPC;
+
+/// <summary>
+/// Runs the full diagnosis sequentially and feeds the report.
+/// Every step is wrapped individually, and a session already interrupted in a prior invocation
+/// is resumed from where it died.
+/// </summary>
+public partial class FullDiagnosticRunner
+{
+    private sealed partial class RunContext
+    {
+        public DiagnosisReport r;
+
+        public ReportWriter w;
+
+        public bool resuming;
+
+        public CancellationToken ct;
+
+        public TemperatureMonitor monitor;
+
+        public int benchBootSeg;
+
+        public double benchDiskMbs;
+
+        public StressTester stress;
+
+        public Action<string> liveLineSink;
+
+        public Action<string> progressSink;
+
+        public System.Diagnostics.Stopwatch stepClock;
+
+        public FullDiagnosticRunner runner;
+
+        public Action<string> lineSink;
+
+        internal void EmitLiveLine(string l)
+        {
+            this.runner.LiveLine?.Invoke(obj: l);
+        }
+
+        internal void RecordStep(string name, Grade g, string summary, string detail, string suggestion)
+        {
+            // Duration is the time since the clock was last restarted, normally the previous
+            // RecordStep. The restart here starts timing the next step.
+            double totalSeconds;
+            totalSeconds = this.stepClock.Elapsed.TotalSeconds;
+            this.stepClock.Restart();
+            StepResult step;
+            step = new StepResult
+            {
+                StepName = name,
+                Grade = g,
+                Summary = summary,
+                Detail = detail,
+                Suggestion = suggestion,
+                DurationSeconds = totalSeconds
+            };
+            this.r.Steps.Add(step);
+            this.w.Line($"  >>> NOTA: {GradeName(g)} — {summary}  ({FormatDuration(totalSeconds)})");
+            if (!string.IsNullOrEmpty(suggestion))
+            {
+                this.w.Line("      Ação: " + suggestion);
+            }
+            // This marker is written to the report after the grade lines, and the name is added to
+            // CompletedSteps. IsStepDone and RunSectionAsync check that set when resuming.
+            this.w.Line("  [STEP_DONE:" + name + "]");
+            this.w.CompletedSteps.Add(name);
+            this.runner.StepCompleted?.Invoke(obj: step);
+            // A logging failure is swallowed so it cannot turn a finished step into a failed one.
+            try
+            {
+                DiagPcApi.LogClient("etapa", $"{name} | {GradeName(g)} | {totalSeconds:F0}s");
+            }
+            catch
+            {
+            }
+        }
+
+        internal bool IsStepDone(string n)
+        {
+            // Outside a resume, every step counts as not done.
+            if (this.resuming)
+            {
+                return this.w.CompletedSteps.Contains(n);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Runs one report section. When resuming, a section is skipped if it already finished, and
+        /// it is graded Critico without re-running its body if it is where the previous session
+        /// died. Otherwise it runs with a 10-minute limit.
+        /// </summary>
+        internal async Task RunSectionAsync(string header, Func<Task> body, string[] stepNames)
+        {
+            if (this.resuming)
+            {
+                // The length check is needed because All() is true on an empty array, so a section
+                // with no step names would always be skipped.
+                if (stepNames.Length != 0)
+                {
+                    if (stepNames.All(new Func<string, bool>(w.CompletedSteps.Contains)))
+                    {
+                        this.w.Step(header);
+                        this.w.Line("  (mantido da sessão interrompida — já executada)");
+                        return;
+                    }
+                }
+                // mz is applied to both sides before comparing, so the interrupted header and this
+                // header only need to match after that mapping.
+                if (this.w.InterruptedStep != null && FullDiagnosticRunner.mz(this.w.InterruptedStep) == FullDiagnosticRunner.mz(header))
+                {
+                    this.w.Step(header);
+                    this.w.Line("  *** ETAPA INTERROMPIDA — o PC travou/reiniciou aqui na sessão anterior ***");
+                    string text;
+                    // The step blamed is the first one not yet completed; failing that, the first
+                    // listed; failing that, the header itself.
+                    text = stepNames.FirstOrDefault((string n) => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                    // Only the first 80 characters of the last line are sent to the log; the full
+                    // line stays in the step detail.
+                    DiagPcApi.LogClient("etapa_travada", text + ((this.w.LastLineBeforeResume != null) ? " | ultima=" + this.w.LastLineBeforeResume.Substring(0, Math.Min(80, this.w.LastLineBeforeResume.Length)) : ""));
+                    this.RecordStep(text, Grade.Critico, "Interrompida por travamento — principal suspeita", "O diagnóstico anterior parou exatamente nesta etapa." + ((this.w.LastLineBeforeResume != null) ? ("\nÚltima linha antes de travar: " + this.w.LastLineBeforeResume) : ""), "O componente testado aqui é o principal suspeito do travamento. Repita supervisionado ou teste o componente em bancada.");
+                    // Returning here means the body that hung is never re-run, so a repeatable
+                    // freeze cannot stop the resumed session at the same point.
+                    return;
+                }
+            }
+            this.w.Step(header);
+            try
+            {
+                // WaitAsync stops waiting but does not stop the body. After a timeout the body may
+                // keep running in the background while later sections start.
+                await body().WaitAsync(TimeSpan.FromMinutes(10.0));
+            }
+            catch (TimeoutException)
+            {
+                string text2;
+                text2 = stepNames.FirstOrDefault((string n) => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                DiagPcApi.LogClient("etapa_timeout", text2);
+                this.w.Line("  *** ETAPA EXCEDEU 10 MINUTOS — provável hardware/driver travando ***");
+                this.RecordStep(text2, Grade.Critico, "Etapa travou (sem resposta em 10 min) — suspeita forte", "A etapa não respondeu e foi abandonada; o diagnóstico continuou.", "O componente testado nesta etapa é suspeito de travamento real — repita supervisionado.");
+            }
+            catch (OperationCanceledException)
+            {
+                // Cancellation is rethrown so that it ends the whole run instead of being recorded
+                // as a failed step.
+                throw;
+            }
+            catch (Exception ex)
+            {
+                this.w.Line("  [FALHA NA ETAPA: " + ex.Message + "]");
+                string text3;
+                text3 = stepNames.FirstOrDefault((string n) => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                DiagPcApi.LogClient("etapa_falha", text3 + ": " + ex.Message);
+                // A collection error is recorded as Bom, so it does not lower the verdict the way
+                // a hardware finding would.
+                this.RecordStep(text3, Grade.Bom, "Etapa não executada — erro na coleta", ex.Message, "O diagnóstico continuou nas demais etapas; refaça esta se precisar do resultado.");
+            }
+        }
+
+        internal Task RunSection(string header, Action body, string[] stepNames)
+        {
+            return this.RunSectionAsync(header, () =>
+            {
+                body();
+                return Task.CompletedTask;
+            }, stepNames);
+        }
+
+        internal void AnalyzeMinidumps()
+        {
+            this.runner.Report(25, "Analisando minidumps...");
+            foreach (string dumpPath in MinidumpParser.FindDumps())
+            {
+                DumpInfo dump = MinidumpParser.Parse(dumpPath);
+                this.r.Dumps.Add(dump);
+                string value;
+                if (!dump.Parsed)
+                {
+                    value = $"  {Path.GetFileName(dumpPath)} | {dump.Timestamp:dd/MM/yyyy HH:mm} | {dump.ParseError}";
+                }
+                else
+                {
+                    value = $"  {Path.GetFileName(dumpPath)} | {dump.Timestamp:dd/MM/yyyy HH:mm} | {dump.BugCheckHex} {BugCheckNames.Get(dump.BugCheckCode)} | causador: {dump.FaultingModule ?? "núcleo/indeterminado"}";
+                }
+                this.w.Line(value);
+            }
+            if (this.r.Dumps.Count == 0)
+            {
+                this.w.Line("  Nenhum dump encontrado — sem telas azuis registradas.");
+            }
+            // Only parsed dumps count toward the grade. Unparsed ones are listed above but ignored
+            // here.
+            int total = this.r.Dumps.Count((DumpInfo d) => d.Parsed);
+            int recent = this.r.Dumps.Count((DumpInfo d) => d.Parsed && d.Timestamp > DateTime.Now.AddDays(-30.0));
+            // For example, 0 parsed gives Bom. Three or more in the last 30 days gives Critico,
+            // and 1–2 recent gives Ruim. With none recent, 1–2 in total gives Alerta and 3 or more
+            // gives Ruim.
+            Grade grade = total == 0 ? Grade.Bom : (recent >= 3 ? Grade.Critico : (recent >= 1 ? Grade.Ruim : (total <= 2 ? Grade.Alerta : Grade.Ruim)));
+            // Kernel-core faults are excluded, so only identifiable modules are named, most
+            // frequent first, for example "x.sys (2x)".
+            List<string> culprits = this.r.Dumps
+                .Where((DumpInfo d) => d.FaultingModule != null && !d.FaultInKernelCore)
+                .GroupBy((DumpInfo d) => d.FaultingModule)
+                .OrderByDescending((IGrouping<string, DumpInfo> g) => g.Count())
+                .Select((IGrouping<string, DumpInfo> g) => $"{g.Key} ({g.Count()}x)")
+                .ToList();
+            string summary;
+            if (total != 0)
+            {
+                summary = $"{total} tela(s) azul(is), {recent} no último mês" + ((culprits.Count > 0) ? (" — provável causador: " + string.Join(", ", culprits)) : "");
+            }
+            else
+            {
+                summary = "Nenhuma tela azul registrada";
+            }
+            string detail = string.Join("\n", this.r.Dumps.Select((DumpInfo d) => $"{d.Timestamp:dd/MM/yyyy} | {d.BugCheckHex} {BugCheckNames.Get(d.BugCheckCode)} | {d.FaultingModule ?? "?"}"));
+            string suggestion = (culprits.Count > 0) ? ("Atualize ou reinstale o(s) driver(s): " + string.Join(", ", culprits) + ".") : ((total > 0) ? "Causa indeterminada pelo cabeçalho — veja o veredicto final e considere análise com WinDbg." : "");
+            this.RecordStep("Telas azuis (BSOD)", grade, summary, detail, suggestion);
+        }
+
+        internal async Task CheckRamSlotsAsync()
+        {
+            List<RamSlot> slots = await Task.Run(() => MemorySlots.Get(), this.ct);
+            string slotSummary = MemorySlots.Summarize(slots);
+            this.w.Line("  " + slotSummary.Replace("\n", "\n  "));
+            // Speeds differ when more than one distinct SpeedMhz appears. With zero slots this is
+            // false, and the grade is Regular.
+            bool mixedSpeeds = slots.Select((RamSlot s) => s.SpeedMhz).Distinct().Count() > 1;
+            Grade grade = slots.Count == 0 ? Grade.Regular : (mixedSpeeds ? Grade.Alerta : Grade.Bom);
+            string headline;
+            if (slots.Count == 0)
+            {
+                headline = "Não identificado";
+            }
+            else if (mixedSpeeds)
+            {
+                headline = $"{slots.Count} pente(s) com velocidades diferentes — roda no mais lento";
+            }
+            else
+            {
+                // Because all speeds are equal here, the first slot's speed stands for all of
+                // them.
+                headline = $"{slots.Count} pente(s) {slots.Sum((RamSlot s) => s.CapacityGb):F0} GB @ {slots.First().SpeedMhz} MHz";
+            }
+            // The upgrade hint appears only for exactly one module under 8 GB.
+            this.RecordStep("Pentes de RAM", grade, headline, slotSummary, (slots.Count == 1 && slots[0].CapacityGb < 8.0) ? "Upgrade de RAM recomendado — 8 GB é o mínimo para Windows 10/11." : "");
+        }
+
+        internal async Task CheckBatteryAsync()
+        {
+            BatteryInfo battery = await BatteryReport.GetAsync();
+            if (battery == null)
+            {
+                this.w.Line("  Bateria detectada mas sem dados — execute como administrador.");
+                this.RecordStep("Bateria", Grade.Bom, "Dados indisponíveis", "", "");
+                return;
+            }
+            this.w.Line("  " + battery.Summary);
+            // Health of 80% or more is Bom, 50% up to 80% is Alerta, and below 50% is Ruim.
+            Grade grade = battery.HealthPercent >= 80.0 ? Grade.Bom : (battery.HealthPercent >= 50.0 ? Grade.Alerta : Grade.Ruim);
+            string suggestion;
+            if (grade == Grade.Ruim)
+            {
+                suggestion = "Bateria com saúde crítica — considere troca. Em notebooks usados na tomada, a bateria pode até inchar.";
+            }
+            else if (grade == Grade.Alerta)
+            {
+                suggestion = "Bateria com desgaste moderado — autonomia reduzida. Monitore e planeje troca.";
+            }
+            else
+            {
+                suggestion = "";
+            }
+            this.RecordStep("Bateria", grade, battery.Summary, $"Design: {battery.DesignMwh:N0} mWh | Carga atual: {battery.FullMwh:N0} mWh | Ciclos: {battery.CycleCount}", suggestion);
+        }
+
+        internal async Task CheckDpcLatencyAsync()
+        {
+            (Grade grade, string summary, List<string> lines) = await Task.Run(() => DpcCheck.Run(), this.ct);
+            foreach (string line in lines)
+            {
+                this.w.Line("  " + line);
+            }
+            // The suggestion is given for any grade whose Grade value compares at or above Alerta.
+            this.RecordStep("Latência DPC", grade, summary, string.Join("\n", lines), (grade >= Grade.Alerta) ? "Driver de dispositivo causando atrasos — áudio/vídeo podem travar. Identifique o driver com LatencyMon." : "");
+        }
+
+        internal void ReportGpuProgress(string m)
+        {
+            this.runner.Report(63, "GPU/VRAM: " + m);
+        }
+
+        internal void ReportRamProgress(string m)
+        {
+            this.runner.Report(70, "RAM: " + m);
+        }
+
+        internal void ReportDefragProgress(string m)
+        {
+            this.runner.Report(82, "defrag: " + m);
+        }
+
+        internal void WriteLine(string m)
+        {
+            this.w.Line(m);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DiagPC
+{
+    public partial class FullDiagnosticRunner
+    {
+    }
+}
