@@ -36,6 +36,15 @@ public static class DiagPcApi
         return "https://diagpc-server.example/api/diagpc.php";
     }
 
+    /// <summary>Com o api_url.txt local, os demais endereços que o programa usa vão para a mesma
+    /// origem (só o caminho é mantido); sem ele, ficam como estão.</summary>
+    public static string LocalUrl(string url)
+    {
+        var api = new Uri(ApiUrl);
+        if (!api.IsLoopback) return url;
+        return new UriBuilder(new Uri(url)) { Scheme = api.Scheme, Host = api.Host, Port = api.Port }.Uri.ToString();
+    }
+
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     /// <summary>Chave do programa, enviada em toda chamada no campo device_key.</summary>

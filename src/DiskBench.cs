@@ -33,7 +33,7 @@ public static class DiskBench
             long meta = mbTotal * 1048576L;
             long longTarget = Math.Min(Math.Max(meta, 512L * 1048576L), maxMbTotal * 1048576L);
             sw.Restart();
-            await using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None,
+            using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None,
                              buf.Length, FileOptions.WriteThrough))
             {
                 while (total < meta)
@@ -56,7 +56,7 @@ public static class DiskBench
 
             // --- Leitura (sem cache do Windows)
             sw.Restart();
-            await using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
                              buf.Length, FileOptions.Asynchronous | NoBuffering))
             {
                 long lido = 0;

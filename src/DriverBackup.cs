@@ -220,7 +220,7 @@ public static class DriverBackup
     }
 
     /// <summary>Envia o zip inteiro de um pacote. true = gravado no servidor.</summary>
-    public static async Task<bool> UploadFileAsync(string? token, int id, string dir, CancellationToken ct)
+    public static async Task<bool> UploadFileAsync(string? token, int id, string dir, CancellationToken ct = default)
     {
         // The DiagPC folder under TEMP must already exist. BackupAsync creates it together with
         // tmp.

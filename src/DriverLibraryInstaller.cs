@@ -35,7 +35,10 @@ public static class DriverLibraryInstaller
         "Display", "Net", "Media", "Bluetooth", "HDC", "SCSIAdapter", "Modem"
     };
 
-    public record ProblemDevice(string PnpId, string Name, string? Classe, int ErrorCode);
+    public record ProblemDevice(string PnpId, string Name, string? Classe, int ErrorCode)
+    {
+        public override string ToString() => ErrorCode != 0 ? $"{Name} ({Classe}) — código {ErrorCode}" : $"{Name} ({Classe})";
+    }
 
     /// <summary>Dispositivos atualmente com erro + IDs para consultar a biblioteca.</summary>
     public static List<ProblemDevice> ProblemDevices()
@@ -806,7 +809,7 @@ public static class DriverLibraryInstaller
         return Directory.EnumerateFiles(destDir, "*.inf", SearchOption.AllDirectories).Any();
     }
 
-    private static async Task<bool> TryDownloadToFileAsync(System.Net.Http.HttpClient http, string url, string zip)
+    internal static async Task<bool> TryDownloadToFileAsync(System.Net.Http.HttpClient http, string url, string zip)
     {
         using var resp = await http.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
         resp.EnsureSuccessStatusCode();

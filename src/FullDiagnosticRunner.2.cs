@@ -391,7 +391,7 @@ public partial class FullDiagnosticRunner
         L("  Verificação NTFS do volume do sistema (chkdsk /scan)...");
         // This falls back to "C:\" if the system folder has no root. TrimEnd leaves "C:", so the
         // arguments become "C: /scan".
-        var sysDrive = System.IO.Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? "C:\\";
+        var sysDrive = System.IO.Path.GetPathRoot(SystemDir) ?? "C:\\";
         var chkdskOut = await RunProc("chkdsk.exe", sysDrive.TrimEnd('\\') + " /scan", 300_000);
         L("  " + SummarizeProcOutput(chkdskOut, new[] { "não encontrou problemas", "found no problems", "problemas encontrados", "found problems", "corruptions" }));
 
@@ -448,34 +448,8 @@ public partial class FullDiagnosticRunner
         return string.Join("\n  ", matched.Distinct());
     }
 
-    private static async Task<string> RunProc(string file, string args, int timeoutMs, Encoding? enc = null)
-    {
-        try
-        {
-            var psi = new ProcessStartInfo(file, args)
-            {
-                RedirectStandardOutput = true, RedirectStandardError = true,
-                UseShellExecute = false, CreateNoWindow = true,
-                StandardOutputEncoding = enc ?? Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage)
-            };
-            using var p = Process.Start(psi)!;
-            // Both pipes are drained at the same time, before waiting for exit. Otherwise a child
-            // that fills the stderr (or stdout) buffer could block forever while we wait for it to
-            // exit.
-            var outTask = p.StandardOutput.ReadToEndAsync();
-            var errTask = p.StandardError.ReadToEndAsync();
-            // WaitAsync throws TimeoutException after timeoutMs while the process keeps running.
-            // The whole process tree is then killed and a fixed message is returned instead of any
-            // partial output. For example, 600_000 ms is reported as "600s".
-            try { await p.WaitForExitAsync().WaitAsync(TimeSpan.FromMilliseconds(timeoutMs)); }
-            catch (TimeoutException) { try { p.Kill(true); } catch { } return $"{file}: tempo limite de {timeoutMs / 1000}s excedido — processo encerrado."; }
-            var o = await outTask;
-            var e = await errTask;
-            // stdout and stderr are concatenated, so callers' keyword searches see both.
-            return o + e;
-        }
-        catch (Exception ex) { return "Falha ao executar " + file + ": " + ex.Message; }
-    }
+    private static Task<string> RunProc(string file, string args, int timeoutMs, Encoding? enc = null) =>
+        WindowsTweaks.RunProc(file, args, timeoutMs, enc);
 
     /// <summary>Tempo do último boot via Diagnostics-Performance/EventID 100 — o MESMO evento que o Windows
     /// usa para medir boot time, então bate com o que o usuário vê. Média dos últimos 20.</summary>

@@ -116,9 +116,9 @@ public partial class FullDiagnosticRunner
                         return;
                     }
                 }
-                // mz is applied to both sides before comparing, so the interrupted header and this
-                // header only need to match after that mapping.
-                if (this.w.InterruptedStep != null && FullDiagnosticRunner.mz(this.w.InterruptedStep) == FullDiagnosticRunner.mz(header))
+                // TextBeforeDash is applied to both sides, so the interrupted header and this header
+                // only need to match on the step number.
+                if (this.w.InterruptedStep != null && FullDiagnosticRunner.TextBeforeDash(this.w.InterruptedStep) == FullDiagnosticRunner.TextBeforeDash(header))
                 {
                     this.w.Step(header);
                     this.w.Line("  *** ETAPA INTERROMPIDA — o PC travou/reiniciou aqui na sessão anterior ***");

@@ -7,35 +7,10 @@ namespace DiagPC;
 /// </summary>
 public partial class FullDiagnosticRunner
 {
-    public async Task<string> RunAsync(
-        bool isAdmin,
-        IProgress<int>? progress = null,
-        CancellationToken ct = default,
-        List<DiagModule>? modules = null)
-    {
-        var w = new ReportWriter();
-        w.Header(new ReportContext(isAdmin, BenchmarkResult: benchScore >= 0 ? $"{benchScore}" : null));
-        w.Line("Modo: Diagnóstico Completo (execução interna em cliente, não chama o Claude)");
-        w.Line("Iniciando pipeline interno de máxima profundidade...");
-
-        var monitor = new ThermalMonitor();
-        // These defaults remain only if every check grades Otimo. AddCheck overwrites them with
-        // the worst check.
-        var r = new DiagnosisReport
-        {
-            HealthScore = Grade.Otimo,
-            Overall = "Diagnóstico Completo sem problemas críticos",
-            Confidence = "Alta",
-        };
-        int benchBootSeg = 0;
-
-        void Check(string name, Grade grade, string detail, string evidence, string action = "") => AddCheck(w, r, name, grade, detail, evidence, action);
-        // True means the module was not selected, so each block below runs only when
-        // Selected(modules, name) holds.
-        bool Section(string name) => !Selected(modules, name);
-
+private sealed partial class RunContext
+{
         // ---- Event Viewer ----
-        async Task ScanEventsAsync()
+        internal async Task ScanEventsAsync()
         {
             Report(15, "Lendo Event Viewer...");
             r.Events = await Task.Run(() => new EventLogAnalyzer(90).Scan(), ct);
@@ -70,7 +45,7 @@ public partial class FullDiagnosticRunner
         }
 
         // ---- Temperatura ----
-        async Task ReadTemperaturesAsync()
+        internal async Task ReadTemperaturesAsync()
         {
             Report(32, "Lendo sensores de temperatura...");
             monitor.Initialize();
@@ -125,7 +100,7 @@ public partial class FullDiagnosticRunner
         }
 
         // ---- Performance ----
-        async Task AnalyzePerformanceAsync()
+        internal async Task AnalyzePerformanceAsync()
         {
             Report(42, "Analisando desempenho...");
             r.SlowdownFindings = await Task.Run(() => new PerformanceAnalyzer().AnalyzeAsync(), ct);
@@ -142,7 +117,7 @@ public partial class FullDiagnosticRunner
         }
 
         // ---- Boot + Startup ----
-        async Task AnalyzeStartupAsync()
+        internal async Task AnalyzeStartupAsync()
         {
             if (!RunProbeAttempt("Tempo de boot"))
             {
@@ -174,7 +149,7 @@ public partial class FullDiagnosticRunner
         }
 
         // ---- Network ----
-        async Task CheckNetworkAsync()
+        internal async Task CheckNetworkAsync()
         {
             Report(50, "Testando rede...");
             var (ng, nd, ndetails) = await Task.Run(() => NetworkCheck.RunAsync(), ct);
@@ -183,42 +158,10 @@ public partial class FullDiagnosticRunner
                 ng >= Grade.Alerta ? "Problemas de rede explicam lentidão e instabilidade — teste cabo/WiFi/roteador." : "");
         }
 
-        w.Line("[1/8] Event Viewer (kernel, driver, storport, disk, NTFS)");
-        await ScanEventsAsync();
-
-        w.Line("[2/8] Temperatura (CPU / GPU / SSD / sistema)");
-        await ReadTemperaturesAsync();
-
-        // ---- Desempenho ----
-        progress?.Report(42);
-        w.Line("[3/8] Desempenho");
-        // -1 marks that there is no benchmark score. BenchmarkResult becomes null unless the score
-        // is 0 or higher.
-        r.BenchmarkScore = -1;
-        r.BenchmarkDetail = "";
-
-        if (!Section("Performance"))
-        {
-        w.Line("[4/8] Causas de lentidão");
-        await AnalyzePerformanceAsync();
-        }
-
-        if (!Section("Boot + Startup"))
-        {
-        w.Line("[5/8] Inicialização");
-        await AnalyzeStartupAsync();
-        }
-
-        if (!Section("Network"))
-        {
-        w.Line("[6/8] Rede");
-        await CheckNetworkAsync();
-        }
-
         // ---- Consumers + Software ----
-        if (!Section("Consumers + Software"))
+        internal async Task CheckConsumersAndSoftwareAsync()
         {
-        progress?.Report(54);
+        progress.Report(54, "Verificando consumidores, software base e processos de IA...");
         w.Line("[7/8] Consumidores de CPU, software base e processos de IA");
 
         if (!RunProbeAttempt("Consumidores de CPU"))
@@ -353,32 +296,5 @@ public partial class FullDiagnosticRunner
                 "Nenhum processo de IA encontrado.");
         }
         }
-
-        // ---- context + benchmark summary ----
-        progress?.Report(58);
-        // The sensors are read again here. This works because the temperature step always runs
-        // first and has initialized the monitor.
-        var ctx = new ReportContext(
-            isAdmin,
-            TempSummary: string.Join("; ", monitor.ReadConsolidated().Take(2).Select(t => $"{t.Component}:{t.Celsius:F0}C")),
-            EventSummary: $"{r.Events.Count} evento(s) confiáveis nos últimos 90d; WHEA={r.Events.Count(e => e.Category == "Erro de hardware (WHEA)")}, disco={r.Events.Count(e => e.Category is "Erro de disco" or "Sistema de arquivos")}",
-            SlowdownSummary: r.SlowdownFindings.Count == 0 ? "Sem gargalos graves detectados" : string.Join(" | ", r.SlowdownFindings.Take(5).Select(f => $"{f.Title} ({f.Detail})")),
-            BenchmarkResult: r.BenchmarkScore >= 0 ? $"{r.BenchmarkScore}/100" : null);
-        w.Context(ctx);
-
-        return w.ToString();
-    }
-
-    private void AddCheck(ReportWriter w, DiagnosisReport r, string name, Grade grade, string detail, string evidence, string action = "")
-    {
-        w.Check(name, grade.ToString(), detail, evidence, action);
-        // Only a strictly worse grade replaces the summary, so among checks with equal grades the
-        // first one keeps Overall. This relies on Grade values rising with severity, which the >=
-        // Grade.Alerta tests also assume.
-        if (grade > r.HealthScore)
-        {
-            r.HealthScore = grade;
-            r.Overall = $"{name}: {detail}";
-        }
-    }
+}
 }

@@ -6,7 +6,9 @@ namespace DiagPC;
 /// </summary>
 public partial class FullDiagnosticRunner
 {
-    private async Task RunCpuStressAsync()
+private sealed partial class RunContext
+{
+    internal async Task RunCpuStressAsync()
     {
         // CPU stress: só roda com sensor térmico ativo.
         progress.Report(55, "Estressando CPU — se o PC travar aqui, a etapa fica registrada no relatório...");
@@ -118,7 +120,7 @@ public partial class FullDiagnosticRunner
         }
     }
 
-    private async Task RunGpuStressAsync()
+    internal async Task RunGpuStressAsync()
     {
         // ============ GPU STRESS — Direct3D 11 com telemetria ============
         progress.Report(63, "Estressando GPU — travamentos aqui indicam placa de vídeo/driver/VRM...");
@@ -246,7 +248,7 @@ public partial class FullDiagnosticRunner
         }
     }
 
-    private async Task RunRamTestAsync()
+    internal async Task RunRamTestAsync()
     {
         // MEM TEST
         progress.Report(70, "Testando RAM...");
@@ -275,7 +277,7 @@ public partial class FullDiagnosticRunner
             : "Nota: teste completo só com MemTest86+ em pendrive bootável.");
     }
 
-    private async Task RunPeripheralsAsync()
+    internal async Task RunPeripheralsAsync()
     {
         // ============ PERIPHERALS ============
         progress.Report(84, "Detectando periféricos...");
@@ -296,4 +298,5 @@ public partial class FullDiagnosticRunner
                 ? "Dispositivos com erro = driver quebrado ou porta com defeito. Use a aba 'Periféricos' para testes físicos guiados (teclado, mouse, som, USB)."
                 : "Para testes físicos de teclado/mouse/som/webcam/USB, use a aba 'Periféricos'.");
     }
+}
 }

@@ -11,7 +11,9 @@ namespace DiagPC;
 
 public partial class FullDiagnosticRunner
 {
-    private async Task RunSystemHealthAsync()
+private sealed partial class RunContext
+{
+    internal async Task RunSystemHealthAsync()
     {
         progress.Report(5, "Sistema e SMART...");
         SmartChecker.Fill(r.Health);
@@ -35,7 +37,7 @@ public partial class FullDiagnosticRunner
             r.Warnings.Add("Mais de um antivírus de terceiros instalado — causa clássica de lentidão; mantenha apenas um.");
 
         // Only the first character is compared, so the trailing backslash does not matter.
-        var sysLetter = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? "C:";
+        var sysLetter = Path.GetPathRoot(SystemDir) ?? "C:";
         var systemVolume = pa.Volumes.FirstOrDefault(v => v.Letter.StartsWith(sysLetter[0]));
         var isHdd = systemVolume?.MediaType == "HDD";
         var smartFailed = r.Health.SmartOk == false;
@@ -53,11 +55,11 @@ public partial class FullDiagnosticRunner
                 : isHdd ? "UPGRADE recomendado: trocar o HDD por um SSD é a melhoria com maior impacto (boot e programas até 10x mais rápidos)." : "");
     }
 
-    private async Task RunDiskBenchmarkAsync()
+    internal async Task RunDiskBenchmarkAsync()
     {
         // "C:\" becomes "C:", the form passed to winsat -drive and compared against the bare
         // letter below.
-        var sysDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System))?.TrimEnd('\\') ?? "C:";
+        var sysDrive = Path.GetPathRoot(SystemDir)?.TrimEnd('\\') ?? "C:";
         double sysWriteMbs = 0, sysReadMbs = 0;
         var perVolume = new List<string>();
         // With no volumes reported, only the system drive is measured.
@@ -140,17 +142,17 @@ public partial class FullDiagnosticRunner
             remediation: grade == Grade.Alerta ? "Disco muito lento — se é HDD, troque por SSD. Se é SSD, verifique saúde SMART." : "");
     }
 
-    private async Task RunDriversAsync()
+    internal async Task RunDriversAsync()
     {
         // Dispositivos/drivers
         progress.Report(84, "Auditando drivers...");
-        var bad = await Task.Run(DriverAudit.ProblemDevices, ct);
+        var bad = await Task.Run(DriverLibraryInstaller.ProblemDevices, ct);
         foreach (var x in bad)
             w.Line("  ERRO: " + x);
         if (bad.Count == 0)
             w.Line("  Nenhum dispositivo com erro de driver.");
 
-        var old = await Task.Run(() => DriverAudit.OutdatedCritical(4), ct);
+        var old = await Task.Run(DriverLibraryInstaller.OutdatedDevices, ct);
         // Only ten are listed, but the full count still feeds the grade.
         foreach (var x in old.Take(10))
             w.Line("  ANTIGO: " + x);
@@ -199,7 +201,7 @@ public partial class FullDiagnosticRunner
                 : drvGrade == Grade.Bom ? "Drivers disponíveis no Windows Update — atualize quando conveniente." : "");
     }
 
-    private async Task RunScreenCheckAsync()
+    internal async Task RunScreenCheckAsync()
     {
         progress.Report(85, "Verificando resolução e escala da tela...");
         var monitors = await Task.Run(DisplayAudit.Collect, ct);
@@ -234,4 +236,5 @@ public partial class FullDiagnosticRunner
             remediation: grade == Grade.Alerta ? "As correções do DiagPC aplicam a resolução nativa e melhor Hz automaticamente."
                 : grade == Grade.Bom ? "Ajuste a escala de texto nas correções para melhor leitura." : "");
     }
+}
 }

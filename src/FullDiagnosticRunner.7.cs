@@ -10,40 +10,10 @@ namespace DiagPC;
 
 public partial class FullDiagnosticRunner
 {
-    public async Task<FullReport> RunAsync(CancellationToken ct, bool resuming = false)
-    {
-        var r = new DiagnosisReport();
-        // The monitor lives for the whole run. Its readings are taken during corrections and again
-        // for the comparison.
-        using var monitor = new TempMonitor();
-        var w = new ReportWriter(projectRoot: AppContext.BaseDirectory, taskId: "", liveLog: l => LiveLine?.Invoke(l));
-        // Each step is added to the report and logged with a STEP_DONE marker before StepCompleted
-        // fires.
-        void AddStep(string name, Grade g, string summary, string detail, string suggestion)
-        {
-            var s = new StepResult { StepName = name, Grade = g, Summary = summary, Detail = detail, Suggestion = suggestion };
-            r.Steps.Add(s);
-            w.Line($"  >>> NOTA: {GradeName(g)} — {summary}");
-            w.Line("  [STEP_DONE:" + name + "]");
-            StepCompleted?.Invoke(s);
-        }
-
-        var sw = Stopwatch.StartNew();
-        w.Line($"DiagPC — Diagnóstico Completo · {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
-        w.Line("");
-
-        var probe = new SystemProbe();
-        var pr = await probe.ProbeAsync();
-        r.Health = pr.Health;
-
-        double benchDiskMbs = 0;
-        int benchBootSeg = 0;
-        var defrag = new DefragTool();
-        List<WindowsTweaks.BitLockerStatus> blActive = new();
-        bool hasDgpu = false;
-
+private sealed partial class RunContext
+{
         // Fragmentação por volume
-        async Task AnalyzeFragmentationAsync()
+        internal async Task AnalyzeFragmentationAsync()
         {
             Report(82, "Analisando fragmentação por volume...");
             var fragByVolume = new Dictionary<string, double>();
@@ -59,7 +29,7 @@ public partial class FullDiagnosticRunner
                 w.Line($"  {v.Letter} ({v.MediaType}): {(frag < 0 ? "análise indisponível — sem admin?" : frag + "% fragmentado")}");
             }
 
-            string sysLetter = System.IO.Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? "C:";
+            string sysLetter = System.IO.Path.GetPathRoot(SystemDir) ?? "C:";
             // The system volume is matched on the first character only, and case-sensitively.
             var sysVol = pr.Volumes.FirstOrDefault(v => v.Letter.StartsWith(sysLetter[0]));
             bool sysHdd = sysVol?.MediaType == "HDD";
@@ -91,7 +61,7 @@ public partial class FullDiagnosticRunner
         }
 
         // BitLocker e placas de vídeo
-        async Task CheckBitLockerAndGpuAsync()
+        internal async Task CheckBitLockerAndGpuAsync()
         {
             Report(85, "Verificando BitLocker e Windows Update...");
             var bl = await WindowsTweaks.GetBitLockerStatusAsync();
@@ -139,7 +109,7 @@ public partial class FullDiagnosticRunner
         }
 
         // Correções automáticas
-        async Task ApplyCorrectionsAsync()
+        internal async Task ApplyCorrectionsAsync()
         {
             Report(90, "Aplicando correções...");
             // Without elevation this returns before the resume refresh and before any fix, and
@@ -152,19 +122,19 @@ public partial class FullDiagnosticRunner
             var tsFix = monitor.ReadConsolidated();
             // The peak reading is passed to the fixes, with -1 when no sensor reported anything.
             double tpickFix = tsFix.Count>0? tsFix.Max(t=>t.Celsius) : -1;
-            var (fixLog, applied) = await ApplyFixesAsync(defrag, r, pr.Volumes, blActive, hasDgpu, tpickFix, ct, m=>w.Line(m));
+            var (fixLog, applied) = await runner.ApplyFixesAsync(defrag, r, pr.Volumes, blActive, hasDgpu, tpickFix, ct, m=>w.Line(m));
             AddStep("Correções automáticas", Grade.Bom,
                 applied.Count > 0 ? string.Join("; ", applied) : "Nenhuma correção necessária",
                 fixLog, "Reinicie o PC para concluir eventuais reparos pendentes.");
         }
 
         // Comparativo com outras máquinas testadas
-        async Task CompareMachinesAsync()
+        internal async Task CompareMachinesAsync()
         {
             Report(97, "Comparando com outras máquinas testadas...");
             var mach = MachineSpecs.Collect();
             mach.Os = r.Health.OsInfo;
-            string sysRoot = System.IO.Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? "C:";
+            string sysRoot = System.IO.Path.GetPathRoot(SystemDir) ?? "C:";
             mach.DiscoTipo = pr.Volumes.FirstOrDefault(v => v.Letter.StartsWith(sysRoot[0]))?.MediaType ?? "";
             mach.DiscoMbs = benchDiskMbs;
             mach.BootSeg = benchBootSeg;
@@ -226,19 +196,5 @@ public partial class FullDiagnosticRunner
                     piorMetrica != null && piorPct < 40 ? $"{piorMetrica} abaixo da média do grupo — principal candidato a upgrade." : "");
             }
         }
-
-        // A resumed run skips the analysis steps and goes straight to corrections and comparison.
-        if (!resuming)
-        {
-            await AnalyzeFragmentationAsync();
-            await CheckBitLockerAndGpuAsync();
-        }
-        await ApplyCorrectionsAsync();
-        await CompareMachinesAsync();
-
-        w.Line("");
-        w.Line("Diagnóstico concluído. Tempo total: " + FormatDuration(sw.Elapsed.TotalSeconds) + ".");
-        Report(100, "Concluído");
-        return new FullReport(w.Sessao, BuildSummaries(r, probe));
-    }
+}
 }

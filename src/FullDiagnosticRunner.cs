@@ -77,19 +77,14 @@ public partial class FullDiagnosticRunner
         w.Line(persistMsg);
         Report(2, persisted ? "Persistência ativada" : "Persistência falhou — veja o relatório");
 
-        int benchBootSeg = -1;
-        double benchDiskMbs = 0;
+        // As etapas são os métodos do RunContext (.3 a .7): fecham sobre o estado desta execução.
+        var ctx = new RunContext { r = r, w = w, resuming = resuming, ct = ct, monitor = monitor, stress = stress, stepClock = stepClock, runner = this, benchBootSeg = -1 };
         try
         {
-            var pa = new PerformanceAnalyzer();
+            var pa = ctx.pa;
 
             // ── 1. Saúde ─────────────────────────────────────────────────────────────
-            await RunStep("1/12 — Sistema e saúde dos discos (SMART)", async () =>
-            {
-                Report(8, "Lendo saúde dos discos...");
-                SmartChecker.Fill(r.Health);
-                await pa.AnalyzeAsync();
-            }, "Saúde dos discos (SMART)");
+            await RunStep("1/12 — Sistema e saúde dos discos (SMART)", ctx.RunSystemHealthAsync, "Saúde dos discos (SMART)");
             // monitor de temperatura inicializa DEPOIS do SMART
             if (resuming && pa.Volumes.Count == 0)
             {
@@ -99,112 +94,63 @@ public partial class FullDiagnosticRunner
             monitor.Initialize();
 
             // ── 2. Eventos ───────────────────────────────────────────────────────────
-            await RunStep("2/12 — Eventos críticos do Windows (90 dias)", async () =>
-            {
-                Report(20, "Lendo Event Viewer...");
-                await EventAnalyzer.CollectAsync(r, ct);
-            }, "Histórico de falhas (Event Viewer)");
+            await RunStep("2/12 — Eventos críticos do Windows (90 dias)", ctx.ScanEventsAsync, "Histórico de falhas (Event Viewer)");
 
             // ── 3. Dumps ─────────────────────────────────────────────────────────────
-            await RunSync("3/12 — Arquivos de dump (BSOD)", () =>
-            {
-                Report(35, "Procurando arquivos .dmp...");
-                new DumpAnalyzer().Analyze(r);
-            }, "Telas azuis (BSOD)");
+            await RunSync("3/12 — Arquivos de dump (BSOD)", ctx.AnalyzeMinidumps, "Telas azuis (BSOD)");
 
             // ── 4. Temperaturas ──────────────────────────────────────────────────────
             await RunStep("4/12 — Temperaturas", async () =>
             {
                 Report(50, "Lendo sensores térmicos...");
-                // The loop takes five readings one second apart before the consolidated double
-                // read. Because the delay honours ct, a cancel stops it within a second.
+                // The loop takes five readings one second apart before the consolidated read.
+                // Because the delay honours ct, a cancel stops it within a second.
                 for (int i = 0; i < 5; i++) { monitor.ReadConsolidated(); await Task.Delay(1000, ct); }
-                await monitor.ReadConsolidatedTwiceAsync(ct);
+                await ctx.ReadTemperaturesAsync();
             }, "Temperatura");
 
             // ── 5. Performance (lentidão) ────────────────────────────────────────────
-            await RunStep("5/12 — Análise de desempenho e lentidão", async () =>
-            {
-                Report(60, "Analisando causas de lentidão...");
-                await pa.AnalyzeAsync();
-            }, "Desempenho do sistema");
+            await RunStep("5/12 — Análise de desempenho e lentidão", ctx.AnalyzePerformanceAsync, "Desempenho do sistema");
 
             // ── 5b. Boot / startup ──────────────────────────────────────────────────
-            await RunStep("5b/14 — Inicialização do Windows (boot + programas)", async () =>
-            {
-                Report(63, "Lendo histórico de boots...");
-                await pa.AnalyzeStartupAsync(ct);
-                Report(65, "Verificando programas de inicialização...");
-                await pa.AnalyzeStartupProgramsAsync(ct);
-            }, "Tempo de boot", "Programas de inicialização");
+            await RunStep("5b/14 — Inicialização do Windows (boot + programas)", ctx.AnalyzeStartupAsync, "Tempo de boot", "Programas de inicialização");
 
             // ── 5c. Rede ─────────────────────────────────────────────────────────────
-            await RunStep("5c/14 — Rede e conectividade", async () =>
-            {
-                Report(67, "Testando conectividade...");
-                await pa.AnalyzeNetworkAsync(ct);
-            }, "Rede");
+            await RunStep("5c/14 — Rede e conectividade", ctx.CheckNetworkAsync, "Rede");
+            await RunStep("5c2/14 — Consumidores, software base e processos de IA", ctx.CheckConsumersAndSoftwareAsync, "Software base", "Serviços ativos", "Processos de IA");
 
             // ── 5d. RAM modules ──────────────────────────────────────────────────────
-            await RunStep("5d/14 — Pentes de memória RAM", async () =>
-            {
-                Report(69, "Lendo informações da RAM...");
-                await pa.AnalyzeRamModulesAsync(ct);
-            }, "Pentes de RAM");
+            await RunStep("5d/14 — Pentes de memória RAM", ctx.CheckRamSlotsAsync, "Pentes de RAM");
 
             // ── 5e. Battery (notebook only) ──────────────────────────────────────────
             if (r.Health.IsNotebook)
             {
-                await RunStep("5e/14 — Saúde da bateria (detalhado)", async () =>
-                {
-                    Report(69, "Analisando bateria...");
-                    r.BatteryHealth = await BatteryAnalyzer.AnalyzeAsync();
-                    var bs = r.BatteryHealth.Grade;
-                    // Capacity is shown in Wh; for example, 42000 mWh becomes "42.0 Wh". When
-                    // either capacity is unknown, the cycle count is shown instead.
-                    r.Findings.Add(new Finding("Bateria",
-                        r.BatteryHealth.DesignCapacityMWh > 0 && r.BatteryHealth.FullChargeCapacityMWh > 0
-                            ? $"Capacidade: {r.BatteryHealth.FullChargeCapacityMWh / 1000.0:F1} Wh / {r.BatteryHealth.DesignCapacityMWh / 1000.0:F1} Wh ({r.BatteryHealth.HealthPercent}%)"
-                            : $"Ciclos de carga: {r.BatteryHealth.CycleCount}",
-                        bs >= Grade.Alerta ? bs : Grade.Aviso,
-                        r.BatteryHealth.CycleCount > 0 ? $"{r.BatteryHealth.CycleCount} ciclos de carga" : null,
-                        bs >= Grade.Alerta ? "Bateria gasta — considere substituição" : null));
-                }, "Bateria");
+                await RunStep("5e/14 — Saúde da bateria (detalhado)", ctx.CheckBatteryAsync, "Bateria");
+            }
+            else
+            {
+                w.Step("5e/14 — Saúde da bateria (pulado)");
+                Finish("Bateria", Grade.Bom, "Não se aplica — desktop sem bateria");
             }
 
             // ── 5f. Benchmark de disco ───────────────────────────────────────────────
             if (includeStress)
             {
-                await RunStep("5f/14 — Benchmark de disco", async () =>
-                {
-                    Report(70, "Medindo velocidade do disco...");
-                    double mbs = await PerformanceAnalyzer.BenchmarkDiskAsync();
-                    // A negative result skips the finding and leaves benchDiskMbs at 0.
-                    if (mbs >= 0)
-                    {
-                        benchDiskMbs = mbs;
-                        // For example, 520 MB/s grades Bom and reads 512 MiB in about 1.0 s. Below
-                        // 150 MB/s the grade is Alerta.
-                        var spd = mbs >= 1000 ? Grade.Otimo : mbs >= 400 ? Grade.Bom : mbs >= 150 ? Grade.Aviso : Grade.Alerta;
-                        r.Findings.Add(new Finding("Leitura sequencial do disco",
-                            $"{mbs:F0} MB/s (512 MiB em {(512.0 / mbs):F1}s)", spd));
-                    }
-                }, "Benchmark de disco");
+                await RunStep("5f/14 — Benchmark de disco", ctx.RunDiskBenchmarkAsync, "Benchmark de disco");
+            }
+            else
+            {
+                w.Step("5f/14 — Benchmark de disco (pulado)");
+                Finish("Benchmark de disco", Grade.Bom, "Não executado (modo rápido)", "", "Execute o diagnóstico completo para incluir.");
             }
 
             // ── 5g. Latência DPC ────────────────────────────────────────────────────
-            await RunStep("5g/14 — Latência de dispositivos (DPC)", async () =>
-            {
-                Report(70, "Testando latência de hardware...");
-                await new DpcLatencyAnalyzer().TestAsync(r, TimeSpan.FromSeconds(8));
-            }, "Latência DPC");
+            await RunStep("5g/14 — Latência de dispositivos (DPC)", ctx.CheckDpcLatencyAsync, "Latência DPC");
 
             // ── 5. Stress CPU ────────────────────────────────────────────────────────
             if (includeStress)
             {
-                await RunStep("6/12 — Estresse de CPU (60s)",
-                              async () => { await stress.CpuStressAsync(r, monitor, 60, ct); },
-                              "Estresse de CPU");
+                await RunStep("6/12 — Estresse de CPU (60s)", ctx.RunCpuStressAsync, "Estresse de CPU");
             }
             else
             {
@@ -218,9 +164,7 @@ public partial class FullDiagnosticRunner
             // ── 6. Stress GPU ────────────────────────────────────────────────────────
             if (includeStress)
             {
-                await RunStep("7/12 — Estresse de GPU + VRAM (Direct3D 11)",
-                              async () => { await stress.GpuStressAsync(r, monitor, 900, p => Report(85, $"GPU {p}%..."), ct); },
-                              "Estresse de GPU");
+                await RunStep("7/12 — Estresse de GPU + VRAM (Direct3D 11)", ctx.RunGpuStressAsync, "Estresse de GPU");
             }
             else
             {
@@ -231,15 +175,7 @@ public partial class FullDiagnosticRunner
             // ── 7. Stress RAM ────────────────────────────────────────────────────────
             if (includeStress)
             {
-                await RunStep("8/12 — Teste de memória RAM (~90s)", async () =>
-                {
-                    var comp = await stress.MemoryTestAsync(900, p => Report(85, $"RAM {p}%..."), ct);
-                    r.Findings.Add(new Finding("Compressão de RAM",
-                        $"{comp.MBPerSec:F0} MB/s",
-                        comp.MBPerSec >= 12000 ? Grade.Otimo : comp.MBPerSec >= 7000 ? Grade.Bom : comp.MBPerSec >= 4000 ? Grade.Aviso : Grade.Alerta,
-                        "Padrões: Solid, Checker, RowStriped, Inverse + compressão em lote",
-                        comp.MBPerSec < 4000 ? "Subsistema de memória abaixo do esperado — avalie RAM" : null));
-                }, "Memória RAM");
+                await RunStep("8/12 — Teste de memória RAM (~90s)", ctx.RunRamTestAsync, "Memória RAM");
             }
             else
             {
@@ -249,116 +185,32 @@ public partial class FullDiagnosticRunner
             }
 
             // ── 8. Disco avançado ────────────────────────────────────────────────────
-            var defrag = new DefragTool();
+            var defrag = ctx.defrag;
             // Tool progress goes straight to the live view and is not written by the ReportWriter.
             defrag.Progress += msg => LiveLine?.Invoke(msg);    // monitoramento vem DIRETO da ferramenta
-            await RunStep("9/12 — Integridade e fragmentação dos discos", async () =>
-            {
-                Report(90, "Verificando discos...");
-                await defrag.RecommendAsync(ct);
-            }, "Fragmentação de disco");
+            await RunStep("9/12 — Integridade e fragmentação dos discos", ctx.AnalyzeFragmentationAsync, "Fragmentação de disco");
 
             // ── 9. Periféricos / dispositivos ────────────────────────────────────────
-            await RunStep("10/12 — Periféricos (teclado, mouse, áudio, webcam, USB)", async () =>
-            {
-                Report(94, "Verificando dispositivos...");
-                // Failures here are swallowed inside the action, so RunStep treats the step as
-                // successful. Its grade is the worst finding added before the throw, or Bom if
-                // none was added, and the "Etapa não concluída" path is never taken.
-                try
-                {
-                    var periph = await new PeripheralDetector().DetectAsync();
-                    r.Peripherals = periph;
-                    foreach (var kb in periph.Where(p => p.Category == "Teclado"))
-                        r.Findings.Add(new Finding("Teclado", kb.Name, kb.Connected ? Grade.Bom : Grade.Aviso,
-                            kb.Connected ? null : "Dispositivo detectado mas aparentemente desconectado"));
-                    foreach (var mouse in periph.Where(p => p.Category == "Mouse"))
-                        r.Findings.Add(new Finding("Mouse", mouse.Name, mouse.Connected ? Grade.Bom : Grade.Aviso,
-                            mouse.Connected ? null : "Dispositivo detectado mas aparentemente desconectado"));
-                    var audio = periph.Where(p => p.Category == "Áudio/Mic").ToList();
-                    if (audio.Count > 0) r.Findings.Add(new Finding("Áudio", $"{audio.Count} dispositivo(s)", Grade.Bom));
-                    else r.Findings.Add(new Finding("Áudio", "Nenhum dispositivo de áudio detectado", Grade.Aviso));
-                    var cam = periph.Where(p => p.Category == "Webcam/Câmera").ToList();
-                    if (cam.Count > 0) r.Findings.Add(new Finding("Webcam/Câmera", $"{cam.Count} câmera(s)", Grade.Bom));
-                    else r.Findings.Add(new Finding("Webcam/Câmera", "Nenhuma câmera detectada", Grade.Info, "Normal em PCs sem webcam"));
-                    var usb = periph.Where(p => p.Category == "USB").ToList();
-                    if (usb.Count > 0 && r.Health.IsNotebook)
-                        r.Findings.Add(new Finding("Portas USB", $"{usb.Count} conectada(s)", Grade.Info));
-                }
-                catch { }
-            }, "Periféricos");
+            await RunStep("10/12 — Periféricos (teclado, mouse, áudio, webcam, USB)", ctx.RunPeripheralsAsync, "Periféricos");
 
             // ── 9b. Drivers ─────────────────────────────────────────────────────────
-            await RunStep("10b/12 — Drivers (erros e desatualizados)", async () =>
-            {
-                Report(95, "Verificando drivers...");
-                try
-                {
-                    r.DriverAudit = await MachineComparator.AuditDriversAsync();
-                    foreach (var d in r.DriverAudit.Problems)
-                        r.Findings.Add(new Finding(d.DeviceClass, d.DeviceName,
-                                                   d.IsMissing || d.Problem != DriverProblem.None ? Grade.Alerta : Grade.Bom,
-                                                   d.Detalhe, d.Recomendacao));
-                    r.Findings.Add(new Finding("Drivers", $"{r.DriverAudit.Devices.Count} dispositivos auditados",
-                        r.DriverAudit.Problems.Count == 0 ? Grade.Bom : Grade.Aviso,
-                        r.DriverAudit.Problems.Count == 0 ? "Nenhum driver com erro" : "Problemas listados acima"));
-                }
-                catch { }
-            }, "Drivers");
+            await RunStep("10b/12 — Drivers (erros e desatualizados)", ctx.RunDriversAsync, "Drivers");
 
             // ── 9c. Tela / resolução ────────────────────────────────────────────────
-            await RunStep("10c/12 — Tela (resolução e escala)", async () =>
-            {
-                Report(96, "Verificando resolução e escala...");
-                try
-                {
-                    r.Screen = await ScreenDiagnostics.AnalyzeAsync();
-                    r.Findings.Add(new Finding("Tela", r.Screen.Summary, ScreenDiagnostics.Grade(r.Screen)));
-                }
-                catch { }
-            }, "Tela e resolução");
+            await RunStep("10c/12 — Tela (resolução e escala)", ctx.RunScreenCheckAsync, "Tela e resolução");
 
             // ── 10. Configurações do sistema ──────────────────────────────────────────
-            var blActive = new List<WindowsTweaks.BitLockerStatus>();
-            bool hasDgpu = false;
-            await RunStep("11/12 — Configurações do Windows (BitLocker, Windows Update)", async () =>
-            {
-                try
-                {
-                    Report(91, "Verificando BitLocker...");
-                    blActive = (await WindowsTweaks.GetBitLockerStatusAsync()).Where(b => b.ProtectionOn).ToList();
-                    r.BitLockerActive = blActive.Count > 0;
-
-                    Report(92, "Verificando GPUs...");
-                    hasDgpu = WindowsTweaks.DetectGpus().Any(g => g.IsDedicated);
-                    r.HasDedicatedGpu = hasDgpu;
-
-                    r.Findings.Add(new Finding("BitLocker",
-                        blActive.Count > 0 ? $"{blActive.Count} volume(s) criptografado(s)" : "Nenhum ativo",
-                        blActive.Count > 0 ? Grade.Bom : Grade.Info,
-                        blActive.Count > 0 ? string.Join("; ", blActive.Select(b => $"{b.MountPoint} ({b.EncryptionMethod})")) : null));
-
-                    if (hasDgpu)
-                        r.Findings.Add(new Finding("Placa de vídeo dedicada", "Detectada", Grade.Info));
-                }
-                catch { }
-            }, "BitLocker", "Placa de vídeo dedicada");
+            await RunStep("11/12 — Configurações do Windows (BitLocker, Windows Update)", ctx.CheckBitLockerAndGpuAsync, "BitLocker", "Placa de vídeo dedicada");
 
             // ── 11. Correções ────────────────────────────────────────────────────────
             if (includeFixes)
             {
                 await RunStep("12/12 — Correções automáticas", async () =>
                 {
-                    Report(91, "Aplicando correções...");
                     w.Line("\n════════════════════════════════════════════════════════════");
                     w.Line("  CORREÇÕES APLICADAS");
                     w.Line("════════════════════════════════════════════════════════════");
-                    var (corrText, fixedList) = await ApplyFixesAsync(
-                        defrag, r, pa.Volumes, blActive, hasDgpu, monitor.ReadConsolidated()
-                                                                       .Select(t => t.Celsius).DefaultIfEmpty(-1).Max(), ct, linha => LiveLine?.Invoke(linha));
-                    Finish("Correções automáticas", Grade.Bom,
-                        fixedList.Count > 0 ? string.Join("; ", fixedList) : "Nenhuma correção necessária", corrText,
-                        "Reinicie o PC para concluir eventuais reparos pendentes.");
+                    await ctx.ApplyCorrectionsAsync();
                 }, "Correções automáticas");
             }
             else
@@ -370,22 +222,7 @@ public partial class FullDiagnosticRunner
             }
 
             // ── 12b. Comparativo com outras máquinas ────────────────────────────────
-            await RunStep("12b/12 — Comparativo com outras máquinas", async () =>
-            {
-                Report(96, "Comparando com outras máquinas...");
-                r.MachineComparison = await MachineComparator.CompareAsync(r);
-                // Máquina MAIS NOVA que o diagnosticado no mesmo modelo = referência direta
-                var nova = r.MachineComparison.Machines.FirstOrDefault(m =>
-                    m.IsSameModel && m.SortDate > r.MachineComparison.ThisMachineSortDate);
-                // Inserted at the top with confidence 75, listing at most four of that machine's
-                // driver issues.
-                if (nova != null)
-                    r.Suspects.Insert(0, new Suspect(SuspectCategory.Unknown,
-                        $"Máquina {nova.Label} mais nova no mesmo modelo", 75,
-                        $"Usada como referência: {string.Join("; ", nova.DriversIssues.Take(4))}",
-                        "Padrão da fábrica para este modelo — use isso no relatório após consultar o técnico",
-                        "Se sua máquina apresenta driver divergente do mostrado, pode ser substituição do cliente ou defeito"));
-            }, "Comparativo de máquinas");
+            await RunStep("12b/12 — Comparativo com outras máquinas", ctx.CompareMachinesAsync, "Comparativo de máquinas");
 
             w.Step("VEREDICTO GERAL");
             // This runs after every step so the rules see all findings, dumps and events
@@ -468,65 +305,16 @@ public partial class FullDiagnosticRunner
         // ── Execução de etapa com progresso, cronômetro e blindagem ──────────────────
         // Cada etapa roda dentro de try/catch. Se a etapa falhar, ela é marcada no
         // relatório e o diagnóstico SEGUE. Na retomada, etapas já concluídas são puladas.
-        async Task RunStep(string header, Func<Task> action, params string[] resultKeys)
-        {
-            // Resume matching uses the header text as the key, so renaming a step header makes a
-            // resumed session run that step again instead of skipping it.
-            if (resuming && w.CompletedSteps.Contains(header)) return;
-            // Every step header is reported at 5% before the step reports its own percentage.
-            Report(5, header);
-            w.Step(header);
-            stepClock.Restart();
-            // Findings added from this index on belong to this step. Grades are ordered so that
-            // Max picks the worst one.
-            int before = r.Findings.Count;
-            try
-            {
-                await action();
-                var added = r.Findings.Skip(before).ToList();
-                // A step that adds no findings is graded Bom.
-                var grade = added.Count > 0 ? added.Max(f => f.Grade) : Grade.Bom;
-                foreach (var key in resultKeys)
-                    Finish(key, grade, "Concluída");
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-                throw;                                        // cancelamento do usuário sobe
-            }
-            catch (Exception ex)
-            {
-                w.Line($"  ⚠ Falha nesta etapa (demais etapas continuam): {ex.Message}");
-                foreach (var key in resultKeys)
-                    Finish(key, Grade.Aviso, "Etapa não concluída", "", $"{ex.GetType().Name}: {ex.Message}");
-            }
-        }
+        Task RunStep(string header, Func<Task> action, params string[] resultKeys) =>
+            ctx.RunSectionAsync(header, action, resultKeys);
 
-        // Wraps a synchronous action so it gets the same skip, timing and failure handling as
-        // RunStep.
         Task RunSync(string header, Action action, params string[] resultKeys) =>
-            RunStep(header, () => { action(); return Task.CompletedTask; }, resultKeys);
+            ctx.RunSection(header, action, resultKeys);
 
-        // Duration is the time since the last restart. The result is appended to r.Steps and
+        // The result is appended to r.Steps with the NOTA/STEP_DONE markers a resume reads, and
         // raised to the interface right away.
-        void Finish(string stepName, Grade grade, string summary, string details = "", string recommendation = "")
-        {
-            var result = new StepResult
-            {
-                StepName = stepName,
-                Grade = grade,
-                Summary = summary,
-                DurationSeconds = stepClock.Elapsed.TotalSeconds,
-            };
-            // Restarting here means that when one step has several result keys, the first key gets
-            // the step's full duration and each later key gets only the few instants between
-            // Finish calls.
-            stepClock.Restart();
-            w.Line($"  {GradeName(grade)} — {summary}");
-            if (!string.IsNullOrEmpty(details)) w.Line(details);
-            if (!string.IsNullOrEmpty(recommendation)) w.Line("  → " + recommendation);
-            r.Steps.Add(result);
-            StepCompleted?.Invoke(result);
-        }
+        void Finish(string stepName, Grade grade, string summary, string details = "", string recommendation = "") =>
+            ctx.RecordStep(stepName, grade, summary, details, recommendation);
     }
 
     /// <summary>Fecha um diagnóstico interrompido no meio: grava nota, contagem de etapas, suspeitos e HTML parciais.</summary>

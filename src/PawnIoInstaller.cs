@@ -100,7 +100,7 @@ public static class PawnIoInstaller
             setupPath = Path.Combine(dir, "PawnIO_setup.exe");
             using var dl = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
             bytes = await dl.GetByteArrayAsync(asset, ct);
-            await using (var fs = new FileStream(setupPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var fs = new FileStream(setupPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 await fs.WriteAsync(bytes, ct);
             if (bytes.Length < 200_000) return "Download do PawnIO incompleto — ignorando.";
         }

@@ -138,7 +138,7 @@ internal static class Program
         while (!done)
         {
             Application.DoEvents();
-            await Task.Delay(60);
+            Thread.Sleep(60);
         }
 
         if (ok)
@@ -146,7 +146,7 @@ internal static class Program
             lbl.Text = "Atualização pronta — reiniciando...";
             Application.DoEvents();
             // Gives the "reiniciando" text time to be seen before the process ends.
-            await Task.Delay(600);
+            Thread.Sleep(600);
             Environment.Exit(0); // o .bat do atualizador relança o executável
         }
         // Falhou o download/aplicar → fecha a splash e segue abrindo a versão atual.
@@ -174,7 +174,7 @@ internal static class Program
                 autoWriter = w;
                 w.OnSync += () => DiagPcApi.SyncReportBackground(token, w);
             };
-            var (report, path) = await runner.RunAsync(skipExtendedTests: false, resumeMode: true);
+            var (report, path) = await runner.RunAsync(true, includeFixes: true, resumePath: ReportWriter.FindInterruptedReport());
             if (autoWriter != null) await DiagPcApi.SyncReportFinalAsync(token, autoWriter);
 
             File.AppendAllText(AutoLog(), $"[{DateTime.Now:g}] --auto-fix concluído → {path}\n");
@@ -212,7 +212,7 @@ internal static class Program
                 autoWriter = w;
                 w.OnSync += () => DiagPcApi.SyncReportBackground(token, w);
             };
-            var (report, path) = await runner.RunAsync(skipExtendedTests: false, resumeMode: false);
+            var (report, path) = await runner.RunAsync(true, false, null);
 
             if (autoWriter != null) await DiagPcApi.SyncReportFinalAsync(token, autoWriter);
             File.AppendAllText(AutoLog(), $"[{DateTime.Now:g}] --auto concluído → {path}\n");
@@ -265,10 +265,11 @@ internal static class Program
         // An empty file has nothing to report.
         if (conteudo.Length == 0) return;
 
-        // Só a última seção ("última execução") interessa — pega do último "=== sessao" em diante.
-        var idx = conteudo.LastIndexOf("=== sessao", StringComparison.Ordinal);
+        // Só a execução ANTERIOR interessa: o último "=== sessao" é o desta, recém-escrito.
+        var fim = conteudo.LastIndexOf("=== sessao", StringComparison.Ordinal);
+        var idx = fim > 0 ? conteudo.LastIndexOf("=== sessao", fim - 1, StringComparison.Ordinal) : -1;
         if (idx < 0) return;
-        var bloco = conteudo.Substring(idx);
+        var bloco = conteudo.Substring(idx, conteudo.LastIndexOf('\n', fim) + 1 - idx);
 
         // This literal must match the one written by the ApplicationExit handler. "EXCEPTION"
         // matches both UI_THREAD_EXCEPTION and UNHANDLED_EXCEPTION.

@@ -425,7 +425,7 @@ public class ReportWriter
         return plan.OrderBy(p => p.priority).ToList();
     }
 
-    public static string ExportHtml(DiagnosisReport r, string? path = null, bool tecnico = false)
+    public static string ExportHtml(DiagnosisReport r, string? path = null, bool includeAll = false)
     {
         string GetStepIcon(string name)
         {
@@ -458,7 +458,7 @@ public class ReportWriter
             };
         }
 
-        string suffix = tecnico ? "_tecnico" : "";
+        string suffix = includeAll ? "_tecnico" : "";
         // The name comes from GeneratedAt, so re-exporting the same report overwrites the same
         // file. The technical copy differs only by its suffix.
         if (path == null) path = Path.Combine(ReportDir, $"Diagnostico_{r.GeneratedAt:yyyyMMdd_HHmmss}{suffix}.html");

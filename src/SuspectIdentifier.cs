@@ -46,8 +46,17 @@ public class StepResult
     public double DurationSeconds { get; set; }
 }
 
+public enum SuspectCategory { Unknown = 0, Memory, Drivers, Gpu, Disk, CpuPower, WindowsCorruption, Thermal, Antivirus }
+
 public class DiagnosisReport
 {
+    /// <summary>Ordenado do melhor ao pior (Max = o pior). Os demais nomes são sinônimos dos cinco.</summary>
+    public enum Grade
+    {
+        Otimo, Bom, Alerta, Ruim, Critico,
+        Excelente = Otimo, Info = Otimo, Regular = Bom, Aviso = Bom, Atencao = Alerta, Medio = Alerta
+    }
+
     /// <summary>
     /// Set to local time when the report object is created, not when it is written out.
     /// </summary>

@@ -1,5 +1,7 @@
 namespace DiagPC
 {
+    public enum TempLevel { Ok, Warm, Hot, Critical }
+
     /// <summary>
     /// Leitura de temperatura de um sensor de hardware (CPU, GPU, disco, placa-mãe).
     /// </summary>

@@ -80,8 +80,8 @@ public static class Updater
             long esperado = resp.Content.Headers.ContentLength ?? 0;
             long gravado = 0;
 
-            await using (var s = await resp.Content.ReadAsStreamAsync())
-            await using (var fs = File.Create(novo))
+            using (var s = await resp.Content.ReadAsStreamAsync())
+            using (var fs = File.Create(novo))
             {
                 var buf = new byte[256 * 1024];
                 int n;
@@ -99,7 +99,7 @@ public static class Updater
             if (!invalido)
             {
                 var mz = new byte[2];
-                await using (var fs = File.OpenRead(novo)) await fs.ReadAsync(mz);
+                using (var fs = File.OpenRead(novo)) await fs.ReadAsync(mz);
                 invalido = mz[0] != 'M' || mz[1] != 'Z';
             }
             if (invalido)
