@@ -9,7 +9,7 @@ packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //'
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 scratch="$root/.scratch/tests"
 rm -rf "$scratch" && mkdir -p "$scratch" && cd "$scratch" || exit 1
-export HOME="$scratch" TMPDIR="$scratch" MONO_IOMAP=all PATH="$root/stubs/bin:$PATH"
+export HOME="$scratch" TMPDIR="$scratch" MONO_REGISTRY_PATH="$scratch/registry" MONO_IOMAP=all PATH="$root/stubs/bin:$PATH"
 xvfb=(); [ -n "${DISPLAY:-}" ] || xvfb=(xvfb-run -a -s "-screen 0 1280x1024x24")
 "${xvfb[@]}" mono "$runner" "$root/tests/DiagPC.Tests/bin/Debug/net48/DiagPC.Tests.dll" -noshadow "$@" | tee "$scratch/xunit.out"
 rc=${PIPESTATUS[0]}

@@ -9,7 +9,7 @@ public static class DesktopShortcut
 {
     public static void Garantir()
     {
-        string? exe = Environment.ProcessPath ?? Application.ExecutablePath;
+        string? exe = Application.ExecutablePath;
         if (string.IsNullOrEmpty(exe) || !File.Exists(exe)) return;
         Type? t = Type.GetTypeFromProgID("WScript.Shell");
         if (t == null) return;
@@ -44,7 +44,7 @@ public static class DesktopShortcut
     // Vão para a lixeira (reversível).
     public static void LimparCopiasAntigas()
     {
-        string? exe = Environment.ProcessPath ?? Application.ExecutablePath;
+        string? exe = Application.ExecutablePath;
         if (string.IsNullOrEmpty(exe) || !File.Exists(exe)) return;
         string? dir = Path.GetDirectoryName(exe);
         if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return;

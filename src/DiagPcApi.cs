@@ -45,6 +45,13 @@ public static class DiagPcApi
         return new UriBuilder(new Uri(url)) { Scheme = api.Scheme, Host = api.Host, Port = api.Port }.Uri.ToString();
     }
 
+    /// <summary>Idem para um host (ping, DNS): com o api_url.txt local, o host da API.</summary>
+    public static string LocalHost(string host)
+    {
+        var api = new Uri(ApiUrl);
+        return api.IsLoopback ? api.Host : host;
+    }
+
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     /// <summary>Chave do programa, enviada em toda chamada no campo device_key.</summary>

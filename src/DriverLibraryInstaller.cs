@@ -27,7 +27,7 @@ namespace DiagPC;
 public static class DriverLibraryInstaller
 {
     // Servidor local de pacotes; a chave vai no header x-store-key.
-    private const string StoreBase = "http://203.0.113.10:8790";
+    private static readonly string StoreBase = DiagPcApi.LocalUrl("http://203.0.113.10:8790").TrimEnd('/');
     private const string StoreKey = "STORE_KEY_PLACEHOLDER";
     // Classes de dispositivo que importam para estabilidade.
     private static readonly HashSet<string> ClassesImportantes = new(StringComparer.OrdinalIgnoreCase)

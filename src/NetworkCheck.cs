@@ -46,19 +46,19 @@ public static class NetworkCheck
         // adds detail text and does not lower the grade.
         if (gw != null)
         {
-            var gwOk = Ping(gw.ToString(), 1000);
+            var gwOk = Ping(DiagPcApi.LocalHost(gw.ToString()), 1000);
             detail.Add($"Gateway ({gw}): {(gwOk ? "ok" : "sem resposta")}");
             if (!gwOk) sb.Append("Sem gateway — cabo/WiFi? ");
         }
 
         // 3. DNS
         var dnsOk = false;
-        try { System.Net.Dns.GetHostAddresses("google.com"); dnsOk = true; }
+        try { System.Net.Dns.GetHostAddresses(DiagPcApi.LocalHost("google.com")); dnsOk = true; }
         catch { detail.Add("DNS: falha ao resolver google.com"); }
         if (dnsOk) detail.Add("DNS: ok");
 
         // 4. Ping externo
-        var extOk = Ping("8.8.8.8", 1500);
+        var extOk = Ping(DiagPcApi.LocalHost("8.8.8.8"), 1500);
         detail.Add($"Internet (8.8.8.8): {(extOk ? "ok" : "sem resposta")}");
 
         // 5. Teste de velocidade de download
@@ -90,7 +90,7 @@ public static class NetworkCheck
             // Timing starts before the request, so the wait for headers counts toward the elapsed
             // time.
             var sw = Stopwatch.StartNew();
-            using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            using var resp = await http.GetAsync(DiagPcApi.LocalUrl(url), HttpCompletionOption.ResponseHeadersRead);
             resp.EnsureSuccessStatusCode();
             using var stream = await resp.Content.ReadAsStreamAsync();
             var buffer = new byte[81920];

@@ -85,7 +85,7 @@ public static class PawnIoInstaller
             using var http = new HttpClient();
             http.DefaultRequestHeaders.UserAgent.ParseAdd("DiagPC");
             string json = await http.GetStringAsync(
-                "https://api.github.com/repos/namazso/PawnIO.Setup/releases/latest", ct);
+                DiagPcApi.LocalUrl("https://api.github.com/repos/namazso/PawnIO.Setup/releases/latest"), ct);
             var asset = JsonNode.Parse(json)?["assets"]?.AsArray()
                 .Select(a => a?["browser_download_url"]?.GetValue<string>())
                 .FirstOrDefault(u => u is not null &&
@@ -99,7 +99,7 @@ public static class PawnIoInstaller
             Directory.CreateDirectory(dir);
             setupPath = Path.Combine(dir, "PawnIO_setup.exe");
             using var dl = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
-            bytes = await dl.GetByteArrayAsync(asset, ct);
+            bytes = await dl.GetByteArrayAsync(DiagPcApi.LocalUrl(asset), ct);
             using (var fs = new FileStream(setupPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 await fs.WriteAsync(bytes, ct);
             if (bytes.Length < 200_000) return "Download do PawnIO incompleto — ignorando.";

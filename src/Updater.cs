@@ -10,7 +10,7 @@ public static class Updater
 {
     // Endpoint que devolve JSON — campos:
     //   { "version": "1.8.10", "url": "https://...DiagPC.exe" }
-    private const string VersionJsonUrl = "https://updates.example/diagpc_version.php";
+    private static readonly string VersionJsonUrl = DiagPcApi.LocalUrl("https://updates.example/diagpc_version.php");
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
@@ -20,7 +20,7 @@ public static class Updater
         {
             try
             {
-                if (Version.TryParse(FileVersionInfo.GetVersionInfo(Environment.ProcessPath ?? Application.ExecutablePath).FileVersion, out var fileV))
+                if (Version.TryParse(FileVersionInfo.GetVersionInfo(Application.ExecutablePath).FileVersion, out var fileV))
                     return fileV;
             }
             catch { }
@@ -52,7 +52,7 @@ public static class Updater
 
     // Marcador em arquivo separado ao lado do executável, no formato
     // "versão:tentativas".
-    static string VerMarkerPath => (Environment.ProcessPath ?? Application.ExecutablePath) + ".updver";
+    static string VerMarkerPath => Application.ExecutablePath + ".updver";
 
     static (string ver, int tent) VerTentativas()
     {
@@ -71,11 +71,11 @@ public static class Updater
     {
         try
         {
-            var exe = Environment.ProcessPath ?? Application.ExecutablePath;
+            var exe = Application.ExecutablePath;
             var novo = exe + ".new";
 
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
-            using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            using var resp = await http.GetAsync(DiagPcApi.LocalUrl(url), HttpCompletionOption.ResponseHeadersRead);
             resp.EnsureSuccessStatusCode();
             long esperado = resp.Content.Headers.ContentLength ?? 0;
             long gravado = 0;
