@@ -16,7 +16,7 @@ scratch="$root/.scratch/run"
 mkdir -p "$scratch"
 update=(); [ -n "${DIAGPC_UPDATE_VERSION:-}" ] && update=(--update-version "$DIAGPC_UPDATE_VERSION" --update-file "$bin/DiagPC.exe")
 rm -f "$scratch/server.port"
-python3 "$root/stubs/server/diagpc_server.py" --data "$scratch/server" --port-file "$scratch/server.port" "${update[@]}" >/dev/null &
+python3 "$root/stubs/server/diagpc_server.py" --data "$scratch/server" --port-file "$scratch/server.port" "${update[@]}" >/dev/null 2>>"$scratch/server.log" &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 for _ in $(seq 50); do [ -s "$scratch/server.port" ] && break; sleep 0.1; done

@@ -15,7 +15,7 @@ namespace DiagPC;
 /// </summary>
 public partial class FullDiagnosticRunner
 {
-    private sealed partial class RunContext
+    internal sealed partial class RunContext
     {
         public DiagnosisReport r;
 

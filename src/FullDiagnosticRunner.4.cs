@@ -7,7 +7,7 @@ namespace DiagPC;
 /// </summary>
 public partial class FullDiagnosticRunner
 {
-private sealed partial class RunContext
+internal sealed partial class RunContext
 {
         // ---- Event Viewer ----
         internal async Task ScanEventsAsync()

@@ -6,7 +6,7 @@ namespace DiagPC;
 /// </summary>
 public partial class FullDiagnosticRunner
 {
-private sealed partial class RunContext
+internal sealed partial class RunContext
 {
     internal async Task RunCpuStressAsync()
     {

@@ -11,7 +11,7 @@ namespace DiagPC;
 
 public partial class FullDiagnosticRunner
 {
-private sealed partial class RunContext
+internal sealed partial class RunContext
 {
     internal async Task RunSystemHealthAsync()
     {

@@ -10,7 +10,7 @@ namespace DiagPC;
 
 public partial class FullDiagnosticRunner
 {
-private sealed partial class RunContext
+internal sealed partial class RunContext
 {
         // Fragmentação por volume
         internal async Task AnalyzeFragmentationAsync()

@@ -9,7 +9,7 @@ namespace DiagPC
         static string? SystemDir => Environment.GetFolderPath(Environment.SpecialFolder.System) is { Length: > 0 } d ? d : null;
 
         // Nomes com que as partes do RunContext (.4 a .7) chamam o que o .3 e o runner já têm.
-        private sealed partial class RunContext
+        internal sealed partial class RunContext
         {
             public PerformanceAnalyzer pa = new();
             public DefragTool defrag = new();

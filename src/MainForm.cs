@@ -18,6 +18,7 @@ public class MainForm : Form
     private readonly TemperatureMonitor _tempMon = new();
     private readonly Dictionary<string, StepCard> _cards = new();
     private System.Windows.Forms.Timer? _tempTimer;
+    private System.Windows.Forms.Timer? _updateTimer;
     private FlowLayoutPanel _tempPanel;
     private Label _lblTempNote;
     private Label _lblTempStrip, _lblSync;
@@ -68,9 +69,10 @@ public class MainForm : Form
         };
 
         StartTempMonitor();
+        StartUpdateTimer();
         // The timer is stopped before the monitor is disposed, so no later tick reads sensors from
         // a disposed monitor.
-        FormClosing += (_, _) => { _tempTimer?.Stop(); _tempMon.Dispose(); };
+        FormClosing += (_, _) => { _tempTimer?.Stop(); _updateTimer?.Stop(); _tempMon.Dispose(); };
 
         // The order matters. CheckInterruptedReport writes its banner into the detail pane, and
         // RestoreLastReport leaves that pane alone when a run was interrupted. The balance call
@@ -90,7 +92,13 @@ public class MainForm : Form
         };
     }
 
-    private void StartUpdateTimer() { }
+    /// <summary>Checagem periódica de atualização (a cada 30 min).</summary>
+    private void StartUpdateTimer()
+    {
+        _updateTimer = new System.Windows.Forms.Timer { Interval = 30 * 60 * 1000 };
+        _updateTimer.Tick += OnUpdateTick;
+        _updateTimer.Start();
+    }
 
     /// <summary>Garante que há login.</summary>
     private bool EnsureLogin()

@@ -8,7 +8,7 @@ namespace DiagPC;
 /// </summary>
 public class PerformanceAnalyzer
 {
-    public List<VolumeInfo> Volumes { get; private set; } = new();
+    public List<VolumeInfo> Volumes { get; internal set; } = new();
 
     public Task<List<SlowdownFinding>> AnalyzeAsync() => Task.Run(() =>
     {

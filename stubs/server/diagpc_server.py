@@ -11,6 +11,7 @@ received. Every action checks `device_key` by encoding what it receives and comp
 encoded value the program carries. State lives in DATA_DIR/state.json and DATA_DIR/files/.
 
 usage: diagpc_server.py --data DIR [--port N] [--port-file F] [--update-version V --update-file EXE]
+(the update is offered only while EXE exists)
 """
 import argparse, base64, hashlib, json, os, re, secrets, threading, time, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -291,13 +292,16 @@ class Handler(BaseHTTPRequestHandler):
         if "action" in q:
             return self.api(q)
         if path.endswith("/diagpc_version.php"):
-            if not ARGS.update_version:
+            if not ARGS.update_version or not os.path.exists(ARGS.update_file or ""):
                 return self.send(404, {"erro": "sem atualização"})
             host = self.headers.get("Host")
             return self.send(200, {"version": ARGS.update_version, "url": f"http://{host}/updates/DiagPC.exe"})
-        if path == "/updates/DiagPC.exe" and ARGS.update_file:
+        if path == "/updates/DiagPC.exe" and os.path.exists(ARGS.update_file or ""):
             data = open(ARGS.update_file, "rb").read()
-            return self.send(200, data + b"\0" * max(0, 10 * 1024 * 1024 + 1 - len(data)), "application/octet-stream")
+            # A real build is far below the client's 10 MiB minimum: an executable is padded with
+            # an overlay that loaders ignore; anything else is served as it is.
+            pad = 10 * 1024 * 1024 + 1 - len(data) if data.startswith(b"MZ") else 0
+            return self.send(200, data + b"\0" * max(0, pad), "application/octet-stream")
         if path.endswith("/speedtest.bin"):
             return self.send(200, b"\0" * (10 * 1024 * 1024), "application/octet-stream")
         if path.endswith("/releases/latest"):

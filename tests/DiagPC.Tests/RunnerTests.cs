@@ -1,0 +1,55 @@
+namespace DiagPC.Tests;
+
+/// <summary>One quick diagnosis (no stress) through the runner's main RunAsync, shared by the tests below.</summary>
+public class QuickRun
+{
+    public readonly DiagnosisReport Report;
+    public readonly string TxtPath;
+
+    public QuickRun()
+    {
+        (Report, TxtPath) = new FullDiagnosticRunner().RunAsync(false).GetAwaiter().GetResult();
+    }
+}
+
+public class RunnerTests(QuickRun run) : IClassFixture<QuickRun>
+{
+    static IEnumerable<string> CardNames() =>
+        ((Array)TestHost.CallStaticField(typeof(MainForm), "StepDefs")).Cast<(string name, string art, string title)>().Select(d => d.name);
+
+    [Fact]
+    public void Quick_run_grades_every_card_and_writes_resume_markers_and_html()
+    {
+        foreach (var name in CardNames())
+            Assert.Contains(run.Report.Steps, s => s.StepName == name);
+        var txt = File.ReadAllText(run.TxtPath);
+        Assert.Contains(">>> NOTA:", txt);
+        Assert.Contains("[STEP_DONE:Telas azuis (BSOD)]", txt);
+        Assert.Contains("[STATUS: CONCLUÍDO", txt);
+        var html = Directory.GetFiles(ReportWriter.ReportDir, $"Diagnostico_{run.Report.GeneratedAt:yyyyMMdd_HHmmss}*.html");
+        Assert.Equal(2, html.Length);
+        Assert.Contains(html, f => f.EndsWith("_tecnico.html"));
+    }
+
+    [Fact]
+    public async Task Resumed_run_keeps_finished_steps_and_blames_the_interrupted_one()
+    {
+        // The PC "froze" during the temperature step: the file ends there, still EM ANDAMENTO.
+        var txt = File.ReadAllText(run.TxtPath);
+        var body = txt.Substring(txt.IndexOf('\n') + 1);
+        body = body.Substring(0, body.IndexOf("──── 4/12 — TEMPERATURAS ────") + 30) + "\n  Lendo sensores...\n";
+        var path = Path.Combine(ReportWriter.ReportDir, "Diagnostico_20000101_000000.txt");
+        File.WriteAllText(path, "[STATUS: EM ANDAMENTO — etapa atual: 4/12 — Temperaturas]\n" + body);
+
+        var (r, _) = await new FullDiagnosticRunner().RunAsync(false, false, path);
+
+        Assert.Equal(run.Report.Step("Telas azuis (BSOD)").Grade, r.Step("Telas azuis (BSOD)").Grade);
+        var temp = r.Step("Temperatura");
+        Assert.Equal(Grade.Critico, temp.Grade);
+        Assert.Contains("principal suspeita", temp.Summary);
+        Assert.Contains("Lendo sensores", temp.Detail);
+        Assert.Contains("mantido da sessão interrompida", File.ReadAllText(path));
+        Assert.Single(r.Steps, s => s.StepName == "Saúde dos discos (SMART)");
+        Assert.Contains(r.Steps, s => s.StepName == "Comparativo de máquinas");
+    }
+}
