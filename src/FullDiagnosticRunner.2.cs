@@ -165,9 +165,9 @@ public partial class FullDiagnosticRunner
         // This keeps the last 20 lines, unlike the other steps, which keep the first lines.
         foreach (var line in defragOut.Split('\n').Where(l => !string.IsNullOrWhiteSpace(l)).TakeLast(20))
             L("  " + line.Trim());
-        if (defragOut.Contains("TRIM") || defragOut.Contains("trim"))
+        if (defragOut.Contains("executando apenas TRIM"))
             executed.Add("TRIM executado em SSD");
-        if (defragOut.Contains("desfragmenta", StringComparison.OrdinalIgnoreCase))
+        if (defragOut.Contains("→ desfragmentando"))
             executed.Add("HDD desfragmentado");
 
         // ---- Desempenho máximo (igual ao BRAVOFEN/PowerShell) ----------------
