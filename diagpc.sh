@@ -10,7 +10,7 @@ set -uo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 bin="$root/src/bin/Debug/net48"
 if [ ! -f "$bin/DiagPC.exe" ] || [ -n "$(find "$root/src" "$root/stubs" -newer "$bin/DiagPC.exe" -type f -not -path '*/bin/*' -not -path '*/obj/*' | head -1)" ]; then
-    dotnet build "$root/src" -nologo -v q || exit 1
+    dotnet build "$root/src" -nologo -v q -clp:ErrorsOnly || exit 1
 fi
 scratch="$root/.scratch/run"
 mkdir -p "$scratch"

@@ -4,7 +4,7 @@
 # Prints "N passed, F failed" last and exits non-zero when any test fails.
 set -uo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
-dotnet build "$root/tests/DiagPC.Tests" -nologo -v q || exit 1
+dotnet build "$root/tests/DiagPC.Tests" -nologo -v q -clp:ErrorsOnly || exit 1
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 scratch="$root/.scratch/tests"
