@@ -17,6 +17,7 @@ public class KeyboardTestForm : Form
     private readonly Dictionary<Keys, List<long>> _keyTimes = new();   // timestamps de cada tecla
     private readonly HashSet<Keys> _suspects = new();                   // teclas com comportamento suspeito
     private readonly Label _lblLast, _lblCount, _lblStuck;
+    private long _lParam;   // do último WM_KEYDOWN: o código da tecla diz o lado de Shift/Ctrl/Alt
 
     // Apenas as teclas que podem ser detectadas via WM_KEYDOWN do formulário
     private static readonly Keys[] Expected =
@@ -105,7 +106,25 @@ public class KeyboardTestForm : Form
         Controls.Add(_lblCount);
         Controls.Add(_lblLast);
         KeyDown += OnKey;
+        // Sem isto o Espaço "clica" o Concluir (no KeyUp) e fecha o teste no meio.
+        KeyUp += (_, e) => e.Handled = e.KeyCode == Keys.Space;
         UpdateCount();
+    }
+
+    // Enter, Tab e as setas são teclas de diálogo: não chegam ao KeyDown (Enter "clicaria" o
+    // Concluir com foco; Tab e setas mudariam o foco). Aqui contam como teclas testadas.
+    protected override bool ProcessDialogKey(Keys keyData)
+    {
+        if ((keyData & Keys.KeyCode) is not (Keys.Enter or Keys.Tab or Keys.Up or Keys.Down or Keys.Left or Keys.Right))
+            return base.ProcessDialogKey(keyData);
+        OnKey(this, new KeyEventArgs(keyData));
+        return true;
+    }
+
+    protected override bool ProcessKeyEventArgs(ref Message m)
+    {
+        _lParam = m.LParam.ToInt64();
+        return base.ProcessKeyEventArgs(ref m);
     }
 
     /// <summary>
@@ -128,7 +147,17 @@ public class KeyboardTestForm : Form
 
     private void OnKey(object? sender, KeyEventArgs e)
     {
-        var key = e.KeyCode;
+        // KeyDown não diz o lado do modificador; o código da tecla no lParam diz: scan code no
+        // Windows (direito = 0x36, ou 0x1D/0x38 com o bit estendido), keycode do X no Mono (62, 105, 108).
+        long code = (_lParam >> 16) & 0xFF;
+        bool ext = ((_lParam >> 24) & 1) != 0;
+        var key = e.KeyCode switch
+        {
+            Keys.ShiftKey => code is 0x36 or 0x3E ? Keys.RShiftKey : Keys.LShiftKey,
+            Keys.ControlKey => code == 0x69 || (code == 0x1D && ext) ? Keys.RControlKey : Keys.LControlKey,
+            Keys.Menu => code == 0x6C || (code == 0x38 && ext) ? Keys.RMenu : Keys.LMenu,
+            var k => k,
+        };
         // TickCount64 counts milliseconds monotonically, so clock changes don't distort the gaps.
         long now = Environment.TickCount64;
         if (!_keyTimes.TryGetValue(key, out var times)) _keyTimes[key] = times = new List<long>();

@@ -59,6 +59,8 @@ public class MouseTestForm : Form
 
         var done = new Button { Text = "Concluir teste", Dock = DockStyle.Bottom, Height = 44 };
         done.Click += (_, _) => Close();
+        // No Mono a roda do mouse vai para o controle com foco (este botão), não para a área.
+        done.MouseWheel += (_, _) => Mark("wheel", "Scroll");
 
         // Bottom-docked controls stack from the last one added. So done sits lowest, then
         // _lblWarn, then grid, and area fills the rest.
