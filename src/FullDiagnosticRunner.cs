@@ -42,6 +42,8 @@ public partial class FullDiagnosticRunner
         // Steps finished in the interrupted session are copied in, so the overall grade and
         // summary cover them too.
         if (resuming) r.Steps.AddRange(w!.ResumedSteps);
+        // The interface gets them too, so their cards show the kept grades.
+        if (resuming) foreach (var s in w!.ResumedSteps) StepCompleted?.Invoke(s);
         // The handler is attached before any Line call so the interface receives the header lines
         // as well.
         w!.OnLine += ln => LiveLine?.Invoke(ln);

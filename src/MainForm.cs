@@ -1404,10 +1404,14 @@ public class MainForm : Form
         // UseShellExecute is required so the file or folder opens with its default program rather
         // than being started as an executable.
         if (path != null && File.Exists(path))
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(OpenWith(path));
         else if (Directory.Exists(ReportWriter.ReportDir))
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ReportWriter.ReportDir) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(OpenWith(ReportWriter.ReportDir));
     }
+
+    // O Mono não abre arquivos pelo shell (tenta executá-los): fora do Windows quem abre é o xdg-open.
+    private static System.Diagnostics.ProcessStartInfo OpenWith(string path) =>
+        Environment.OSVersion.Platform == PlatformID.Unix ? new("xdg-open", $"\"{path}\"") : new(path) { UseShellExecute = true };
 
     /// <summary>Cor da nota da etapa.</summary>
     private static Color GradeColor(Grade g) => g switch

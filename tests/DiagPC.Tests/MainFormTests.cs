@@ -1,0 +1,298 @@
+using System.Text.Json.Nodes;
+
+namespace DiagPC.Tests;
+
+/// <summary>The main window as a technician uses it: it opens, runs one quick diagnosis, and stays open for the jobs below.</summary>
+public class OpenMainForm : IDisposable
+{
+    public readonly MainForm Form;
+    public string Status = "", Detail = "";
+    public List<string> Cards = new();
+
+    public OpenMainForm()
+    {
+        MainForm? form = null;
+        Ui.On(() =>
+        {
+            MainFormTests.NoInterruptedRun();
+            DiagPcApi.Logout();
+            form = new MainForm();
+            form.Show();
+            Ui.Wait(1000);
+            using (Ui.Answer(os => { os.Find<TextBox>("").Text = "OS-9"; return os.Press("Confirmar"); }, mode => mode.Press("No")))
+            {
+                form.Find<Button>("DIAGNÓSTICO").Hit();
+                Ui.Pump(() => form.Private<bool>("_diagRunning"), 10_000);
+                Ui.Pump(() => !form.Private<bool>("_diagRunning"));
+            }
+            Ui.Wait(300);
+            Status = form.Private<Label>("_lblStatus").Text;
+            Detail = form.Private<RichTextBox>("_txtDetail").Text;
+            Cards = form.Private<Dictionary<string, StepCard>>("_cards").Values.Select(c => c.Private<Label>("_grade").Text).ToList();
+        });
+        Form = form!;
+    }
+
+    public void Dispose() => Ui.On(Form.Close);
+}
+
+public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
+{
+    readonly MainForm form = app.Form;
+    string Detail => form.Private<RichTextBox>("_txtDetail").Text;
+    string Status => form.Private<Label>("_lblStatus").Text;
+    DiagnosisReport Report => form.Private<DiagnosisReport>("_report");
+    string Card(string step) => form.Private<Dictionary<string, StepCard>>("_cards")[step].Private<Label>("_grade").Text;
+    static string State(string name) => File.ReadAllText(Path.Combine(TestHost.State, name));
+
+    /// <summary>Leaves no run "EM ANDAMENTO" behind (the newest report decides).</summary>
+    public static void NoInterruptedRun()
+    {
+        while (ReportWriter.FindInterruptedReport() is { } f) File.Delete(f);
+    }
+
+    void RunDiagnosis(params Func<Form, bool>[] dialogs)
+    {
+        using (Ui.Answer(dialogs))
+        {
+            form.Find<Button>("DIAGNÓSTICO").Hit();
+            Ui.Pump(() => form.Private<bool>("_diagRunning"), 10_000);
+            Ui.Pump(() => !form.Private<bool>("_diagRunning"));
+        }
+    }
+
+    [Fact]
+    public void Diagnosis_grades_every_card_shows_the_verdict_and_the_step_detail()
+    {
+        Ui.On(() =>
+        {
+            Assert.StartsWith("Diagnóstico concluído", app.Status);
+            Assert.Equal(23, app.Cards.Count);
+            Assert.DoesNotContain("aguardando", app.Cards);
+            Assert.StartsWith("NOTA GERAL DO EQUIPAMENTO:", app.Detail);
+            Assert.Contains("OS #OS-9", app.Detail);
+            var sync = TestHost.Server()["reports"]!.AsObject().Select(r => r.Value!).Last(r => (string)r["pedido"]! == "OS-9");
+            Assert.Equal("concluido", (string)sync["status"]!);
+
+            form.Private<Dictionary<string, StepCard>>("_cards")["Telas azuis (BSOD)"].Panel.Hit();
+            Assert.StartsWith("Telas azuis (BSOD)", Detail);
+            Assert.Contains("Nenhuma tela azul registrada", Detail);
+        });
+    }
+
+    [Fact]
+    public void Interrupted_run_is_offered_and_resumed_with_the_stuck_step_blamed()
+    {
+        Ui.On(() =>
+        {
+            NoInterruptedRun();
+            File.WriteAllText(Path.Combine(ReportWriter.ReportDir, $"Diagnostico_{DateTime.Now:yyyyMMdd_HHmmss}_x.txt"),
+                "[STATUS: EM ANDAMENTO — etapa atual: 2/12 — Eventos críticos do Windows (90 dias)]\n\n" +
+                $"[SESSAO:{Guid.NewGuid()}]\nTestes de estresse incluídos: não\n" +
+                "──── 1/12 — SISTEMA E SAÚDE DOS DISCOS (SMART) ────\n  >>> NOTA: BOM — Discos aparentemente saudáveis  (<1s)\n" +
+                "  [STEP_DONE:Saúde dos discos (SMART)]\n──── 2/12 — EVENTOS CRÍTICOS DO WINDOWS (90 DIAS) ────\n");
+            RunDiagnosis(resume => resume.Press("Yes"));
+            Assert.Equal("CRÍTICO", Card("Histórico de falhas (Event Viewer)"));
+            Assert.Equal("BOM", Card("Saúde dos discos (SMART)"));
+            Assert.Null(ReportWriter.FindInterruptedReport());
+            // The earlier run graded the events ÓTIMO: the comparison with it tells what got worse.
+            Assert.Contains("Histórico de falhas (Event Viewer): ÓTIMO → CRÍTICO", form.Private<RichTextBox>("_txtLive").Text);
+        });
+    }
+
+    [Fact]
+    public void Stop_cancels_the_running_diagnosis()
+    {
+        Ui.On(() =>
+        {
+            NoInterruptedRun();
+            form.Private<TextBox>("_txtPedido").Text = "";
+            using (Ui.Answer(os => os.Press("Pular"), mode => mode.Press("No")))
+            {
+                form.Find<Button>("DIAGNÓSTICO").Hit();
+                Ui.Pump(() => form.Private<bool>("_diagRunning"), 10_000);
+                form.Find<Button>("Parar").Hit();
+                Ui.Pump(() => !form.Private<bool>("_diagRunning"));
+            }
+            Assert.StartsWith("Diagnóstico PARCIAL", Status);
+            Assert.Contains("[CANCELADO PELO USUÁRIO]", File.ReadAllText(form.Private<string>("_lastReportPath")));
+        });
+    }
+
+    [Fact]
+    public void Fixes_run_from_the_header_and_grade_their_card()
+    {
+        Ui.On(() =>
+        {
+            using (Ui.Answer(confirm => confirm.Press("Yes"), done => done.Press("OK")))
+            {
+                form.Find<Button>("CORREÇÃO").Hit();
+                Ui.Pump(() => !form.Private<bool>("_diagRunning") && Report.Steps.Any(s => s.StepName == "Correções automáticas" && s.Summary.Contains("SFC")));
+            }
+            Assert.Equal("BOM", Card("Correções automáticas"));
+        });
+    }
+
+    [Fact]
+    public void Report_opens_the_html()
+    {
+        Ui.On(() =>
+        {
+            form.Find<Button>("Relatório").Hit();
+            Ui.Pump(() => File.Exists(Path.Combine(TestHost.State, "opened.log")), 10_000);
+            Assert.EndsWith(".html", State("opened.log").Trim().Split('\n').Last());
+        });
+    }
+
+    [Fact]
+    public void WhatsApp_summary_goes_to_the_number_typed()
+    {
+        Ui.On(() =>
+        {
+            using (Ui.Answer(dlg => { dlg.Find<TextBox>("").Text = "(27) 99999-0000"; return dlg.Press("Enviar"); }, sent => sent.Press("OK")))
+            {
+                form.Find<Button>("WhatsApp").Hit();
+            }
+            var msg = TestHost.Server()["outbox"]!.AsArray().Last(m => (string)m!["tipo"]! == "whatsapp")!;
+            Assert.Equal("(27) 99999-0000", (string)msg["destino"]!);
+            Assert.Contains("Nota geral", (string)msg["texto"]!);
+        });
+    }
+
+    [Fact]
+    public void AI_analysis_shows_the_server_answer()
+    {
+        Ui.On(() =>
+        {
+            string? title = null, text = null;
+            using (Ui.Answer(dlg => { title = dlg.Text; text = dlg.Find<TextBox>("Etapas").Text; dlg.Close(); return true; }))
+            {
+                form.Find<Button>("IA").Hit();
+                Ui.Pump(() => text != null, 30_000);
+            }
+            Assert.Equal("Análise IA — via stand-in local", title);
+            Assert.StartsWith("Etapas avaliadas:", text);
+        });
+    }
+
+    [Fact]
+    public void Apps_window_lists_the_catalogue_and_opens_the_driver_rollback()
+    {
+        Ui.On(() =>
+        {
+            form.Find<Button>("Apps").Hit();
+            var apps = form.Private<AppsInstallerForm>("_appsForm");
+            Assert.True(apps.Visible);
+            Assert.Equal(ProgramInstaller.Catalogo.Count, apps.All().OfType<ListView>().Single().Items.Count);
+            int rows = -1;
+            using (Ui.Answer(dlg => { rows = dlg.All().OfType<ListView>().Single().Items.Count; dlg.Close(); return true; }))
+            {
+                apps.Find<Button>("↩").Hit();
+            }
+            Assert.Equal(DriverRollback.ListEntries().Count, rows);
+            apps.Close();
+        });
+    }
+
+    [Fact]
+    public void Sign_in_sign_out_and_an_expired_token()
+    {
+        Ui.On(() =>
+        {
+            var conta = form.Find<Button>("Entrar");
+            var contato = "balcao" + Guid.NewGuid().ToString("N")[..5];
+            using (Ui.Answer(login =>
+            {
+                var boxes = login.All().OfType<TextBox>().ToList();
+                boxes[0].Text = contato; boxes[1].Text = "2468";
+                login.All().OfType<CheckBox>().Single().Checked = true;
+                return login.Press("Cadastrar");
+            }))
+            {
+                conta.Hit();
+                Ui.Pump(() => form.Text.Contains(contato), 15_000);
+            }
+            Assert.Equal("Sair", conta.Text);
+            using (Ui.Answer(ask => ask.Press("Yes"))) conta.Hit();
+            Assert.Equal("Entrar", conta.Text);
+            Assert.Null(DiagPcApi.SavedToken);
+
+            DiagPcApi.SaveToken("token-de-um-cadastro-apagado");
+            var refresh = (Task)form.GetType().GetMethod("RefreshBalanceAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(form, null)!;
+            Ui.Pump(() => refresh.IsCompleted, 15_000);
+            Assert.Null(DiagPcApi.SavedToken);
+            Assert.EndsWith("100% gratuito (diagnóstico + correção)", form.Text);
+        });
+    }
+
+    [Fact]
+    public void Daily_schedule_from_the_footer()
+    {
+        Ui.On(() =>
+        {
+            string? result = null;
+            using (Ui.Answer(ask => ask.Press("Yes"), done => { result = done.All().OfType<Label>().FirstOrDefault(l => l.Text.Contains("Agendado"))?.Text ?? done.Text; return done.Press("OK"); }))
+            {
+                form.Find<Label>("⏰").Hit();
+                Ui.Pump(() => result != null, 15_000);
+            }
+            Assert.Contains("--auto", State("tasks/DiagPC"));
+        });
+    }
+
+    [Fact]
+    public void Client_mode_mirrors_the_cards()
+    {
+        Ui.On(() =>
+        {
+            form.Find<Label>("👁").Hit();
+            var kiosk = form.Private<KioskForm>("_kiosk");
+            Ui.Wait(800);
+            Assert.True(kiosk.Visible);
+            Assert.Contains(kiosk.All().OfType<Label>(), l => l.Text == Card("Telas azuis (BSOD)"));
+            kiosk.Close();
+        });
+    }
+
+    [Fact]
+    public void Sync_failure_shows_in_the_footer()
+    {
+        Ui.On(() =>
+        {
+            var mark = typeof(DiagPcApi).GetMethod("MarcaSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+            mark.Invoke(null, new object[] { false, "Servidor recusou o relatório: teste" });
+            mark.Invoke(null, new object[] { false, "Servidor recusou o relatório: teste" });
+            var label = form.Private<Label>("_lblSync");
+            Assert.Equal("⚠ sync falhou ×2", label.Text.Trim());
+            string? shown = null;
+            using (Ui.Answer(box => { shown = string.Join(" ", box.All().Select(c => c.Text)) + box.Text; return box.Press("OK"); })) label.Hit();
+            Assert.Contains("Sync de relatórios", shown);
+            mark.Invoke(null, new object[] { true, "" });
+            Assert.Equal("", label.Text);
+        });
+    }
+
+    [Fact]
+    public void Update_found_by_the_periodic_check_waits_for_the_running_diagnosis()
+    {
+        Ui.On(() =>
+        {
+            var timer = form.Private<System.Windows.Forms.Timer>("_updateTimer");
+            Assert.True(timer.Enabled);
+            Assert.Equal(30 * 60 * 1000, timer.Interval);
+            var file = Environment.GetEnvironmentVariable("DIAGPC_UPDATE_FILE")!;
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "x");
+            var running = form.GetType().GetField("_diagRunning", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            var pending = form.GetType().GetField("_updatePendenteUrl", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            running.SetValue(form, true);
+            try
+            {
+                form.GetType().GetMethod("OnUpdateTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(form, new object?[] { timer, EventArgs.Empty });
+                Ui.Pump(() => pending.GetValue(form) != null, 15_000);
+                Assert.EndsWith("/updates/DiagPC.exe", (string)pending.GetValue(form)!);
+            }
+            finally { running.SetValue(form, false); pending.SetValue(form, null); File.Delete(file); }
+        });
+    }
+}
