@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Text.Json.Nodes;
 
 namespace DiagPC.Tests;
@@ -293,6 +294,118 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
                 Assert.EndsWith("/updates/DiagPC.exe", (string)pending.GetValue(form)!);
             }
             finally { running.SetValue(form, false); pending.SetValue(form, null); File.Delete(file); }
+        });
+    }
+
+    // ===== manual tests =====
+
+    void Manual(string button, params Func<Form, bool>[] dialogs)
+    {
+        using (Ui.Answer(dialogs)) form.Find<Button>(button).Hit();
+    }
+
+    [Fact]
+    public void Keyboard_test_lights_each_side_of_the_modifiers()
+    {
+        Ui.On(() => Manual("⌨", kb =>
+        {
+            Ui.Xdo(kb, "key Shift_L Shift_R Control_L Control_R Alt_L Alt_R space Return Tab");
+            Ui.Wait(500);
+            Assert.True(kb.Visible);                                    // Space and Enter did not close it
+            Assert.StartsWith("9/71 teclas testadas", kb.Private<Label>("_lblCount").Text);
+            var chips = kb.Private<Dictionary<Keys, Label>>("_chips");
+            Assert.All(new[] { Keys.LShiftKey, Keys.RShiftKey, Keys.LControlKey, Keys.RControlKey, Keys.LMenu, Keys.RMenu, Keys.Enter, Keys.Tab },
+                k => Assert.Equal(Color.FromArgb(46, 160, 67), chips[k].BackColor));
+            return kb.Press("Concluir teste");
+        }));
+    }
+
+    [Fact]
+    public void Mouse_test_passes_with_buttons_wheel_and_movement()
+    {
+        Ui.On(() => Manual("🖱", mouse =>
+        {
+            var area = mouse.All().OfType<Panel>().First(p => p.BackColor == Color.White);
+            Ui.Xdo(area, "click 1 click 3 click 2 click 4 mousemove_relative 8 8");
+            Ui.Wait(500);
+            Assert.Contains(mouse.All().OfType<Label>(), l => l.Text.EndsWith("Mouse OK!"));
+            return mouse.Press("Concluir teste");
+        }));
+    }
+
+    [Fact]
+    public void Sound_test_records_the_answer()
+    {
+        Ui.On(() =>
+        {
+            Manual("🔊", heard => heard.Press("Yes"));
+            Assert.Contains("Áudio OK", Detail);
+        });
+    }
+
+    [Fact]
+    public void Webcam_test_without_a_camera()
+    {
+        Ui.On(() =>
+        {
+            Manual("📷");
+            Assert.Equal("Nenhuma webcam detectada pelo sistema.", Detail.Trim());
+        });
+    }
+
+    [Fact]
+    public void Usb_test_counts_the_devices_before_and_after()
+    {
+        Ui.On(() =>
+        {
+            Manual("🔌", plug => plug.Press("OK"));
+            Ui.Pump(() => Detail.Contains("✗") || Detail.Contains("✓"), 10_000);
+            Assert.Contains("Nenhum dispositivo novo detectado", Detail);
+        });
+    }
+
+    [Fact]
+    public void Gpu_vram_test_reports_it_did_not_run()
+    {
+        Ui.On(() =>
+        {
+            Manual("🎮", go => go.Press("Yes"));
+            Ui.Pump(() => Detail.Contains("✗"), 30_000);
+            Assert.Contains("✗ Teste não executado: Nenhum adaptador de vídeo encontrado.", Detail);
+            Assert.Equal("Teste de GPU falhou — ver detalhes.", Status);
+        });
+    }
+
+    [Fact]
+    public void Detect_lists_the_peripherals()
+    {
+        Ui.On(() =>
+        {
+            Manual("🔍");
+            Ui.Pump(() => Detail.Contains("periféricos sem erro") || Detail.Contains("com erro"), 10_000);
+            Assert.Contains("Webcam: Nenhuma webcam detectada", Detail);
+        });
+    }
+
+    [Fact]
+    public void Drivers_button_searches_windows_update_and_rescans()
+    {
+        Ui.On(() =>
+        {
+            Manual("⬇");
+            Ui.Pump(() => Detail.Contains("Scan complete."), 60_000);
+            Assert.Contains("Windows Update", Detail);
+        });
+    }
+
+    [Fact]
+    public void Free_ram_reports_what_was_returned()
+    {
+        Ui.On(() =>
+        {
+            Manual("🧠");
+            Ui.Pump(() => Status.StartsWith("RAM liberada"), 30_000);
+            Assert.Matches(@"^RAM liberada: ~\d+ MB devolvidos ao sistema\.$", Status);
         });
     }
 }

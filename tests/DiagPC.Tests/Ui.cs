@@ -79,15 +79,18 @@ static class Ui
         var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
         int next = 0;
         Exception? error = null;
+        bool busy = false;   // a handler that pumps must not be entered again by the next tick
         var timer = new System.Windows.Forms.Timer { Interval = 150 };
         timer.Tick += (_, _) =>
         {
-            if (next >= handlers.Length || error != null) return;
+            if (next >= handlers.Length || error != null || busy) return;
             var dlg = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal && !seen.Contains(f));
             if (dlg == null) return;
             // A dialog the test did not expect is closed, so the test fails instead of hanging.
+            busy = true;
             try { if (handlers[next](dlg)) { seen.Add(dlg); next++; } }
             catch (Exception e) { error = new Exception($"dialog '{dlg.Text}': {e.Message}", e); dlg.DialogResult = DialogResult.Cancel; dlg.Close(); }
+            finally { busy = false; }
         };
         timer.Start();
         return new Done(() =>
