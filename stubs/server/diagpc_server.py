@@ -328,6 +328,7 @@ def main():
     ARGS = p.parse_args()
     os.makedirs(ARGS.data, exist_ok=True)
     load()
+    save()
     srv = ThreadingHTTPServer(("127.0.0.1", ARGS.port), Handler)
     if ARGS.port_file:
         with open(ARGS.port_file + ".tmp", "w") as f:

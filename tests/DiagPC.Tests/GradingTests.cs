@@ -134,14 +134,14 @@ public class GradingTests
         for (int i = 1; i <= 5; i++)
             await DiagPcApi.BenchmarkAsync("", Guid.NewGuid().ToString(), new MachineSpecs { DiscoMbs = i * 100, BootSeg = 20 + i * 10, Cpu = "cpu " + i });
         var ctx = TestHost.Context();
-        ctx.benchDiskMbs = 450;
-        ctx.benchBootSeg = 35;
+        ctx.benchDiskMbs = 99_999;     // faster than every stored machine
+        ctx.benchBootSeg = 9_999;      // slower to boot than every stored machine
         await ctx.CompareMachinesAsync();
 
         var step = ctx.r.Step("Comparativo de máquinas");
         int total = TestHost.Server()["machines"]!.AsObject().Count;
-        Assert.Contains("Leitura de disco (): 450 MB/s — melhor que 80%", step.Detail);
-        Assert.Contains("Tempo de boot: 35s — melhor que 80%", step.Detail);
+        Assert.Contains("Leitura de disco (): 99999 MB/s — melhor que 100%", step.Detail);
+        Assert.Contains("Tempo de boot: 9999s — melhor que 0%", step.Detail);
         var pcts = System.Text.RegularExpressions.Regex.Matches(step.Detail, @"melhor que (\d+)%").Cast<System.Text.RegularExpressions.Match>()
             .Select(m => int.Parse(m.Groups[1].Value)).ToList();
         int avg = (int)Math.Round(pcts.Average());

@@ -86,12 +86,7 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
     {
         Ui.On(() =>
         {
-            NoInterruptedRun();
-            File.WriteAllText(Path.Combine(ReportWriter.ReportDir, $"Diagnostico_{DateTime.Now:yyyyMMdd_HHmmss}_x.txt"),
-                "[STATUS: EM ANDAMENTO — etapa atual: 2/12 — Eventos críticos do Windows (90 dias)]\n\n" +
-                $"[SESSAO:{Guid.NewGuid()}]\nTestes de estresse incluídos: não\n" +
-                "──── 1/12 — SISTEMA E SAÚDE DOS DISCOS (SMART) ────\n  >>> NOTA: BOM — Discos aparentemente saudáveis  (<1s)\n" +
-                "  [STEP_DONE:Saúde dos discos (SMART)]\n──── 2/12 — EVENTOS CRÍTICOS DO WINDOWS (90 DIAS) ────\n");
+            TestHost.InterruptedRun();
             RunDiagnosis(resume => resume.Press("Yes"));
             Assert.Equal("CRÍTICO", Card("Histórico de falhas (Event Viewer)"));
             Assert.Equal("BOM", Card("Saúde dos discos (SMART)"));

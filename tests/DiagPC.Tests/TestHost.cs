@@ -30,6 +30,20 @@ static class TestHost
         stepClock = System.Diagnostics.Stopwatch.StartNew(), runner = new FullDiagnosticRunner(), benchBootSeg = -1,
     };
 
+    /// <summary>A run that froze in the events step, after the disks step was done; the newest report.</summary>
+    public static string InterruptedRun()
+    {
+        Directory.CreateDirectory(ReportWriter.ReportDir);
+        MainFormTests.NoInterruptedRun();
+        var path = Path.Combine(ReportWriter.ReportDir, $"Diagnostico_{DateTime.Now:yyyyMMdd_HHmmss}_x.txt");
+        File.WriteAllText(path,
+            "[STATUS: EM ANDAMENTO — etapa atual: 2/12 — Eventos críticos do Windows (90 dias)]\n\n" +
+            $"[SESSAO:{Guid.NewGuid()}]\nTestes de estresse incluídos: não\n" +
+            "──── 1/12 — SISTEMA E SAÚDE DOS DISCOS (SMART) ────\n  >>> NOTA: BOM — Discos aparentemente saudáveis  (<1s)\n" +
+            "  [STEP_DONE:Saúde dos discos (SMART)]\n──── 2/12 — EVENTOS CRÍTICOS DO WINDOWS (90 DIAS) ────\n");
+        return path;
+    }
+
     public static StepResult Step(this DiagnosisReport r, string name) => r.Steps.Single(s => s.StepName == name);
 
     public static T Private<T>(this object o, string name) =>
