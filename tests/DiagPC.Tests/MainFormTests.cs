@@ -82,6 +82,46 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
     }
 
     [Fact]
+    public void Opening_restores_the_last_result_or_warns_of_an_interrupted_run_and_shows_temperatures()
+    {
+        Ui.On(() =>
+        {
+            NoInterruptedRun();
+            var cpu = Path.Combine(TestHost.Home, "sys", "hwmon", "hwmon0");
+            Directory.CreateDirectory(cpu);
+            File.WriteAllText(Path.Combine(cpu, "name"), "k10temp\n");
+            File.WriteAllText(Path.Combine(cpu, "temp1_label"), "Tctl\n");
+            File.WriteAllText(Path.Combine(cpu, "temp1_input"), "71000\n");
+            LibreHardwareMonitor.Hardware.Computer.SysClassRoot = Path.Combine(TestHost.Home, "sys");
+            var last = ReportWriter.LoadLastReport()!.Value.report;
+            var opened = new MainForm();
+            try
+            {
+                opened.Show();
+                Ui.Pump(() => opened.Private<Label>("_lblTempStrip").Text != "", 10_000);
+                Assert.Equal("🌡 CPU 71°", opened.Private<Label>("_lblTempStrip").Text);
+                Assert.Contains(opened.Private<FlowLayoutPanel>("_tempPanel").All(), c => c.Name == "temp" && c.Text.StartsWith("71"));
+                Assert.StartsWith("ÚLTIMO RESULTADO", opened.Private<RichTextBox>("_txtDetail").Text);
+                var cards = opened.Private<Dictionary<string, StepCard>>("_cards");
+                Assert.All(last.Steps.Where(st => cards.ContainsKey(st.StepName)),
+                    st => Assert.Equal(FullDiagnosticRunner.GradeName(st.Grade), cards[st.StepName].Private<Label>("_grade").Text));
+            }
+            finally { opened.Close(); LibreHardwareMonitor.Hardware.Computer.SysClassRoot = "/sys/class"; Directory.Delete(Path.Combine(TestHost.Home, "sys"), true); }
+
+            TestHost.InterruptedRun();
+            opened = new MainForm();
+            try
+            {
+                opened.Show();
+                Ui.Wait(500);
+                Assert.StartsWith("⚠ DIAGNÓSTICO ANTERIOR INTERROMPIDO", opened.Private<RichTextBox>("_txtDetail").Text);
+                Assert.Contains("'2/12 — Eventos críticos do Windows (90 dias)'", opened.Private<RichTextBox>("_txtDetail").Text);
+            }
+            finally { opened.Close(); NoInterruptedRun(); }
+        });
+    }
+
+    [Fact]
     public void Interrupted_run_is_offered_and_resumed_with_the_stuck_step_blamed()
     {
         Ui.On(() =>
