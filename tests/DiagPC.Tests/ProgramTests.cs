@@ -67,9 +67,12 @@ public class ProgramTests
     public void Resume_flag_continues_the_interrupted_run_when_the_window_opens()
     {
         var path = TestHost.InterruptedRun();
+        var oldCopy = Path.Combine(AppContext.BaseDirectory, "DiagPC (2).exe");   // left beside the exe by an earlier update
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "DiagPC.exe"), oldCopy, true);
         using var p = Start("--resume --skip-update");
         try { Until(() => File.ReadAllText(path).StartsWith("[STATUS: CONCLUÍDO"), 120); }
         finally { p.Kill(); }
+        Assert.False(File.Exists(oldCopy));
         var txt = File.ReadAllText(path);
         Assert.Contains(">>> NOTA: CRÍTICO — Interrompida por travamento — principal suspeita", txt);
         Assert.Contains(TestHost.Server()["log"]!.AsArray(), e => (string)e!["evento"]! == "app_start" && ((string)e["detalhe"]!).EndsWith(" resume"));
