@@ -123,9 +123,8 @@ public static class ProgramInstaller
         {
             bool store = a.WingetId!.Length == 12 && !a.WingetId.Contains('.');
             P($"Instalando via winget ({(store ? "Microsoft Store" : a.WingetId)})...");
-            saida = await WindowsTweaks.RunProc("winget.exe",
-                $"install {a.WingetId} {(store ? "--source msstore" : "")} --accept-package-agreements --accept-source-agreements --silent",
-                timeoutMs: 300_000);
+            // A mesma chamada do winget (e regra de ID da Store) que instala as ferramentas de driver.
+            saida = await OemDriverAssistant.InstallToolAsync(new OemDriverAssistant.OemTool(a.Nome, a.WingetId!, a.Nome, false));
         }
         else if (a.WebUrl != null)
         {
