@@ -77,7 +77,7 @@ public partial class FullDiagnosticRunner
                     executed.Add("Windows Update: instalação excedeu o tempo — continua em segundo plano (serviço mantido ativo)");
                 else if (drv.Contains("Instalação: código 2") || drv.Contains("código 3"))
                     executed.Add("Drivers atualizados via Windows Update");
-                else if (drv.Contains("ERRO") || drv.Contains("erro"))
+                else if (drv.Contains("erro", StringComparison.OrdinalIgnoreCase))
                     executed.Add("Windows Update: verificação de drivers com erro — verifique manualmente");
                 else
                     executed.Add("Drivers verificados (nenhum pendente no Windows Update)");
@@ -201,8 +201,9 @@ public partial class FullDiagnosticRunner
         if (!mem.Gerenciado)
         {
             L("  Pagefile não gerenciado pelo sistema — reativando...");
-            L("  " + MemoryOptimizer.EnableManagedPagefile());
-            executed.Add("Pagefile gerenciado reativado (vale após reiniciar)");
+            var pagefile = MemoryOptimizer.EnableManagedPagefile();
+            L("  " + pagefile);
+            if (!pagefile.StartsWith("Falha")) executed.Add("Pagefile gerenciado reativado (vale após reiniciar)");
         }
         else
         {

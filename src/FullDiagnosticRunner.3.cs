@@ -103,6 +103,8 @@ public partial class FullDiagnosticRunner
         /// </summary>
         internal async Task RunSectionAsync(string header, Func<Task> body, string[] stepNames)
         {
+            // After Parar no further section starts, also when the previous body returned on cancel.
+            this.ct.ThrowIfCancellationRequested();
             if (this.resuming)
             {
                 // The length check is needed because All() is true on an empty array, so a section

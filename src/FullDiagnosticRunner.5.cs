@@ -264,6 +264,8 @@ internal sealed partial class RunContext
             memTest = "Erro: " + ex.Message;
         }
         w.Line("  " + memTest.Replace("\n", "\n  "));
+        // A cancelled test ends the run instead of being graded as passed.
+        ct.ThrowIfCancellationRequested();
         // The RAM grade comes from marker text. Corruption takes precedence over an allocation
         // failure.
         bool memErrors = memTest.Contains("PROBLEMA DETECTADO");

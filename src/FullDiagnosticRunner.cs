@@ -314,9 +314,12 @@ public partial class FullDiagnosticRunner
             ctx.RunSection(header, action, resultKeys);
 
         // The result is appended to r.Steps with the NOTA/STEP_DONE markers a resume reads, and
-        // raised to the interface right away.
-        void Finish(string stepName, Grade grade, string summary, string details = "", string recommendation = "") =>
-            ctx.RecordStep(stepName, grade, summary, details, recommendation);
+        // raised to the interface right away; a step kept from the interrupted session is not
+        // recorded again.
+        void Finish(string stepName, Grade grade, string summary, string details = "", string recommendation = "")
+        {
+            if (!ctx.IsStepDone(stepName)) ctx.RecordStep(stepName, grade, summary, details, recommendation);
+        }
     }
 
     /// <summary>Fecha um diagnóstico interrompido no meio: grava nota, contagem de etapas, suspeitos e HTML parciais.</summary>

@@ -31,6 +31,10 @@ public class FixTests
         Assert.Contains("BitLocker desativado em C: (descriptografia em andamento)", done);
         Assert.Contains("Reset de rede aplicado", done);
         Assert.Contains("Drivers órfãos removidos", done);
+        // Windows Update and the pagefile setting can't be reached here: neither is claimed as done.
+        Assert.Contains("Windows Update: verificação de drivers com erro — verifique manualmente", done);
+        Assert.Contains("Falha ao reativar pagefile gerenciado", txt);
+        Assert.DoesNotContain("Pagefile gerenciado reativado (vale após reiniciar)", done);
         Assert.False(File.Exists(old));
         Assert.Equal("", File.ReadAllText(Path.Combine(TestHost.State, "devices_disconnected")));
         Assert.DoesNotContain("[ERRO", txt);

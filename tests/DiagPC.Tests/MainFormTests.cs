@@ -137,7 +137,7 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
     }
 
     [Fact]
-    public void Stop_cancels_the_running_diagnosis()
+    public async Task Stop_cancels_the_running_diagnosis()
     {
         Ui.On(() =>
         {
@@ -152,7 +152,33 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
             }
             Assert.StartsWith("Diagnóstico PARCIAL", Status);
             Assert.Contains("[CANCELADO PELO USUÁRIO]", File.ReadAllText(form.Private<string>("_lastReportPath")));
+
+            // Pressed during the CPU stress (a sensor lets it run), no later step starts.
+            var cpu = Path.Combine(TestHost.Home, "sys", "hwmon", "hwmon0");
+            Directory.CreateDirectory(cpu);
+            File.WriteAllText(Path.Combine(cpu, "name"), "k10temp\n");
+            File.WriteAllText(Path.Combine(cpu, "temp1_input"), "60000\n");
+            LibreHardwareMonitor.Hardware.Computer.SysClassRoot = Path.Combine(TestHost.Home, "sys");
+            try
+            {
+                using (Ui.Answer(os => os.Press("Pular"), mode => mode.Press("Yes")))
+                {
+                    form.Find<Button>("DIAGNÓSTICO").Hit();
+                    Ui.Pump(() => Status.StartsWith("CPU sob estresse"));
+                    form.Find<Button>("Parar").Hit();
+                    Ui.Pump(() => !form.Private<bool>("_diagRunning"));
+                }
+            }
+            finally { LibreHardwareMonitor.Hardware.Computer.SysClassRoot = "/sys/class"; Directory.Delete(Path.Combine(TestHost.Home, "sys"), true); }
+            Assert.StartsWith("Diagnóstico PARCIAL", Status);
+            Assert.Equal("aguardando", Card("Estresse de GPU"));
         });
+
+        // A RAM test stopped half-way is not graded as passed.
+        var ram = TestHost.Context();
+        ram.ct = new CancellationToken(true);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(ram.RunRamTestAsync);
+        Assert.Empty(ram.r.Steps);
     }
 
     [Fact]

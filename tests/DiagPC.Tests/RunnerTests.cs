@@ -34,22 +34,26 @@ public class RunnerTests(QuickRun run) : IClassFixture<QuickRun>
     [Fact]
     public async Task Resumed_run_keeps_finished_steps_and_blames_the_interrupted_one()
     {
-        // The PC "froze" during the temperature step: the file ends there, still EM ANDAMENTO.
+        // The PC "froze" during the DPC step, after the skipped battery and disk benchmark were recorded.
         var txt = File.ReadAllText(run.TxtPath);
         var body = txt.Substring(txt.IndexOf('\n') + 1);
-        body = body.Substring(0, body.IndexOf("──── 4/12 — TEMPERATURAS ────") + 30) + "\n  Lendo sensores...\n";
+        body = body.Substring(0, body.IndexOf('\n', body.IndexOf("──── 5G/14 — LATÊNCIA"))) + "\n  Medindo latência...\n";
         var path = Path.Combine(ReportWriter.ReportDir, "Diagnostico_20000101_000000.txt");
-        File.WriteAllText(path, "[STATUS: EM ANDAMENTO — etapa atual: 4/12 — Temperaturas]\n" + body);
+        File.WriteAllText(path, "[STATUS: EM ANDAMENTO — etapa atual: 5g/14 — Latência de dispositivos (DPC)]\n" + body);
+        File.Delete(ReportWriter.StatePath);
 
         var (r, _) = await new FullDiagnosticRunner().RunAsync(false, false, path);
 
         Assert.Equal(run.Report.Step("Telas azuis (BSOD)").Grade, r.Step("Telas azuis (BSOD)").Grade);
-        var temp = r.Step("Temperatura");
-        Assert.Equal(Grade.Critico, temp.Grade);
-        Assert.Contains("principal suspeita", temp.Summary);
-        Assert.Contains("Lendo sensores", temp.Detail);
+        var dpc = r.Step("Latência DPC");
+        Assert.Equal(Grade.Critico, dpc.Grade);
+        Assert.Contains("principal suspeita", dpc.Summary);
+        Assert.Contains("Medindo latência", dpc.Detail);
         Assert.Contains("mantido da sessão interrompida", File.ReadAllText(path));
-        Assert.Single(r.Steps, s => s.StepName == "Saúde dos discos (SMART)");
+        // Each step is listed once, so the baseline for the next comparison is saved.
+        Assert.Equal(r.Steps.Count, r.Steps.Select(s => s.StepName).Distinct().Count());
+        var state = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(ReportWriter.StatePath))!;
+        Assert.Equal("CRÍTICO", (string)state["etapas"]!["Latência DPC"]!);
         Assert.Contains(r.Steps, s => s.StepName == "Comparativo de máquinas");
     }
 }
