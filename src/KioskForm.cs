@@ -123,8 +123,7 @@ public class KioskForm : Form
             _mirrorSteps.Controls.Clear();
             foreach (Control c in steps.Controls)
             {
-                // The width is fixed at rebuild time and is not recalculated if the window is
-                // resized.
+                // The width is set again on every tick below, once the window has its size.
                 var p = new Panel { Width = _mirrorSteps.Width - 20, Height = 60, BackColor = c.BackColor, Margin = new Padding(0, 0, 0, 6) };
                 foreach (Control inner in c.Controls)
                 {
@@ -132,6 +131,8 @@ public class KioskForm : Form
                     {
                         Text = inner.Text,
                         ForeColor = inner.ForeColor,
+                        BackColor = inner.BackColor,
+                        Width = inner.Width,
                         Font = inner.Font,
                         Dock = inner.Dock,
                         TextAlign = ContentAlignment.MiddleLeft
@@ -147,9 +148,12 @@ public class KioskForm : Form
                 var src = steps.Controls[i];
                 var dst = _mirrorSteps.Controls[i];
                 if (dst.BackColor != src.BackColor) dst.BackColor = src.BackColor;
+                if (dst.Width != _mirrorSteps.Width - 20) dst.Width = _mirrorSteps.Width - 20;
                 for (int j = 0; j < src.Controls.Count && j < dst.Controls.Count; j++)
                 {
                     if (dst.Controls[j].Text != src.Controls[j].Text) dst.Controls[j].Text = src.Controls[j].Text;
+                    if (dst.Controls[j].ForeColor != src.Controls[j].ForeColor) dst.Controls[j].ForeColor = src.Controls[j].ForeColor;
+                    if (dst.Controls[j].BackColor != src.Controls[j].BackColor) dst.Controls[j].BackColor = src.Controls[j].BackColor;
                 }
             }
         }

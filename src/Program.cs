@@ -28,7 +28,8 @@ internal static class Program
             // Marks the exception as observed, so it is only logged here.
             e.SetObserved();
         };
-        Application.ApplicationExit += (_, _) =>
+        // Also raised when Main returns (--auto, --auto-fix) and on Environment.Exit (update restart).
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
             File.AppendAllText(CrashLog(), $"[{DateTime.Now:g}] saida_limpa\n");
 
         // --reset-sensors: limpa o guard de falha do LibreHardwareMonitor (o cliente
@@ -271,7 +272,7 @@ internal static class Program
         if (idx < 0) return;
         var bloco = conteudo.Substring(idx, conteudo.LastIndexOf('\n', fim) + 1 - idx);
 
-        // This literal must match the one written by the ApplicationExit handler. "EXCEPTION"
+        // This literal must match the one written by the ProcessExit handler. "EXCEPTION"
         // matches both UI_THREAD_EXCEPTION and UNHANDLED_EXCEPTION.
         bool temSaidaLimpa = bloco.Contains("saida_limpa");
         bool temExcecao = bloco.Contains("EXCEPTION") || bloco.Contains("UNOBSERVED");

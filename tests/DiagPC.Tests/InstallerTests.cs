@@ -45,8 +45,11 @@ public class InstallerTests
         }
         finally { Directory.Delete(Path.Combine(AppContext.BaseDirectory, "kit"), true); }
 
-        Assert.Equal(".NET Framework 3.5: ativado com sucesso", (await Install(App("netfx3"))).Result);
+        var netfx3 = App("netfx3");
+        Assert.False(ProgramInstaller.IsInstalled(netfx3));
+        Assert.Equal(".NET Framework 3.5: ativado com sucesso", (await Install(netfx3)).Result);
         Assert.Contains("NetFx3", File.ReadAllText(Path.Combine(TestHost.State, "features")));
+        Assert.True(ProgramInstaller.IsInstalled(netfx3));
     }
 
     [Fact]

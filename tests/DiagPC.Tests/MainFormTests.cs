@@ -309,9 +309,27 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
         {
             form.Find<Label>("👁").Hit();
             var kiosk = form.Private<KioskForm>("_kiosk");
-            Ui.Wait(800);
+            var tiles = kiosk.Private<FlowLayoutPanel>("_mirrorSteps");
+            var card = form.Private<Dictionary<string, StepCard>>("_cards")["Telas azuis (BSOD)"];
+            // The tile spans the steps column and shows the card's title and grade in their colours, as the run goes.
+            void Mirrored()
+            {
+                Ui.Wait(800);
+                var tile = tiles.Controls[form.Private<FlowLayoutPanel>("_stepsPanel").Controls.GetChildIndex(card.Panel)];
+                Assert.InRange(tile.Width, tiles.ClientSize.Width - 40, tiles.ClientSize.Width);
+                foreach (var (src, dst) in card.Panel.Controls.Cast<Control>().Zip(tile.Controls.Cast<Control>(), (a, b) => (a, b)))
+                {
+                    Assert.Equal((src.Text, src.ForeColor, src.BackColor), (dst.Text, dst.ForeColor, dst.BackColor));
+                    if (src.Dock != DockStyle.Fill) Assert.Equal(src.Width, dst.Width);
+                }
+            }
             Assert.True(kiosk.Visible);
-            Assert.Contains(kiosk.All().OfType<Label>(), l => l.Text == Card("Telas azuis (BSOD)"));
+            kiosk.Size = new Size(1280, 1024);      // what maximizing does with a window manager (Xvfb has none)
+            Mirrored();
+            card.Reset();
+            Mirrored();
+            card.SetResult(Report.Step("Telas azuis (BSOD)"));
+            Mirrored();
             kiosk.Close();
         });
     }

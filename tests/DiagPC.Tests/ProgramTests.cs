@@ -29,6 +29,14 @@ public class ProgramTests
         Assert.True(ok());
     }
 
+    static int Logged(string evento) => TestHost.Server()["log"]!.AsArray().Count(e => ((string)e!["evento"]!).StartsWith(evento));
+
+    static string[] WindowTitles()
+    {
+        using var x = Process.Start(new ProcessStartInfo("xdotool", "search --name \"^DiagPC v\" getwindowname") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        return x.StandardOutput.ReadToEnd().Split('\n');
+    }
+
     [Fact]
     public void Auto_runs_the_full_diagnosis_syncs_it_and_notifies_the_admin()
     {
@@ -48,6 +56,17 @@ public class ProgramTests
         Assert.Equal("concluido", (string)TestHost.Server()["reports"]![sessao]!["status"]!);
         Assert.Equal(notices + 1, TestHost.Server()["outbox"]!.AsArray().Count(m => (string)m!["tipo"]! == "admin"));
         Assert.Contains("=== sessao v1.0.0.0 iniciada", File.ReadAllText(Path.Combine(ReportWriter.ReportDir, "crash.log")));
+
+        // The next start finds the --auto session ended cleanly (no crash report) and shows the version in its title.
+        int crashes = Logged("crash_"), starts = Logged("app_start");
+        using (var window = Start("--skip-update"))
+            try
+            {
+                Until(() => Logged("app_start") > starts, 60);
+                Until(() => WindowTitles().Any(t => t.StartsWith("DiagPC v1.0.0 — ")), 10);
+            }
+            finally { window.Kill(); }
+        Assert.Equal(crashes, Logged("crash_"));
     }
 
     [Fact]
@@ -89,12 +108,17 @@ public class ProgramTests
         var update = Environment.GetEnvironmentVariable("DIAGPC_UPDATE_FILE")!;
         Directory.CreateDirectory(Path.GetDirectoryName(update)!);
         File.Copy(exe, update, true);
+        int crashes = Logged("crash_"), starts = Logged("app_start");
         try
         {
             Assert.Equal(0, Run("", exe));                          // the splash downloads, applies and exits
             Until(() => new FileInfo(exe).Length > 10 * 1024 * 1024, 30);
             Assert.Equal("9.9.9:1", File.ReadAllText(exe + ".updver"));
             Until(() => Pids(exe + " --resume").Any(), 30);          // the updater's script starts it again
+            // The session that exited for the update ended cleanly: the reopened one reports no crash.
+            Until(() => Logged("app_start") > starts, 60);
+            Thread.Sleep(1000);
+            Assert.Equal(crashes, Logged("crash_"));
         }
         finally
         {
