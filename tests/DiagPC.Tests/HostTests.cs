@@ -1,29 +1,17 @@
-using LibreHardwareMonitor.Hardware;
-
 namespace DiagPC.Tests;
 
 /// <summary>What the program reads from the machine: sensors, GPU, memory.</summary>
 public class HostTests
 {
-    static void Sensor(string hwmon, string chip, int n, string label, int milliC)
-    {
-        var dir = Path.Combine(TestHost.Home, "sys", "hwmon", hwmon);
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "name"), chip + "\n");
-        File.WriteAllText(Path.Combine(dir, $"temp{n}_label"), label + "\n");
-        File.WriteAllText(Path.Combine(dir, $"temp{n}_input"), milliC + "\n");
-    }
-
     static string GuardFile => Path.Combine(ReportWriter.ReportDir, "sensor_guard.json");
 
     [Fact]
     public void Temperatures_levels_peaks_and_the_sensor_guard()
     {
-        Sensor("hwmon0", "coretemp", 1, "Package id 0", 45000);
-        Sensor("hwmon0", "coretemp", 2, "Core 0", 52000);
-        Sensor("hwmon1", "nvme", 1, "Composite", 38000);
-        Sensor("hwmon2", "amdgpu", 1, "edge", 96000);
-        Computer.SysClassRoot = Path.Combine(TestHost.Home, "sys");
+        TestHost.Sensor("hwmon0", "coretemp", 1, "Package id 0", 45000);
+        TestHost.Sensor("hwmon0", "coretemp", 2, "Core 0", 52000);
+        TestHost.Sensor("hwmon1", "nvme", 1, "Composite", 38000);
+        TestHost.Sensor("hwmon2", "amdgpu", 1, "edge", 96000);
         Directory.CreateDirectory(ReportWriter.ReportDir);          // Program.Main makes it at start
         try
         {
@@ -38,9 +26,9 @@ public class HostTests
                 Assert.Equal((45, "2 sensores"), (t[1].Celsius, t[1].Sensor));   // the package sensor wins over a hotter core
                 Assert.Equal(TempLevel.Ok, t[2].Level);
 
-                Sensor("hwmon0", "coretemp", 1, "Package id 0", 88000);
+                TestHost.Sensor("hwmon0", "coretemp", 1, "Package id 0", 88000);
                 Assert.Equal((88, TempLevel.Hot), m.ReadConsolidated().Where(x => x.Kind == "Cpu").Select(x => (x.Celsius, x.Level)).Single());
-                Sensor("hwmon0", "coretemp", 1, "Package id 0", 50000);
+                TestHost.Sensor("hwmon0", "coretemp", 1, "Package id 0", 50000);
                 var cpu = m.ReadConsolidated().Single(x => x.Kind == "Cpu");
                 Assert.Equal((50, 88), (cpu.Celsius, cpu.Peak));
                 Assert.Contains("\"Stage\":null", File.ReadAllText(GuardFile));
@@ -71,8 +59,7 @@ public class HostTests
         {
             TemperatureMonitor.SafeMode = false;
             TemperatureMonitor.ResetGuard();
-            Computer.SysClassRoot = "/sys/class";
-            Directory.Delete(Path.Combine(TestHost.Home, "sys"), true);
+            TestHost.NoFakeSensors();
         }
     }
 

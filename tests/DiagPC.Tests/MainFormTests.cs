@@ -87,12 +87,7 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
         Ui.On(() =>
         {
             NoInterruptedRun();
-            var cpu = Path.Combine(TestHost.Home, "sys", "hwmon", "hwmon0");
-            Directory.CreateDirectory(cpu);
-            File.WriteAllText(Path.Combine(cpu, "name"), "k10temp\n");
-            File.WriteAllText(Path.Combine(cpu, "temp1_label"), "Tctl\n");
-            File.WriteAllText(Path.Combine(cpu, "temp1_input"), "71000\n");
-            LibreHardwareMonitor.Hardware.Computer.SysClassRoot = Path.Combine(TestHost.Home, "sys");
+            TestHost.Sensor("hwmon0", "k10temp", 1, "Tctl", 71000);
             var last = ReportWriter.LoadLastReport()!.Value.report;
             var opened = new MainForm();
             try
@@ -106,7 +101,7 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
                 Assert.All(last.Steps.Where(st => cards.ContainsKey(st.StepName)),
                     st => Assert.Equal(FullDiagnosticRunner.GradeName(st.Grade), cards[st.StepName].Private<Label>("_grade").Text));
             }
-            finally { opened.Close(); LibreHardwareMonitor.Hardware.Computer.SysClassRoot = "/sys/class"; Directory.Delete(Path.Combine(TestHost.Home, "sys"), true); }
+            finally { opened.Close(); TestHost.NoFakeSensors(); }
 
             TestHost.InterruptedRun();
             opened = new MainForm();
@@ -154,11 +149,7 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
             Assert.Contains("[CANCELADO PELO USUÁRIO]", File.ReadAllText(form.Private<string>("_lastReportPath")));
 
             // Pressed during the CPU stress (a sensor lets it run), no later step starts.
-            var cpu = Path.Combine(TestHost.Home, "sys", "hwmon", "hwmon0");
-            Directory.CreateDirectory(cpu);
-            File.WriteAllText(Path.Combine(cpu, "name"), "k10temp\n");
-            File.WriteAllText(Path.Combine(cpu, "temp1_input"), "60000\n");
-            LibreHardwareMonitor.Hardware.Computer.SysClassRoot = Path.Combine(TestHost.Home, "sys");
+            TestHost.Sensor("hwmon0", "k10temp", 1, "Tctl", 60000);
             try
             {
                 using (Ui.Answer(os => os.Press("Pular"), mode => mode.Press("Yes")))
@@ -169,7 +160,7 @@ public class MainFormTests(OpenMainForm app) : IClassFixture<OpenMainForm>
                     Ui.Pump(() => !form.Private<bool>("_diagRunning"));
                 }
             }
-            finally { LibreHardwareMonitor.Hardware.Computer.SysClassRoot = "/sys/class"; Directory.Delete(Path.Combine(TestHost.Home, "sys"), true); }
+            finally { TestHost.NoFakeSensors(); }
             Assert.StartsWith("Diagnóstico PARCIAL", Status);
             Assert.Equal("aguardando", Card("Estresse de GPU"));
         });

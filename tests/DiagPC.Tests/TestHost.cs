@@ -20,6 +20,24 @@ static class TestHost
         if (content == null) File.Delete(f); else File.WriteAllText(f, content);
     }
 
+    /// <summary>A sensor in a fake hwmon tree under HOME, which the LibreHardwareMonitor stand-in reads from then on.</summary>
+    public static void Sensor(string hwmon, string chip, int n, string label, int milliC)
+    {
+        var dir = Path.Combine(Home, "sys", "hwmon", hwmon);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "name"), chip + "\n");
+        File.WriteAllText(Path.Combine(dir, $"temp{n}_label"), label + "\n");
+        File.WriteAllText(Path.Combine(dir, $"temp{n}_input"), milliC + "\n");
+        LibreHardwareMonitor.Hardware.Computer.SysClassRoot = Path.Combine(Home, "sys");
+    }
+
+    /// <summary>Back to the machine's own sensors; the fake tree is removed.</summary>
+    public static void NoFakeSensors()
+    {
+        LibreHardwareMonitor.Hardware.Computer.SysClassRoot = "/sys/class";
+        Directory.Delete(Path.Combine(Home, "sys"), true);
+    }
+
     public static JsonObject Server() =>
         (JsonObject)JsonNode.Parse(File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("DIAGPC_SERVER_DATA")!, "state.json")))!;
 
