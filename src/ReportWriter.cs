@@ -191,11 +191,12 @@ public class ReportWriter
             foreach (var l in content.Split('\n'))
             {
                 // A NOTA line sets the grade and summary for the next STEP_DONE marker. For
-                // example, ">>> NOTA: ALERTA — 2 avisos" followed by "[STEP_DONE:Rede]" yields
-                // Rede / Alerta / "2 avisos". A step with no NOTA of its own inherits the previous
+                // example, ">>> NOTA: ALERTA — 2 avisos  (3s)" followed by "[STEP_DONE:Rede]" yields
+                // Rede / Alerta / "2 avisos": the duration RecordStep appends is not part of the
+                // summary. A step with no NOTA of its own inherits the previous
                 // step's values, starting from Bom with an empty summary. Either an em dash or a
                 // hyphen is accepted as the separator.
-                var mNota = System.Text.RegularExpressions.Regex.Match(l, @">>> NOTA:\s*(\S+)\s*[—\-]\s*(.*)");
+                var mNota = System.Text.RegularExpressions.Regex.Match(l, @">>> NOTA:\s*(\S+)\s*[—\-]\s*(.*?)(?:  \([^()]*\))?\s*$");
                 // The continue means a NOTA line is never also counted as a finished step.
                 if (mNota.Success) { lastGrade = ParseGrade(mNota.Groups[1].Value); lastSummary = mNota.Groups[2].Value.Trim(); continue; }
                 var mDone = System.Text.RegularExpressions.Regex.Match(l, @"\[STEP_DONE:(.+?)\]");

@@ -44,7 +44,9 @@ public class RunnerTests(QuickRun run) : IClassFixture<QuickRun>
 
         var (r, _) = await new FullDiagnosticRunner().RunAsync(false, false, path);
 
-        Assert.Equal(run.Report.Step("Telas azuis (BSOD)").Grade, r.Step("Telas azuis (BSOD)").Grade);
+        // Kept steps carry their grade and summary as first recorded, without the NOTA line's duration.
+        foreach (var kept in run.Report.Steps.TakeWhile(s => s.StepName != "Latência DPC"))
+            Assert.Equal((kept.Grade, kept.Summary), (r.Step(kept.StepName).Grade, r.Step(kept.StepName).Summary));
         var dpc = r.Step("Latência DPC");
         Assert.Equal(Grade.Critico, dpc.Grade);
         Assert.Contains("principal suspeita", dpc.Summary);
