@@ -106,7 +106,7 @@ public static class BatteryReport
             return $"{file}: tempo limite excedido — processo encerrado.";
         }
         var outStr = await outTask;
-        var errStr = await errTask;
-        return outStr + errStr;
+        await errTask;   // só a saída padrão: o texto de erro do PowerShell traz números de linha/coluna
+        return outStr;
     }
 }

@@ -35,7 +35,9 @@ public static class Brand
         using var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("DiagPC." + name);
         // A missing resource gives a 1x1 bitmap, so Logo and Emblem are never null.
         if (s == null) return new Bitmap(1, 1);
-        return Image.FromStream(s);
+        // A copy, since the image must not depend on the stream disposed here.
+        using var img = Image.FromStream(s);
+        return new Bitmap(img);
     }
 
     private static string LoadB64(string name)

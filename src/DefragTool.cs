@@ -47,7 +47,7 @@ public class DefragTool
         });
     }
 
-    public async Task<string> AnalyzeAllAsync() { try { return await RunAsync("", 120000); } catch (Exception ex) { return "Erro: " + ex.Message + "\nDica: execute o DiagPC como Administrador para analisar os volumes."; } }
+    public async Task<string> AnalyzeAllAsync() { try { return await RunAsync("/C /A /V", 120000); } catch (Exception ex) { return "Erro: " + ex.Message + "\nDica: execute o DiagPC como Administrador para analisar os volumes."; } }
 
     /// <summary>Retorna (percentual de fragmentação, saída bruta) para um volume.</summary>
     public async Task<(double Fragmentation, string Output)> AnalyzeVolumeAsync(char letter)
@@ -152,5 +152,5 @@ public class DefragTool
     }
     static string FirstLine(string s) => s.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))?.Trim() ?? "";
     static string LastLine(string s) => string.Join(" | ", s.Split('\n').Where(l => !string.IsNullOrWhiteSpace(l)).TakeLast(3).Select(l => l.Trim()));
-    public async Task<string> OptimizeAllAsync() { try { return await RunAsync("", 600_000); } catch (Exception ex) { return "Erro: " + ex.Message; } }
+    public async Task<string> OptimizeAllAsync() { try { return await RunAsync("/C /O /V", 600_000); } catch (Exception ex) { return "Erro: " + ex.Message; } }
 }

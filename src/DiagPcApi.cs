@@ -222,10 +222,11 @@ public static class DiagPcApi
     /// 1 minuto é ignorado; o envio é em background e falhas são descartadas.</summary>
     private static string _ultimoLog = "";
     private static DateTime _ultimoLogEm = DateTime.MinValue;
+    private static readonly object _logLock = new();
     public static void LogClient(string evento, string detalhe)
     {
         var chave = evento + "|" + detalhe;
-        lock (_ultimoLog) { if (chave == _ultimoLog && (DateTime.Now - _ultimoLogEm).TotalMinutes < 1) return; _ultimoLog = chave; _ultimoLogEm = DateTime.Now; }
+        lock (_logLock) { if (chave == _ultimoLog && (DateTime.Now - _ultimoLogEm).TotalMinutes < 1) return; _ultimoLog = chave; _ultimoLogEm = DateTime.Now; }
         var tok = SavedToken;
         _ = Task.Run(async () => { try { await PostAsync(new()
         {

@@ -35,9 +35,14 @@ public static class DiskCleanup
             var dumpDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Minidump");
             foreach (var f in Directory.GetFiles(dumpDir, "*.dmp").Where(f => File.GetLastWriteTime(f) < DateTime.Now.AddDays(-90)))
             {
-                totalFreed += new FileInfo(f).Length;
-                File.Delete(f);
-                sb.AppendLine($"  Dump antigo removido: {Path.GetFileName(f)}");
+                try
+                {
+                    long len = new FileInfo(f).Length;
+                    File.Delete(f);
+                    totalFreed += len;
+                    sb.AppendLine($"  Dump antigo removido: {Path.GetFileName(f)}");
+                }
+                catch { }   // dump em uso ou sem permissão fica; os demais seguem
             }
         }
         catch { }
@@ -82,15 +87,16 @@ public static class DiskCleanup
         if (!Directory.Exists(dir)) return 0;
         var cutoff = DateTime.Now.AddDays(-1);
         IEnumerable<string> files;
-        try { files = Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).ToList(); }
-        catch { return 0; }
+        var list = new List<string>();
+        ListFiles(dir, list);   // subpasta ilegível é pulada, o resto da pasta é limpo
+        files = list;
         foreach (var f in files)
         {
             try
             {
                 var fi = new FileInfo(f);
                 if (fi.LastWriteTime < cutoff)
-                { freed += fi.Length; fi.Delete(); }
+                { long len = fi.Length; fi.Delete(); freed += len; }
             }
             catch { }
         }
@@ -105,6 +111,12 @@ public static class DiskCleanup
         }
 
         return freed;
+    }
+
+    private static void ListFiles(string dir, List<string> files)
+    {
+        try { files.AddRange(Directory.GetFiles(dir)); foreach (var d in Directory.GetDirectories(dir)) ListFiles(d, files); }
+        catch { }
     }
 
     private static string ShortDir(string dir)

@@ -50,7 +50,7 @@ public static class DriverBackup
     // Safeguards: exportar TODO o driver store despeja GBs no TEMP.
     // Uma execução nunca envia >800MB e exige ~6GB livres no TEMP.
     // Quem estourar é adiado p/ a próxima execução.
-    private const int MaxPacotes = 250;               // nº máx. de pacotes exportados
+    private const int MaxPacotes = 250;               // nº máx. de pacotes enviados por execução
     /// <summary>
     /// 80L &lt;&lt; 20 is 83,886,080 bytes, measured on the unzipped folder, not on the zip.
     /// </summary>
@@ -87,11 +87,11 @@ public static class DriverBackup
             // 1) driver store → estrutura <tmp>/<pkg>/<arq>.inf + arquivos .sys/.cat
             mx("  Exportando driver store (pnputil /export-driver)...");
             await WindowsTweaks.RunProc("pnputil.exe", $"/export-driver * \"{tmp}\"", 600_000);
-            // Only folders holding an .inf count. The 250 kept are whichever GetDirectories lists
-            // first.
+            // Only folders holding an .inf count. All are registered, so the known ones are skipped
+            // and the 250-package cap applies to the new ones sent below.
             var pkgDirs = Directory.GetDirectories(tmp)
                 .Where(d => Directory.EnumerateFiles(d, "*.inf", SearchOption.TopDirectoryOnly).Any())
-                .Take(MaxPacotes).ToList();   // teto do lote
+                .ToList();
             if (pkgDirs.Count == 0) { mx("  Nenhum pacote de driver exportado."); return sb.ToString(); }
             mx($"  {pkgDirs.Count} pacote(s) exportado(s) — categorizando por HWID...");
 
@@ -180,14 +180,14 @@ public static class DriverBackup
                 if (size > MaxBytesPacote || size <= 0) { falhas++; continue; }   // muito grande/vazio
                 // bytes grows only after a successful upload. Since the list is sorted by size,
                 // once one package no longer fits, every later one is deferred too.
-                if (bytes + size > MaxUploadBytes) { adiados++; continue; }       // adia p/ a próx. exec
+                if (bytes + size > MaxUploadBytes || enviados >= MaxPacotes) { adiados++; continue; }   // adia p/ a próx. exec
                 if (await UploadFileAsync(token, id, dir, ct)) { enviados++; bytes += size; }
                 else falhas++;
             }
             // bytes >> 20 truncates to whole MB.
             mx($"  Backup concluído: {enviados} pacote(s) enviados ({bytes >> 20} MB), " +
                $"{falhas} pulado(s)/falha(s)" +
-               (adiados > 0 ? $", {adiados} adiado(s) p/ próxima execução (>800MB)." : "."));
+               (adiados > 0 ? $", {adiados} adiado(s) p/ próxima execução (>800MB ou >{MaxPacotes} pacotes)." : "."));
             // carimbo (7 dias): só quando nada ficou adiado e houve envio ou nenhuma falha
             if ((enviados > 0 || falhas == 0) && adiados == 0) MarcarExecucao();
             return sb.ToString();

@@ -44,11 +44,11 @@ public class EventLogAnalyzer
 
         try
         {
-            using var log = new EventLogReader(new EventLogQuery("System", PathType.LogName, xpath));
+            using var log = new EventLogReader(new EventLogQuery("System", PathType.LogName, xpath) { ReverseDirection = true });
             EventRecord? rec;
             int guard = 0;
-            // The guard stops the loop after 5000 records, so a very large log cannot make the
-            // scan unbounded.
+            // Newest first; the guard stops the loop after 5000 records, so a very large log cannot
+            // make the scan unbounded and only the oldest records are left out.
             while ((rec = log.ReadEvent()) != null && guard++ < 5000)
             {
                 // Each record holds a native handle, so it is disposed as soon as it has been
@@ -85,16 +85,20 @@ public class EventLogAnalyzer
         {
             case "BugCheck":
                 finding.Category = "Tela Azul (BSOD)";
-                // data[0] must be plain hex digits with no 0x prefix. For example, "0000007e"
-                // gives 0x7E, shown as "0x0000007E (SYSTEM_THREAD_EXCEPTION_NOT_HANDLED)".
+                // data[0] is the hex code, with or without 0x, optionally followed by its parameters
+                // in parentheses, as Windows writes it: "0x0000009f (0x0000000000000003, ...)".
+                // "0000007e" gives 0x7E, shown as "0x0000007E (SYSTEM_THREAD_EXCEPTION_NOT_HANDLED)".
                 // Anything else falls back to the generic summary.
-                if (data.Count >= 1 && uint.TryParse(data[0], NumberStyles.HexNumber, null, out uint code))
+                var bc = data.Count >= 1 ? Regex.Match(data[0], @"^(?:0x)?([0-9a-fA-F]+)\s*(?:\((.*)\))?") : Match.Empty;
+                if (bc.Success && uint.TryParse(bc.Groups[1].Value, NumberStyles.HexNumber, null, out uint code))
                 {
                     finding.BugCheckCode = code;
                     finding.Summary = $"Tela azul com código 0x{code:X8} ({BugCheckNames.Get(code)})";
-                    // The parameters are the next four values, so at least five values are
-                    // required.
-                    if (data.Count >= 5)
+                    // The parameters are those in parentheses, else the next four values (at least
+                    // five values are then required).
+                    if (bc.Groups[2].Success)
+                        finding.Detail = "Parâmetros: " + bc.Groups[2].Value;
+                    else if (data.Count >= 5)
                         finding.Detail = "Parâmetros: " + string.Join(", ", data.Skip(1).Take(4));
                 }
                 else
@@ -103,14 +107,14 @@ public class EventLogAnalyzer
 
             case "Microsoft-Windows-Kernel-Power":
                 finding.Category = "Desligamento inesperado";
-                // EventID 41: param5 = BugcheckCode (0 = sem bugcheck => queda de energia/reset físico)
-                bool withBugcheck = data.Count > 4 && data[4] != "0" && data[4] != "0x0";
-                // A missing fifth value counts as no bug check, which gives the abrupt-shutdown
-                // text and leaves Detail null.
+                // EventID 41: param1 = BugcheckCode (0 = sem bugcheck => queda de energia/reset físico)
+                bool withBugcheck = data.Count > 0 && data[0] != "0" && data[0] != "0x0";
+                // A missing value counts as no bug check, which gives the abrupt-shutdown text and
+                // leaves Detail null.
                 finding.Summary = withBugcheck
                     ? "O sistema desligou após uma tela azul"
                     : "Desligamento abrupto (queda de energia, reset ou travamento)";
-                finding.Detail = data.Count > 4 ? "BugcheckCode reportado: " + data[4] : null;
+                finding.Detail = data.Count > 0 ? "BugcheckCode reportado: " + data[0] : null;
                 break;
 
             case "EventLog":

@@ -117,7 +117,7 @@ public partial class FullDiagnosticRunner
                                   sfcOut.Contains("reparou", StringComparison.OrdinalIgnoreCase));
         executed.Add(sfcCantPerformRepair ? "SFC: corrupção encontrada mas NÃO reparada — requer atenção" :
                      sfcFixedSomething ? "SFC: reparou arquivos corrompidos" :
-                     sfcOut.Trim().Length < 40 ? "SFC: resultado inconclusivo (timeout/falha) — verificar manualmente" :
+                     Inconclusive(sfcOut) ? "SFC: resultado inconclusivo (timeout/falha) — verificar manualmente" :
                      "SFC: Windows verificado");
 
         Report(75, "DISM — verificando imagem do Windows...");
@@ -131,9 +131,10 @@ public partial class FullDiagnosticRunner
             L("  Imagem corrompida — executando DISM /RestoreHealth...");
             var restore = await RunProc("dism.exe", "/Online /Cleanup-Image /RestoreHealth", 900_000);
             L("  " + SummarizeProcOutput(restore, new[] { "restore", "completada", "error" }));
-            executed.Add("DISM: imagem do Windows reparada");
+            executed.Add(restore.Contains("successfully", StringComparison.OrdinalIgnoreCase) || restore.Contains("êxito", StringComparison.OrdinalIgnoreCase)
+                ? "DISM: imagem do Windows reparada" : "DISM: reparo não concluído — verificar manualmente");
         }
-        else if (dismOut.Trim().Length < 40)
+        else if (Inconclusive(dismOut))
         {
             L("  DISM sem resultado conclusivo (timeout/falha) — verificar manualmente.");
             executed.Add("DISM: inconclusivo — verificar manualmente");
@@ -452,6 +453,10 @@ public partial class FullDiagnosticRunner
     private static Task<string> RunProc(string file, string args, int timeoutMs, Encoding? enc = null) =>
         WindowsTweaks.RunProc(file, args, timeoutMs, enc);
 
+    // Saída curta, tempo limite ou falha ao iniciar (mensagens do RunProc): nada foi verificado.
+    private static bool Inconclusive(string output) =>
+        output.Trim().Length < 40 || output.Contains("s excedido — processo encerrado") || output.StartsWith("Falha ao executar ");
+
     /// <summary>Tempo do último boot via Diagnostics-Performance/EventID 100 — o MESMO evento que o Windows
     /// usa para medir boot time, então bate com o que o usuário vê. Média dos últimos 20.</summary>
     private static (Grade Nota, string PcLine, string Tip, int Seconds) MeasureBootTime()
@@ -471,7 +476,7 @@ public partial class FullDiagnosticRunner
                 System.Diagnostics.Eventing.Reader.EventRecord? rec;
                 // ReverseDirection reads the newest events first, so samples[0] is the most recent
                 // boot. Reading stops after 20 usable samples.
-                while ((rec = reader.ReadEvent()) != null && samples.Count < 20)
+                while (samples.Count < 20 && (rec = reader.ReadEvent()) != null)
                 {
                     using (rec)
                     {

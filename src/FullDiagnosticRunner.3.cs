@@ -172,11 +172,7 @@ public partial class FullDiagnosticRunner
 
         internal Task RunSection(string header, Action body, string[] stepNames)
         {
-            return this.RunSectionAsync(header, () =>
-            {
-                body();
-                return Task.CompletedTask;
-            }, stepNames);
+            return this.RunSectionAsync(header, () => Task.Run(body), stepNames);
         }
 
         internal void AnalyzeMinidumps()

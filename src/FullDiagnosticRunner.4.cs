@@ -239,7 +239,7 @@ internal sealed partial class RunContext
                         RedirectStandardOutput = true,
                         StandardOutputEncoding = System.Text.Encoding.UTF8,
                     };
-                    var proc = Process.Start(psi);
+                    using var proc = Process.Start(psi);
                     if (proc != null)
                     {
                         // Read all of stdout before waiting, because a child process blocked on a
@@ -255,7 +255,10 @@ internal sealed partial class RunContext
                             {
                                 var name = el.GetProperty("Name").GetString() ?? "";
                                 var display = el.GetProperty("DisplayName").GetString() ?? name;
-                                var status = el.GetProperty("Status").GetString() ?? "";
+                                // O Windows PowerShell serializa o Status como número (4 = Running).
+                                var st = el.GetProperty("Status");
+                                var status = st.ValueKind == System.Text.Json.JsonValueKind.Number
+                                    ? ((System.ServiceProcess.ServiceControllerStatus)st.GetInt32()).ToString() : st.GetString() ?? "";
                                 svcs.Add((name, $"{name} ({display}) — {status}"));
                             }
                         }

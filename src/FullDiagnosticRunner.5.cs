@@ -169,8 +169,10 @@ internal sealed partial class RunContext
                     return gpuPeakProbe > 0 ? gpuPeakProbe : null;
                 }
                 // Probe durante o STRESS (45s): mostra pico real em tempo real.
-                stress.Progress += s => progress.Report(63, s);
+                Action<string> gpuProgress = s => progress.Report(63, s);
+                stress.Progress += gpuProgress;
                 GpuStressResult gr = await stress.StressGpuVramAsync(45, gpuSensorBloqueado ? null : BumpDuring, ctsGpu.Token);
+                stress.Progress -= gpuProgress;   // o teste de RAM reporta na própria faixa (70)
 
                 if (gr.Error == null)
                 {
@@ -243,7 +245,7 @@ internal sealed partial class RunContext
             }
             catch (Exception ex)
             {
-                AddResult("Estresse de GPU", Grade.Bom, "Não executado", ex.Message, "Falha inesperada no teste de GPU — reporte ao suporte BRAVOFEN.");
+                AddResult("Estresse de GPU", Grade.Alerta, "Não executado", ex.Message, "Falha inesperada no teste de GPU — reporte ao suporte BRAVOFEN.");
             }
         }
     }

@@ -107,7 +107,7 @@ internal sealed partial class RunContext
                     sysReadMbs = readMbs;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 perVolume.Add(letter + ": falhou — " + ex.Message);
             }

@@ -120,7 +120,8 @@ internal sealed partial class RunContext
             // GPU.
             if (resuming) { var bl0 = await WindowsTweaks.GetBitLockerStatusAsync(); blActive = bl0.Where(b => b.ProtectionOn || b.EncryptionInProgress).ToList(); hasDgpu = WindowsTweaks.DetectGpus().Any(g => g.IsDedicated); }
             var tsFix = monitor.ReadConsolidated();
-            // The peak reading is passed to the fixes, with -1 when no sensor reported anything.
+            // The hottest current reading is passed to the fixes (their tempAtual), with -1 when no
+            // sensor reported anything.
             double tpickFix = tsFix.Count>0? tsFix.Max(t=>t.Celsius) : -1;
             var (fixLog, applied) = await runner.ApplyFixesAsync(defrag, r, pr.Volumes, blActive, hasDgpu, tpickFix, ct, m=>w.Line(m));
             AddStep("Correções automáticas", Grade.Bom,

@@ -348,12 +348,12 @@ float4 main() : SV_Target {
             r.TempStartC = tStart > 0 ? tStart : null;
             r.TempEndC = tEnd > 0 ? tEnd : null;
             r.TempPeakC = tPeak > 0 ? tPeak : r.TempStartC;
-            // Includes the phase 1 time, so the final bandwidth and FPS below are averaged over
-            // both phases.
+            // Includes the phase 1 time; the final bandwidth and FPS below divide the phase 2 bytes
+            // and frames by the phase 2 time only.
             r.DurationSec = (DateTime.Now - stressStart).TotalSeconds + verifyDur;
             r.VramBytesCopied = stressBytes;
             // Keeps the divisor positive when almost no time has elapsed.
-            var elapsed = Math.Max(0.001, r.DurationSec);
+            var elapsed = Math.Max(0.001, r.DurationSec - verifyDur);
             r.VramBandwidthGBs = stressBytes / elapsed / 1e9;
             r.FramesDrawn = frames;
             r.AvgFps = elapsed > 0 ? frames / elapsed : 0;

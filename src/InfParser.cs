@@ -89,7 +89,7 @@ public static class InfParser
         var manSet = new HashSet<string>(manufacturers, StringComparer.OrdinalIgnoreCase);
         foreach (string line in lines)
         {
-            string t = line.Trim();
+            string t = Regex.Replace(line.Trim(), @";.*$", "").Trim();
             var m = Regex.Match(t, @"^\[(.+)\]$");
             if (m.Success)
             {
@@ -118,6 +118,10 @@ public static class InfParser
                 }
             }
         }
+        // Provider/Class dados como %token% vêm da seção [Strings] (sem as aspas).
+        string? Resolve(string? v) => v != null && v.Length > 2 && v[0] == '%' && v[v.Length - 1] == '%' && str.TryGetValue(v.Substring(1, v.Length - 2), out var sv) ? sv.Trim('"') : v;
+        p.Provider = Resolve(p.Provider);
+        p.Class = Resolve(p.Class);
         return p.Hwids.Count > 0 || p.Provider != null ? p : null;
     }
 

@@ -204,6 +204,7 @@ public class KioskForm : Form
                 string text = GetCardText(temps.Controls[i], out Color fore, out Color back);
                 if (mirrorLbl.Text != text) mirrorLbl.Text = text;
                 if (mirrorLbl.ForeColor != fore) mirrorLbl.ForeColor = fore;
+                if (mirrorLbl.BackColor != back) mirrorLbl.BackColor = back;
             }
         }
 

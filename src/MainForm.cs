@@ -278,7 +278,7 @@ public class MainForm : Form
             DiagPcApi.Logout();
             _tecnicoContato = "";
             _btnConta.Text = "Entrar";
-            Text = "DiagPC — diagnóstico gratuito";
+            SetTitle("100% gratuito (diagnóstico + correção)");
         };
         // The utility row sits at top 60: Parar 92–154, Relatório 160–244, WhatsApp 250–334, IA
         // 340–384, Apps 390–446 and Conta 452–510, all inside the 520 px block.
@@ -439,8 +439,8 @@ public class MainForm : Form
         // ---- Testes manuais (as únicas etapas que exigem participação) ----
         var manualGrp = new GroupBox { Text = "Testes manuais — precisam da sua participação", Dock = DockStyle.Fill, Margin = new Padding(10, 4, 10, 10) };
         var manualPanel = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = true, Padding = new Padding(6, 4, 6, 4) };
-        AddManualButton(manualPanel, "⌨️ Teclado", () => new KeyboardTestForm().ShowDialog(this));
-        AddManualButton(manualPanel, "🖱️ Mouse", () => new MouseTestForm().ShowDialog(this));
+        AddManualButton(manualPanel, "⌨️ Teclado", () => { using var f = new KeyboardTestForm(); f.ShowDialog(this); });
+        AddManualButton(manualPanel, "🖱️ Mouse", () => { using var f = new MouseTestForm(); f.ShowDialog(this); });
         AddManualButton(manualPanel, "🔊 Som", TestSound);
         AddManualButton(manualPanel, "📷 Webcam", TestWebcam);
         AddManualButton(manualPanel, "🔌 USB", async () => await TestUsbAsync());
@@ -621,7 +621,7 @@ public class MainForm : Form
         {
             // Cards are positional: card i shows temps[i]. They are rebuilt only when the count
             // changes, so a reordered list with the same count just relabels the existing cards.
-            _tempPanel.Controls.Clear();
+            while (_tempPanel.Controls.Count > 0) _tempPanel.Controls[0].Dispose();   // Dispose also removes it
             foreach (var _ in temps)
             {
                 var card = new Panel { Width = 135, Height = 92, Margin = new Padding(4), BackColor = Color.FromArgb(248, 249, 252), BorderStyle = BorderStyle.FixedSingle };

@@ -85,7 +85,7 @@ public static class MemoryOptimizer
     {
         try
         {
-            var p = Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -Command \"(Get-MMAgent).MemoryCompression\"") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true });
+            using var p = Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -Command \"(Get-MMAgent).MemoryCompression\"") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true });
             // PowerShell gets 15 s. On timeout the process tree is killed and the state is
             // reported as unknown.
             if (!p!.WaitForExit(15000)) { try { p.Kill(true); } catch { } return null; }
@@ -118,7 +118,7 @@ public static class MemoryOptimizer
     {
         try
         {
-            var p = Process.Start(new ProcessStartInfo("powershell.exe",
+            using var p = Process.Start(new ProcessStartInfo("powershell.exe",
                 "-NoProfile -Command \"Enable-MMAgent -MemoryCompression\"") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             if (!p!.WaitForExit(20000)) { try { p.Kill(true); } catch { } return "Enable-MMAgent excedeu 20s — processo encerrado."; }
             return p.ExitCode == 0

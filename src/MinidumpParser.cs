@@ -29,6 +29,8 @@ public class DumpInfo
 public static class MinidumpParser
 {
     private const uint MDMP_SIGNATURE = 0x504D444D; // "MDMP"
+    private const uint PAGE_SIGNATURE = 0x45474150; // "PAGE" — dump de kernel (Minidump\*.dmp, MEMORY.DMP)
+    private const uint DU64_SIGNATURE = 0x34365544; // "DU64" — cabeçalho DUMP_HEADER64
     private const int STREAM_MODULE_LIST = 4;
     private const int STREAM_EXCEPTION = 6;
     private const int STREAM_SYSTEM_INFO = 7;
@@ -45,7 +47,23 @@ public static class MinidumpParser
             using var br = new BinaryReader(fs);
 
             // Header
-            if (br.ReadUInt32() != MDMP_SIGNATURE)
+            uint signature = br.ReadUInt32();
+            if (signature == PAGE_SIGNATURE && br.ReadUInt32() == DU64_SIGNATURE)
+            {
+                // O Windows grava a tela azul com o cabeçalho de dump de kernel: build em 0x0C,
+                // código em 0x38, os 4 parâmetros em 0x40 e a hora (FILETIME) em 0xFA8.
+                fs.Position = 0x0C;
+                info.OsVersion = $"Windows build {br.ReadUInt32()}";
+                fs.Position = 0x38;
+                info.BugCheckCode = br.ReadUInt32();
+                fs.Position = 0x40;
+                info.BugCheckParameters = new[] { br.ReadUInt64(), br.ReadUInt64(), br.ReadUInt64(), br.ReadUInt64() };
+                fs.Position = 0xFA8;
+                info.Timestamp = DateTime.FromFileTime(br.ReadInt64());
+                info.Parsed = true;
+                return info;
+            }
+            if (signature != MDMP_SIGNATURE)
             {
                 info.ParseError = "Arquivo não é um minidump válido.";
                 return info;

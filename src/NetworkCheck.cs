@@ -120,7 +120,7 @@ public static class NetworkCheck
     /// </summary>
     private static bool Ping(string host, int timeout)
     {
-        try { return new Ping().Send(host, timeout).Status == IPStatus.Success; }
+        try { using var ping = new Ping(); return ping.Send(host, timeout).Status == IPStatus.Success; }
         catch { return false; }
     }
 }

@@ -41,8 +41,9 @@ public static class PawnIoInstaller
             // 1) winget
             string? result = await InstallViaWingetAsync(ct);
 
-            // 2) fallback: baixa o setup oficial do GitHub e roda silencioso (funciona mesmo sem winget)
-            if (result is null) result = await InstallViaGitHubAsync(ct);
+            // 2) fallback: baixa o setup oficial do GitHub e roda silencioso (funciona mesmo sem winget
+            //    e também quando o winget falhou)
+            if (result is null || !IsInstalled()) result = await InstallViaGitHubAsync(ct) ?? result;
 
             if (result is not null && IsInstalled())
             {

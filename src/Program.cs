@@ -2,8 +2,10 @@ namespace DiagPC;
 
 internal static class Program
 {
+    // Síncrono: o [STAThread] de um Main async não chega ao ponto de entrada que o compilador
+    // gera, e a janela rodaria numa thread MTA.
     [STAThread]
-    static async Task<int> Main(string[] args)
+    static int Main(string[] args)
     {
         // Registers the legacy code-page encodings, which .NET 8 does not provide by default.
         // Encoding.GetEncoding with those code pages fails without this.
@@ -51,15 +53,15 @@ internal static class Program
         // --auto: execução SILENCIOSA do Task Scheduler. Roda diagnóstico
         // completo + envia ao técnico + instala atualização se houver. Nunca abre UI.
         // Tudo num try/catch que só registra em log.
-        if (args.Contains("--auto")) return await RunAutoAsync();
+        if (args.Contains("--auto")) return RunAutoAsync().GetAwaiter().GetResult();
         // Checked after --auto, so when both flags are given --auto wins.
-        if (args.Contains("--auto-fix")) return await RunAutoFixAsync();
+        if (args.Contains("--auto-fix")) return RunAutoFixAsync().GetAwaiter().GetResult();
 
         // Modo interativo: antes de mostrar a janela, confere se há versão nova e,
         // se houver, baixa e reinicia por cima. Se estiver em dia,
         // segue normalmente. (--skip-update pula isto, ex.: no reinício pós-update.)
         if (!args.Contains("--skip-update"))
-            await AtualizarAntesDeAbrirAsync();
+            AtualizarAntesDeAbrirAsync().GetAwaiter().GetResult();
 
         // Mantém o ícone da área de trabalho apontado pro EXE atual (o Atualizar troca
         // o arquivo em disco mas o atalho fica preso na versão antiga sem isto).

@@ -52,7 +52,7 @@ namespace DiagPC
             [0x7A] = new[] { SuspectCategory.Disk, SuspectCategory.Memory },     // KERNEL_DATA_INPAGE_ERROR
             [0x77] = new[] { SuspectCategory.Disk, SuspectCategory.Memory },     // KERNEL_STACK_INPAGE_ERROR
             [0x154] = new[] { SuspectCategory.Disk },                            // UNEXPECTED_STORE_EXCEPTION
-            [0x141] = new[] { SuspectCategory.Disk },
+            [0x141] = new[] { SuspectCategory.Gpu },                             // VIDEO_ENGINE_TIMEOUT_DETECTED
             [0x7B] = new[] { SuspectCategory.Disk, SuspectCategory.Drivers },    // INACCESSIBLE_BOOT_DEVICE
             [0xED] = new[] { SuspectCategory.Disk },                             // UNMOUNTABLE_BOOT_VOLUME
             [0x24] = new[] { SuspectCategory.Disk, SuspectCategory.Memory },     // NTFS_FILE_SYSTEM

@@ -33,6 +33,7 @@ public static class SmartChecker
             var scope = new ManagementScope(@"\\.\root\Microsoft\Windows\Storage");
             scope.Connect();
             using var s = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT FriendlyName, MediaType, HealthStatus, Size FROM MSFT_PhysicalDisk"));
+            bool alerta = false;
             foreach (ManagementBaseObject d in s.Get())
             {
                 int health_v = Convert.ToInt32(d["HealthStatus"]);
@@ -41,10 +42,11 @@ public static class SmartChecker
                 string status = health_v switch { 0 => "Saudável", 1 => "Alerta", 2 => "Falha", _ => "?" };
                 health.DiskHealth.Add($"{name} ({sizeGb:F0} GB): {status}");
                 // A failing disk (2) forces false and nothing resets it. A warning (1) turns true
-                // back to null. Healthy (0) only sets true while the result is still null.
+                // back to null and keeps it there. Healthy (0) only sets true while the result is
+                // still null and no disk warned, whatever the order of the disks.
                 if (health_v == 2) health.SmartOk = false;
-                else if (health_v == 1 && health.SmartOk != false) health.SmartOk = null;
-                else if (health_v == 0 && health.SmartOk is null) health.SmartOk = true;
+                else if (health_v == 1 && health.SmartOk != false) { health.SmartOk = null; alerta = true; }
+                else if (health_v == 0 && health.SmartOk is null && !alerta) health.SmartOk = true;
             }
         }
         catch { }

@@ -140,7 +140,7 @@ if exist ""{novo}"" (
 {reabrirCmd}
 del ""%~f0"" >nul 2>&1";
             File.WriteAllText(cmd, bat, System.Text.Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
-            Process.Start(new ProcessStartInfo("cmd", "/c " + cmd) { CreateNoWindow = true, UseShellExecute = false });
+            Process.Start(new ProcessStartInfo("cmd", "/c \"" + cmd + "\"") { CreateNoWindow = true, UseShellExecute = false });
             return true;
         }
         catch { return false; }

@@ -45,6 +45,12 @@ public class FixTests
         Assert.Contains("SFC: Windows verificado", again.Summary);
         Assert.Contains("DISM: imagem íntegra", again.Summary);
         TestHost.SetState("bitlocker", null);
+
+        // A /RestoreHealth that fails is not claimed as a repair.
+        TestHost.SetState("dism_repairable", "");
+        TestHost.SetState("dism_unrestorable", "");
+        try { Assert.Contains("DISM: reparo não concluído — verificar manualmente", (await RunFixes()).Step.Summary); }
+        finally { TestHost.SetState("dism_repairable", null); TestHost.SetState("dism_unrestorable", null); }
     }
 
     [Fact]
@@ -57,6 +63,8 @@ public class FixTests
             var (step, txt) = await RunFixes();
             foreach (var claim in new[] { "Reset de rede aplicado", "Drivers órfãos removidos", "TRIM executado em SSD", "HDD desfragmentado" })
                 Assert.DoesNotContain(claim, step.Summary);
+            Assert.Contains("SFC: resultado inconclusivo (timeout/falha) — verificar manualmente", step.Summary);
+            Assert.Contains("DISM: inconclusivo — verificar manualmente", step.Summary);
             Assert.Contains("NOTA GERAL:", txt);
             Assert.DoesNotContain("[ERRO", txt);
             Assert.StartsWith("Não foi possível agendar: Falha ao executar schtasks.exe", await WindowsTweaks.ScheduleDailyAsync("09:00"));

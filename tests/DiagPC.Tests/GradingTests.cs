@@ -18,7 +18,9 @@ public class GradingTests
         TestHost.SetState("eventlog/System.xml",
             Event("Microsoft-Windows-WHEA-Logger", 18, now.AddDays(-2), "3") +
             string.Concat(Enumerable.Range(1, 5).Select(i => Event("Microsoft-Windows-Kernel-Power", 41, now.AddDays(-i), "0", "0", "0", "0", "0"))) +
-            Event("Display", 4101, now.AddDays(-1), "nvlddmkm"));
+            Event("Display", 4101, now.AddDays(-1), "nvlddmkm") +
+            // Older routine entries, more than the 5000 read: the newest events above still count.
+            string.Concat(Enumerable.Range(0, 5000).Select(i => Event("Microsoft-Windows-DistributedCOM", 10016, now.AddDays(-60)))));
         try
         {
             var ctx = TestHost.Context();
@@ -31,6 +33,14 @@ public class GradingTests
             var top = RulesEngine.Diagnose(ctx.r)[0];
             Assert.Equal(SuspectCategory.CpuPower, top.Category);
             Assert.Equal(15 + 50, top.Confidence);                 // WHEA 15 + shutdowns capped at 50
+
+            // Windows' own layouts: Kernel-Power 41 carries the bug check first, BugCheck 1001 "0x… (parameters)".
+            TestHost.SetState("eventlog/System.xml",
+                Event("Microsoft-Windows-Kernel-Power", 41, now.AddDays(-6), "278", "3", "0", "0", "0") +
+                Event("BugCheck", 1001, now.AddDays(-6), "0x00000116 (0xffffa00000001000, 0xfffff80000002000, 0x0000000000000000, 0x0000000000000002)", @"C:\Windows\Minidump\x.dmp"));
+            var crash = new EventLogAnalyzer().Scan();
+            Assert.Contains(crash, e => e.Summary == "O sistema desligou após uma tela azul" && e.Detail == "BugcheckCode reportado: 278");
+            Assert.Contains(crash, e => e.Summary == "Tela azul com código 0x00000116 (VIDEO_TDR_FAILURE)" && e.Detail!.StartsWith("Parâmetros: 0xffffa00000001000,"));
         }
         finally { TestHost.SetState("eventlog/System.xml", null); }
     }
@@ -56,6 +66,18 @@ public class GradingTests
         return ms.ToArray();
     }
 
+    /// <summary>A kernel crash dump header (DUMP_HEADER64), as Windows writes to Minidump\ and MEMORY.DMP.</summary>
+    static byte[] KernelDump(uint bugCheck, DateTime when)
+    {
+        var b = new byte[0x2000];
+        Encoding.ASCII.GetBytes("PAGEDU64").CopyTo(b, 0);
+        BitConverter.GetBytes(19041u).CopyTo(b, 0x0C);
+        BitConverter.GetBytes(bugCheck).CopyTo(b, 0x38);
+        BitConverter.GetBytes(0xFFFFA00000001000UL).CopyTo(b, 0x40);
+        BitConverter.GetBytes(when.ToFileTime()).CopyTo(b, 0xFA8);
+        return b;
+    }
+
     [Fact]
     public void Dumps_count_only_parsed_ones_and_name_the_culprit_driver()
     {
@@ -66,13 +88,16 @@ public class GradingTests
             for (int i = 0; i < 3; i++)
                 File.WriteAllBytes($"Minidump/12{i}.dmp", Minidump(0x116, @"\SystemRoot\System32\drivers\nvlddmkm.sys", DateTime.Now.AddDays(-i)));
             File.WriteAllText("Minidump/broken.dmp", "not a dump");
+            File.WriteAllBytes("Minidump/kernel.dmp", KernelDump(0x9F, DateTime.Now.AddDays(-40)));
 
             var ctx = TestHost.Context();
             ctx.AnalyzeMinidumps();
             var step = ctx.r.Step("Telas azuis (BSOD)");
             Assert.Equal(Grade.Critico, step.Grade);                // three in the last 30 days
-            Assert.Equal("3 tela(s) azul(is), 3 no último mês — provável causador: nvlddmkm.sys (3x)", step.Summary);
-            Assert.Equal(4, ctx.r.Dumps.Count);
+            Assert.Equal("4 tela(s) azul(is), 3 no último mês — provável causador: nvlddmkm.sys (3x)", step.Summary);
+            Assert.Equal(5, ctx.r.Dumps.Count);
+            var kernel = ctx.r.Dumps.Single(d => d.FilePath.EndsWith("kernel.dmp"));
+            Assert.Equal((0x9Fu, 0xFFFFA00000001000UL, DateTime.Now.AddDays(-40).Date), (kernel.BugCheckCode, kernel.BugCheckParameters[0], kernel.Timestamp.Date));
 
             var top = RulesEngine.Diagnose(ctx.r)[0];
             Assert.Equal(SuspectCategory.Gpu, top.Category);
@@ -92,6 +117,13 @@ public class GradingTests
         Assert.Equal(Grade.Ruim, step.Grade);                       // 42% of the design capacity
         Assert.Contains("42% de saúde (21.000/50.000 mWh) — 420 ciclos", step.Summary.Replace(",", "."));
         Assert.Contains("troca", step.Suggestion);
+
+        // No cycle count (PowerShell writes only an error with line/char numbers): none is shown.
+        var noCycles = TestHost.Context();
+        TestHost.SetState("battery", "50000 40000");
+        try { await noCycles.CheckBatteryAsync(); }
+        finally { TestHost.SetState("battery", null); }
+        Assert.DoesNotContain("ciclos", noCycles.r.Step("Bateria").Summary);
 
         var desktop = TestHost.Context();
         await desktop.CheckBatteryAsync();
@@ -160,6 +192,10 @@ public class GradingTests
         Assert.Equal(new[] { 95, 95 }, s.Select(x => x.Confidence));      // 55+50 and 60+50, both capped
         Assert.Equal(new[] { SuspectCategory.CpuPower, SuspectCategory.Disk }.OrderBy(c => c), s.Select(x => x.Category).OrderBy(c => c));
         Assert.All(s, x => Assert.NotEmpty(x.Recommendations));
+
+        var video = new DiagnosisReport();
+        video.Dumps.Add(new DumpInfo { Parsed = true, BugCheckCode = 0x141 });     // VIDEO_ENGINE_TIMEOUT_DETECTED
+        Assert.Equal(SuspectCategory.Gpu, Assert.Single(RulesEngine.Diagnose(video)).Category);
 
         var none = RulesEngine.Diagnose(new DiagnosisReport());
         Assert.Equal(SuspectCategory.Unknown, Assert.Single(none).Category);

@@ -26,6 +26,7 @@ public class RunnerTests(QuickRun run) : IClassFixture<QuickRun>
         Assert.Contains(">>> NOTA:", txt);
         Assert.Contains("[STEP_DONE:Telas azuis (BSOD)]", txt);
         Assert.Contains("[STATUS: CONCLUÍDO", txt);
+        Assert.Contains("wuauserv (Windows Update) — Running", run.Report.Step("Serviços ativos").Detail);
         var html = Directory.GetFiles(ReportWriter.ReportDir, $"Diagnostico_{run.Report.GeneratedAt:yyyyMMdd_HHmmss}*.html");
         Assert.Equal(2, html.Length);
         Assert.Contains(html, f => f.EndsWith("_tecnico.html"));

@@ -52,6 +52,7 @@ public class ServerTests
             "", new List<string> { "PCI\\VEN_10EC&DEV_8168&SUBSYS_1", "PCI\\VEN_10EC&DEV_8168" }, "Net")!)!;
         var best = found["drivers"]![0]!;
         Assert.Equal("Realtek_PCIe_GbE_Family_Controller.inf", (string)best["inf"]!);
+        Assert.Equal("Realtek", (string)best["provider"]!);                         // %Mfg% from [Strings]
         Assert.True((bool)best["disponivel"]!);
 
         var dest = Path.Combine(Path.GetTempPath(), "drvdown");
