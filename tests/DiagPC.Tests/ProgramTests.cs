@@ -109,9 +109,12 @@ public class ProgramTests
         Directory.CreateDirectory(Path.GetDirectoryName(update)!);
         File.Copy(exe, update, true);
         int crashes = Logged("crash_"), starts = Logged("app_start");
+        var tmp = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(TestHost.Home, "user temp")).FullName);   // a user name with a space
         try
         {
             Assert.Equal(0, Run("", exe));                          // the splash downloads, applies and exits
+            Environment.SetEnvironmentVariable("TMPDIR", tmp);
             Until(() => new FileInfo(exe).Length > 10 * 1024 * 1024, 30);
             Assert.Equal("9.9.9:1", File.ReadAllText(exe + ".updver"));
             Until(() => Pids(exe + " --resume").Any(), 30);          // the updater's script starts it again
@@ -122,6 +125,7 @@ public class ProgramTests
         }
         finally
         {
+            Environment.SetEnvironmentVariable("TMPDIR", tmp);
             File.Delete(update);
             foreach (var pid in Pids(exe)) try { Process.GetProcessById(pid).Kill(); } catch { }
         }
