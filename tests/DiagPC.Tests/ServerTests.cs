@@ -60,6 +60,24 @@ public class ServerTests
         Assert.True(await (Task<bool>)TestHost.CallStatic(typeof(DriverLibraryInstaller), "DownloadAsync",
             "", (int)best["id"]!, (string)best["arquivo"]!, dest)!);
         Assert.Single(Directory.GetFiles(dest, "*.inf", SearchOption.AllDirectories));
+
+        // More new packages than one run sends (250): the rest go in the next run.
+        var store = Path.Combine(TestHost.State, "driverstore");
+        var inf = File.ReadAllText(Directory.GetFiles(Path.Combine(store, "oem1.inf"), "*.inf")[0]);
+        for (int i = 0; i < 251; i++)
+        {
+            var pkg = Directory.CreateDirectory(Path.Combine(store, $"ext{i}.inf")).FullName;
+            File.WriteAllText(Path.Combine(pkg, $"Drv{i}.inf"), inf.Replace("DEV_8168", $"DEV_{i:X4}"));
+        }
+        try
+        {
+            var stamp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiagPC", "driver_backup.stamp");
+            File.Delete(stamp);
+            Assert.Contains("250 pacote(s) enviados", await DriverBackup.BackupAsync("", null));
+            Assert.False(File.Exists(stamp));
+            Assert.Contains("1 pacote(s) enviados", await DriverBackup.BackupAsync("", null));
+        }
+        finally { foreach (var d in Directory.GetDirectories(store, "ext*")) Directory.Delete(d, true); }
     }
 
     [Fact]
