@@ -86,10 +86,8 @@ public static class DiskCleanup
 
         if (!Directory.Exists(dir)) return 0;
         var cutoff = DateTime.Now.AddDays(-1);
-        IEnumerable<string> files;
-        var list = new List<string>();
-        ListFiles(dir, list);   // subpasta ilegível é pulada, o resto da pasta é limpo
-        files = list;
+        var files = new List<string>();
+        ListFiles(dir, files);   // subpasta ilegível é pulada, o resto da pasta é limpo
         foreach (var f in files)
         {
             try

@@ -50,16 +50,18 @@ public class ReportWriter
 
     public void Begin(string title)
     {
-        lock (_sb) {
-        _sb.AppendLine("========================================");
-        _sb.AppendLine("  DiagPC — RELATÓRIO DE DIAGNÓSTICO");
-        _sb.AppendLine("========================================");
-        // Machine-readable markers for Resume. PEDIDO is written twice: once as a marker and once
-        // as the line the customer reads.
-        _sb.AppendLine($"[SESSAO:{Sessao}]");
-        if (!string.IsNullOrWhiteSpace(Pedido)) { _sb.AppendLine($"[PEDIDO:{Pedido.Trim()}]"); _sb.AppendLine($"OS / Pedido: #{Pedido.Trim()}"); }
-        _sb.AppendLine($"Iniciado em: {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
-        _sb.AppendLine(); }
+        lock (_sb)
+        {
+            _sb.AppendLine("========================================");
+            _sb.AppendLine("  DiagPC — RELATÓRIO DE DIAGNÓSTICO");
+            _sb.AppendLine("========================================");
+            // Machine-readable markers for Resume. PEDIDO is written twice: once as a marker and once
+            // as the line the customer reads.
+            _sb.AppendLine($"[SESSAO:{Sessao}]");
+            if (!string.IsNullOrWhiteSpace(Pedido)) { _sb.AppendLine($"[PEDIDO:{Pedido.Trim()}]"); _sb.AppendLine($"OS / Pedido: #{Pedido.Trim()}"); }
+            _sb.AppendLine($"Iniciado em: {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
+            _sb.AppendLine();
+        }
         Flush(); OnSync?.Invoke();
     }
 
@@ -86,12 +88,14 @@ public class ReportWriter
         // Only an in-progress run becomes CONCLUÍDO. Calling Complete after Fail or Canceled keeps
         // ERRO/CANCELADO in the header and in StatusApi.
         if (_status == "EM ANDAMENTO") _status = "CONCLUÍDO";
-        lock (_sb) {
-        _sb.AppendLine();
-        _sb.AppendLine("========================================");
-        _sb.AppendLine("  DIAGNÓSTICO CONCLUÍDO");
-        _sb.AppendLine($"  Finalizado em: {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
-        _sb.AppendLine("========================================"); }
+        lock (_sb)
+        {
+            _sb.AppendLine();
+            _sb.AppendLine("========================================");
+            _sb.AppendLine("  DIAGNÓSTICO CONCLUÍDO");
+            _sb.AppendLine($"  Finalizado em: {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
+            _sb.AppendLine("========================================");
+        }
         Flush(); OnSync?.Invoke();
     }
 
