@@ -147,9 +147,11 @@ namespace DiagPC
                     foreach (var (buf, seed) in blocosAlloc.Zip(semente))
                     {
                         if (Cts.IsCancellationRequested) return "Teste de memória cancelado.";
-                        if (DateTime.Now > deadlineVerify && erros > 0) break;   // erros já achados valem o laudo
                         if (DateTime.Now > deadlineVerify)
+                        {
+                            if (erros > 0) break;   // erros já achados valem o laudo
                             return $"Verificação interrompida por tempo — {bytesProcessados / 1024 / 1024} MB conferidos sem corrupção até aqui (parcial).";
+                        }
                         // Compara em blocos de 8KB usando Span.SequenceEqual — muito mais rápido que bit a bit
                         var expected = new byte[8192];
                         int erroNoBloco = 0;

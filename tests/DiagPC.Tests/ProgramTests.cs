@@ -114,7 +114,6 @@ public class ProgramTests
         try
         {
             Assert.Equal(0, Run("", exe));                          // the splash downloads, applies and exits
-            Environment.SetEnvironmentVariable("TMPDIR", tmp);
             Until(() => new FileInfo(exe).Length > 10 * 1024 * 1024, 30);
             Assert.Equal("9.9.9:1", File.ReadAllText(exe + ".updver"));
             Until(() => Pids(exe + " --resume").Any(), 30);          // the updater's script starts it again
