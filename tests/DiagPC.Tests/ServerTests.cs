@@ -44,7 +44,8 @@ public class ServerTests
     [Fact]
     public async Task Drivers_backed_up_here_are_found_and_downloaded_from_the_library()
     {
-        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiagPC", "driver_backup.stamp"));
+        var stamp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiagPC", "driver_backup.stamp");
+        File.Delete(stamp);
         var log = await DriverBackup.BackupAsync("", null);
         Assert.Contains("Backup concluído:", log);
 
@@ -71,7 +72,6 @@ public class ServerTests
         }
         try
         {
-            var stamp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiagPC", "driver_backup.stamp");
             File.Delete(stamp);
             Assert.Contains("250 pacote(s) enviados", await DriverBackup.BackupAsync("", null));
             Assert.False(File.Exists(stamp));
@@ -111,9 +111,12 @@ public class ServerTests
         Send("[12/12/2026 09:00] === sessao v1.0.0.0 iniciada pid=100 ===\n[12/12/2026 09:30] saida_limpa\n" + now);
         Assert.False(File.Exists(marker));
 
+        // Killed program sessions of other tests may have sent theirs already: wait for this one.
+        int Sent() => TestHost.Server()["log"]!.AsArray().Count(e => (string)e!["evento"]! == "crash_morte_subita");
+        int before = Sent();
         Send("[12/12/2026 09:00] === sessao v1.0.0.0 iniciada pid=101 ===\n" + now);
         Assert.True(File.Exists(marker));
-        for (int i = 0; i < 50 && !TestHost.Server()["log"]!.AsArray().Any(e => (string)e!["evento"]! == "crash_morte_subita"); i++)
+        for (int i = 0; i < 50 && Sent() == before; i++)
             await Task.Delay(100);
         var sent = TestHost.Server()["log"]!.AsArray().Last(e => (string)e!["evento"]! == "crash_morte_subita")!;
         Assert.Contains("pid=101", (string)sent["detalhe"]!);
