@@ -15,7 +15,7 @@ internal sealed partial class RunContext
 {
     internal async Task RunSystemHealthAsync()
     {
-        progress.Report(5, "Sistema e SMART...");
+        runner.Report(5, "Sistema e SMART...");
         SmartChecker.Fill(r.Health);
         await pa.AnalyzeAsync();
         w.Line("Sistema: " + r.Health.OsInfo);
@@ -45,13 +45,13 @@ internal sealed partial class RunContext
         var smartGrade = smartFailed ? Grade.Critico
             : isHdd ? Grade.Alerta
             : r.Health.SmartOk.HasValue ? Grade.Otimo : Grade.Bom;
-        AddCheck("Saúde dos discos (SMART)", smartGrade,
+        RecordStep("Saúde dos discos (SMART)", smartGrade,
             smartFailed ? "SMART indica falha iminente no disco"
                 : isHdd ? $"Windows instalado em HDD mecânico ({systemVolume.Letter})"
                 : systemVolume?.MediaType == "SSD" ? $"Disco do sistema é SSD ({systemVolume.Letter}) — saudável"
                 : "Discos aparentemente saudáveis",
-            evidence: string.Join("\n", r.Health.DiskHealth),
-            remediation: smartFailed ? "Faça backup AGORA e substitua o disco — pode falhar a qualquer momento."
+            detail: string.Join("\n", r.Health.DiskHealth),
+            suggestion: smartFailed ? "Faça backup AGORA e substitua o disco — pode falhar a qualquer momento."
                 : isHdd ? "UPGRADE recomendado: trocar o HDD por um SSD é a melhoria com maior impacto (boot e programas até 10x mais rápidos)." : "");
     }
 
@@ -115,7 +115,7 @@ internal sealed partial class RunContext
         foreach (var line in perVolume)
             w.Line("  Medição ao vivo — " + line);
 
-        progress.Report(52, "winsat (avaliação oficial do Windows)...");
+        runner.Report(52, "winsat (avaliação oficial do Windows)...");
         var output = await RunProc("winsat.exe", "disk -drive " + sysDrive + " -seq -read", 120000, null);
         // Only the first speed in the output is used; a comma decimal is accepted and normalised
         // before parsing, e.g. "245,3" becomes 245.3.
@@ -134,18 +134,18 @@ internal sealed partial class RunContext
         // 600 MB/s gives Otimo, 300 Bom, 50 Alerta; no measurement at all (0) gives Bom rather
         // than a penalty.
         var grade = readSpeed > 500 ? Grade.Otimo : readSpeed > 100 ? Grade.Bom : readSpeed > 0 ? Grade.Alerta : Grade.Bom;
-        AddCheck("Benchmark de disco", grade,
+        RecordStep("Benchmark de disco", grade,
             readSpeed > 0
                 ? $"Leitura: {readSpeed:F0} MB/s" + (sysReadMbs > 0 ? $" · escrita {sysWriteMbs:F0} MB/s" : "") + (perVolume.Count > 1 ? $" ({perVolume.Count} volumes medidos)" : "")
                 : "nenhuma medição retornou velocidade — verifique logs",
-            evidence: (perVolume.Count > 0 ? "Medição por volume:\n  " + string.Join("\n  ", perVolume) + "\n\n" : "") + output,
-            remediation: grade == Grade.Alerta ? "Disco muito lento — se é HDD, troque por SSD. Se é SSD, verifique saúde SMART." : "");
+            detail: (perVolume.Count > 0 ? "Medição por volume:\n  " + string.Join("\n  ", perVolume) + "\n\n" : "") + output,
+            suggestion: grade == Grade.Alerta ? "Disco muito lento — se é HDD, troque por SSD. Se é SSD, verifique saúde SMART." : "");
     }
 
     internal async Task RunDriversAsync()
     {
         // Dispositivos/drivers
-        progress.Report(84, "Auditando drivers...");
+        runner.Report(84, "Auditando drivers...");
         var bad = await Task.Run(DriverLibraryInstaller.ProblemDevices, ct);
         foreach (var x in bad)
             w.Line("  ERRO: " + x);
@@ -167,7 +167,7 @@ internal sealed partial class RunContext
         // administrator rights.
         if (wu == null && IsAdmin())
         {
-            progress.Report(84, "Consultando Windows Update por drivers pendentes...");
+            runner.Report(84, "Consultando Windows Update por drivers pendentes...");
             pending = await DriverUpdater.SearchDriversAsync(null);
             var nonErr = pending.Where(x => !x.StartsWith("ERRO")).ToList();
             foreach (var x in nonErr.Take(10))
@@ -193,17 +193,17 @@ internal sealed partial class RunContext
         if (bad.Count > 0) drvIssues.Add($"{bad.Count} dispositivo(s) com erro");
         if (pending.Count > 0) drvIssues.Add($"{pending.Count} driver(s) pendente(s) no Windows Update");
         if (old.Count > 0) drvIssues.Add($"{old.Count} driver(s) crítico(s) antigo(s)");
-        AddCheck("Drivers", drvGrade,
+        RecordStep("Drivers", drvGrade,
             drvIssues.Count == 0 ? "Todos os drivers em ordem" : string.Join("; ", drvIssues),
-            evidence: string.Join("\n", bad.Select(x => $"ERRO: {x}").Concat(old.Select(x => $"ANTIGO: {x}")).Concat(pending.Select(x => $"PENDENTE WU: {x}"))),
-            remediation: drvGrade == Grade.Ruim ? "Vários dispositivos sem driver funcionando — instale drivers no 🔧 Correções ou pela ferramenta do fabricante."
+            detail: string.Join("\n", bad.Select(x => $"ERRO: {x}").Concat(old.Select(x => $"ANTIGO: {x}")).Concat(pending.Select(x => $"PENDENTE WU: {x}"))),
+            suggestion: drvGrade == Grade.Ruim ? "Vários dispositivos sem driver funcionando — instale drivers no 🔧 Correções ou pela ferramenta do fabricante."
                 : drvGrade == Grade.Alerta ? "Atualize os drivers com erro — use o botão Correções (Windows Update + fabricante)."
                 : drvGrade == Grade.Bom ? "Drivers disponíveis no Windows Update — atualize quando conveniente." : "");
     }
 
     internal async Task RunScreenCheckAsync()
     {
-        progress.Report(85, "Verificando resolução e escala da tela...");
+        runner.Report(85, "Verificando resolução e escala da tela...");
         var monitors = await Task.Run(DisplayAudit.Collect, ct);
         var grade = Grade.Otimo;
         var details = new List<string>();
@@ -230,10 +230,10 @@ internal sealed partial class RunContext
         // The grade depends on the wording of the messages above: only "abaixo da nativa" or
         // "suporta" raise Alerta, so rewording them changes the grade. Scale-only issues give Bom.
         grade = details.Any(p => p.Contains("abaixo da nativa") || p.Contains("suporta")) ? Grade.Alerta : (details.Count > 0 ? Grade.Bom : Grade.Otimo);
-        AddCheck("Tela e resolução", grade,
+        RecordStep("Tela e resolução", grade,
             details.Count == 0 ? $"Resolução nativa e escala adequadas ({monitors.Count} monitor(es))" : string.Join("; ", details),
-            evidence: string.Join("\n", details),
-            remediation: grade == Grade.Alerta ? "As correções do DiagPC aplicam a resolução nativa e melhor Hz automaticamente."
+            detail: string.Join("\n", details),
+            suggestion: grade == Grade.Alerta ? "As correções do DiagPC aplicam a resolução nativa e melhor Hz automaticamente."
                 : grade == Grade.Bom ? "Ajuste a escala de texto nas correções para melhor leitura." : "");
     }
 }

@@ -15,10 +15,10 @@ internal sealed partial class RunContext
         // Fragmentação por volume
         internal async Task AnalyzeFragmentationAsync()
         {
-            Report(82, "Analisando fragmentação por volume...");
+            runner.Report(82, "Analisando fragmentação por volume...");
             var fragByVolume = new Dictionary<string, double>();
             var fragDetail = new StringBuilder();
-            foreach (var v in pr.Volumes)
+            foreach (var v in pa.Volumes)
             {
                 // Only the drive letter is passed, so "C:" becomes 'C'. A Letter with nothing
                 // before the colon would throw here.
@@ -31,10 +31,10 @@ internal sealed partial class RunContext
 
             string sysLetter = System.IO.Path.GetPathRoot(SystemDir) ?? "C:";
             // The system volume is matched on the first character only, and case-sensitively.
-            var sysVol = pr.Volumes.FirstOrDefault(v => v.Letter.StartsWith(sysLetter[0]));
+            var sysVol = pa.Volumes.FirstOrDefault(v => v.Letter.StartsWith(sysLetter[0]));
             bool sysHdd = sysVol?.MediaType == "HDD";
             double sysFrag = sysVol != null && fragByVolume.TryGetValue(sysVol.Letter, out var sf) ? sf : -1;
-            bool ssdFragmented = pr.Volumes.Any(v => v.MediaType == "SSD" && fragByVolume.TryGetValue(v.Letter, out var vf) && vf >= 20);
+            bool ssdFragmented = pa.Volumes.Any(v => v.MediaType == "SSD" && fragByVolume.TryGetValue(v.Letter, out var vf) && vf >= 20);
             // Branch order matters. An unknown system value grades Bom even if an SSD is
             // fragmented. Example: system HDD at 25% gives Atencao, and at 31% gives Critico. Any
             // SSD volume at 20% or more, not only the system one, gives Atencao when the system
@@ -57,27 +57,27 @@ internal sealed partial class RunContext
                 : sysHdd ? $"HDD do sistema com {sysFrag:F0}% de fragmentação"
                 : ssdFragmented ? $"SSD fragmentado ({sysFrag:F0}%) — manutenção automática suspeita de inativa"
                 : $"Discos ok (sistema: {sysFrag:F0}%)";
-            AddStep("Fragmentação de disco", fragGrade, summary, fragDetail.ToString(), suggestion);
+            RecordStep("Fragmentação de disco", fragGrade, summary, fragDetail.ToString(), suggestion);
         }
 
         // BitLocker e placas de vídeo
         internal async Task CheckBitLockerAndGpuAsync()
         {
-            Report(85, "Verificando BitLocker e Windows Update...");
+            runner.Report(85, "Verificando BitLocker e Windows Update...");
             var bl = await WindowsTweaks.GetBitLockerStatusAsync();
             // A volume counts as active if protection is on or encryption is still running.
             blActive = bl.Where(b => b.ProtectionOn || b.EncryptionInProgress).ToList();
             if (blActive.Count == 0)
             {
                 w.Line("  BitLocker: desativado ou ausente em todos os volumes.");
-                AddStep("BitLocker", Grade.Otimo, "BitLocker desativado/ausente", "", "Nada a fazer — sem sobrecarga de criptografia de disco.");
+                RecordStep("BitLocker", Grade.Otimo, "BitLocker desativado/ausente", "", "Nada a fazer — sem sobrecarga de criptografia de disco.");
             }
             else
             {
                 foreach (var b in blActive)
                     w.Line("  BitLocker ATIVO em " + b.Volume + " " + (b.EncryptionInProgress ? "(criptografia em andamento)" : ""));
                 r.Warnings.Add("BitLocker ativo — adiciona custo de CPU em operações de disco (~2-5% em CPUs modernas, mais em CPUs antigas sem AES-NI).");
-                AddStep("BitLocker", Grade.Atencao,
+                RecordStep("BitLocker", Grade.Atencao,
                     $"Ativo em {blActive.Count} volume(s): {string.Join(", ", blActive.Select(b => b.Volume))}",
                     string.Join("\n", blActive.Select(b => b.Volume + ": proteção ativa")),
                     "Em PCs antigos, BitLocker adiciona custo perceptível em disco/CPU. Será desativado automaticamente nas correções (se elevado) — a descriptografia roda em background.");
@@ -92,17 +92,17 @@ internal sealed partial class RunContext
             // The first branch needs at least one integrated GPU alongside the dedicated one.
             if (dedicated != null && gpus.Count(g => !g.IsDedicated) > 0)
             {
-                AddStep("Placa de vídeo dedicada", Grade.Otimo, "Dedicada presente: " + dedicated.Name,
+                RecordStep("Placa de vídeo dedicada", Grade.Otimo, "Dedicada presente: " + dedicated.Name,
                     string.Join("\n", gpus.Select(g2 => g2.Name + " — " + (g2.IsDedicated ? "dedicada" : "integrada"))),
                     "Preferência global para GPU dedicada será aplicada nas correções.");
             }
             else if (dedicated != null)
             {
-                AddStep("Placa de vídeo dedicada", Grade.Otimo, "GPU dedicada: " + dedicated.Name + " (sem iGPU — já é a única)", "", "");
+                RecordStep("Placa de vídeo dedicada", Grade.Otimo, "GPU dedicada: " + dedicated.Name + " (sem iGPU — já é a única)", "", "");
             }
             else
             {
-                AddStep("Placa de vídeo dedicada", Grade.Bom, "Somente GPU integrada",
+                RecordStep("Placa de vídeo dedicada", Grade.Bom, "Somente GPU integrada",
                     string.Join("\n", gpus.Select(g2 => g2.Name)),
                     "Se o uso inclui jogos/edição, uma GPU dedicada — o upgrade de maior impacto gráfico.");
             }
@@ -111,10 +111,10 @@ internal sealed partial class RunContext
         // Correções automáticas
         internal async Task ApplyCorrectionsAsync()
         {
-            Report(90, "Aplicando correções...");
+            runner.Report(90, "Aplicando correções...");
             // Without elevation this returns before the resume refresh and before any fix, and
             // still records a step.
-            if (!r.Health.IsElevated) { w.Line("  PULADO: execute como Administrador para aplicar correções automáticas."); AddStep("Correções automáticas", Grade.Bom, "Puladas — app sem elevação", "", "Reinicie como Administrador e rode as correções."); return; }
+            if (!r.Health.IsElevated) { w.Line("  PULADO: execute como Administrador para aplicar correções automáticas."); RecordStep("Correções automáticas", Grade.Bom, "Puladas — app sem elevação", "", "Reinicie como Administrador e rode as correções."); return; }
             // When resuming, the BitLocker and GPU checks were skipped, so blActive and hasDgpu
             // are read again here. Otherwise the fixes would see an empty list and no dedicated
             // GPU.
@@ -123,8 +123,8 @@ internal sealed partial class RunContext
             // The hottest current reading is passed to the fixes (their tempAtual), with -1 when no
             // sensor reported anything.
             double tpickFix = tsFix.Count>0? tsFix.Max(t=>t.Celsius) : -1;
-            var (fixLog, applied) = await runner.ApplyFixesAsync(defrag, r, pr.Volumes, blActive, hasDgpu, tpickFix, ct, m=>w.Line(m));
-            AddStep("Correções automáticas", Grade.Bom,
+            var (fixLog, applied) = await runner.ApplyFixesAsync(defrag, r, pa.Volumes, blActive, hasDgpu, tpickFix, ct, m=>w.Line(m));
+            RecordStep("Correções automáticas", Grade.Bom,
                 applied.Count > 0 ? string.Join("; ", applied) : "Nenhuma correção necessária",
                 fixLog, "Reinicie o PC para concluir eventuais reparos pendentes.");
         }
@@ -132,11 +132,11 @@ internal sealed partial class RunContext
         // Comparativo com outras máquinas testadas
         internal async Task CompareMachinesAsync()
         {
-            Report(97, "Comparando com outras máquinas testadas...");
+            runner.Report(97, "Comparando com outras máquinas testadas...");
             var mach = MachineSpecs.Collect();
             mach.Os = r.Health.OsInfo;
             string sysRoot = System.IO.Path.GetPathRoot(SystemDir) ?? "C:";
-            mach.DiscoTipo = pr.Volumes.FirstOrDefault(v => v.Letter.StartsWith(sysRoot[0]))?.MediaType ?? "";
+            mach.DiscoTipo = pa.Volumes.FirstOrDefault(v => v.Letter.StartsWith(sysRoot[0]))?.MediaType ?? "";
             mach.DiscoMbs = benchDiskMbs;
             mach.BootSeg = benchBootSeg;
             var temps = monitor.ReadConsolidated();
@@ -152,7 +152,7 @@ internal sealed partial class RunContext
 
             if (cmp == null)
             {
-                AddStep("Comparativo de máquinas", Grade.Bom, "Benchmark registrado localmente — comparação online indisponível", $"{mach.Cpu} | {mach.RamGb:F0} GB | {mach.DiscoTipo} | {mach.Gpu}", "");
+                RecordStep("Comparativo de máquinas", Grade.Bom, "Benchmark registrado localmente — comparação online indisponível", $"{mach.Cpu} | {mach.RamGb:F0} GB | {mach.DiscoTipo} | {mach.Gpu}", "");
                 return;
             }
 
@@ -180,7 +180,7 @@ internal sealed partial class RunContext
             Aval("temp_max", "Temperatura de pico", $"{mach.TempMax:F0}°C");
             if (nPct == 0)
             {
-                AddStep("Comparativo de máquinas", Grade.Bom, $"Benchmark salvo — base com {total} máquina(s)", string.Join("\n", det), "");
+                RecordStep("Comparativo de máquinas", Grade.Bom, $"Benchmark salvo — base com {total} máquina(s)", string.Join("\n", det), "");
             }
             else
             {
@@ -190,7 +190,7 @@ internal sealed partial class RunContext
                 int avgPct = (int)Math.Round(somaPct / nPct);
                 // With fewer than 5 machines in the base, the grade stays Bom whatever the
                 // average.
-                AddStep("Comparativo de máquinas",
+                RecordStep("Comparativo de máquinas",
                     total < 5 ? Grade.Bom : avgPct >= 70 ? Grade.Otimo : avgPct >= 40 ? Grade.Bom : Grade.Atencao,
                     total < 5 ? $"Benchmark registrado — base pequena ({total} máquinas)" : $"Posição média: melhor que {avgPct}% das {total} máquinas testadas",
                     string.Join("\n", det),

@@ -48,7 +48,7 @@ public partial class FullDiagnosticRunner
             this.runner.LiveLine?.Invoke(obj: l);
         }
 
-        internal void RecordStep(string name, Grade g, string summary, string detail, string suggestion)
+        internal void RecordStep(string name, Grade g, string summary, string detail, string suggestion = "")
         {
             // Duration is the time since the clock was last restarted, normally the previous
             // RecordStep. The restart here starts timing the next step.

@@ -11,7 +11,7 @@ internal sealed partial class RunContext
     internal async Task RunCpuStressAsync()
     {
         // CPU stress: só roda com sensor térmico ativo.
-        progress.Report(55, "Estressando CPU — se o PC travar aqui, a etapa fica registrada no relatório...");
+        runner.Report(55, "Estressando CPU — se o PC travar aqui, a etapa fica registrada no relatório...");
         // Any exception while reading sensors counts as having no sensors. The CPU is then never
         // stressed and the step is graded Alerta.
         bool sensoresConsolidados;
@@ -47,7 +47,7 @@ internal sealed partial class RunContext
                 }
                 // The peak is printed with default double formatting here, unlike the F0 used in
                 // the report.
-                progress.Report(55, $"CPU sob estresse — pico térmico: {(peakC > 0 ? peakC + "°C" : "sem sensor")}");
+                runner.Report(55, $"CPU sob estresse — pico térmico: {(peakC > 0 ? peakC + "°C" : "sem sensor")}");
                 await Task.Delay(3000);
             }
             var cpuStress = await stressTask;
@@ -100,20 +100,20 @@ internal sealed partial class RunContext
                 w.Line("      Reversível automaticamente na correção quando a temperatura normalizar");
             }
 
-            AddResult("Estresse de CPU", cpuGrade, cpuSum, cpuStress + (peakC > 0 ? $"\nPico térmico: {peakC:F0} °C" : ""), cpuAction);
+            RecordStep("Estresse de CPU", cpuGrade, cpuSum, cpuStress + (peakC > 0 ? $"\nPico térmico: {peakC:F0} °C" : ""), cpuAction);
         }
         catch (Exception ex)
         {
             // Any exception in the stress block ends up here and is graded Ruim. This includes
             // cancellation of the outer token.
-            AddResult("Estresse de CPU", Grade.Ruim, "Falha ao executar estresse", ex.Message, "Verifique se o processo não foi bloqueado pelo antivírus.");
+            RecordStep("Estresse de CPU", Grade.Ruim, "Falha ao executar estresse", ex.Message, "Verifique se o processo não foi bloqueado pelo antivírus.");
         }
         else
         {
             w.Line("  Estresse de CPU NAO executado — nenhum sensor térmico acessível.");
             w.Line("  Sem medir temperatura o teste é risco cego: máquina com cooler falho");
             w.Line("  torraria sem proteção. Instale o PawnIO/sensores ou use o teste de RAM.");
-            AddResult("Estresse de CPU", Grade.Alerta,
+            RecordStep("Estresse de CPU", Grade.Alerta,
                 "Não executado — sem sensores térmicos",
                 "Nenhuma leitura de temperatura disponível nesta máquina.",
                 "Stress sem monitoramento térmico é risco cego. Verifique por que os sensores não respondem (driver PawnIO, placa-mãe genérica) — isso por si só já é um achado do diagnóstico.");
@@ -123,7 +123,7 @@ internal sealed partial class RunContext
     internal async Task RunGpuStressAsync()
     {
         // ============ GPU STRESS — Direct3D 11 com telemetria ============
-        progress.Report(63, "Estressando GPU — travamentos aqui indicam placa de vídeo/driver/VRM...");
+        runner.Report(63, "Estressando GPU — travamentos aqui indicam placa de vídeo/driver/VRM...");
         // GPU stress — pedido do usuário: NUNCA roda sem monitoramento
         // térmico (máquina com cooler falho trabalharia sem proteção).
         bool gpuSensorBloqueado = TemperatureMonitor.GpuSensorBlocked;
@@ -132,7 +132,7 @@ internal sealed partial class RunContext
         {
             w.Line("  Estresse de GPU NÃO executado — probe térmico bloqueado nesta máquina.");
             w.Line("  Stress sem monitoramento térmico é risco cego (pedido do usuário).");
-            AddResult("Estresse de GPU", Grade.Alerta,
+            RecordStep("Estresse de GPU", Grade.Alerta,
                 "Não executado — sem monitoramento térmico",
                 "Probe de sensores da GPU bloqueado (já causou tela azul nesta máquina).",
                 "O bloqueio do probe por BSOD anterior já aponta driver de vídeo instável — reinstale do zero (DDU + fabricante). Stress de GPU exige monitoramento térmico funcional.");
@@ -147,7 +147,7 @@ internal sealed partial class RunContext
             {
                 w.Line("  Estresse de GPU NÃO executado — nenhum sensor térmico acessível.");
                 w.Line("  Stress sem monitoramento é risco cego: GPU com cooler falho torraria sem proteção.");
-                AddResult("Estresse de GPU", Grade.Alerta, "Não executado — sem sensores térmicos",
+                RecordStep("Estresse de GPU", Grade.Alerta, "Não executado — sem sensores térmicos",
                     "Nenhuma leitura de temperatura disponível nesta máquina.",
                     "Stress sem monitoramento térmico é risco cego. Verifique os sensores (driver PawnIO) — isso por si só já é um achado do diagnóstico.");
             }
@@ -169,7 +169,7 @@ internal sealed partial class RunContext
                     return gpuPeakProbe > 0 ? gpuPeakProbe : null;
                 }
                 // Probe durante o STRESS (45s): mostra pico real em tempo real.
-                Action<string> gpuProgress = s => progress.Report(63, s);
+                Action<string> gpuProgress = s => runner.Report(63, s);
                 stress.Progress += gpuProgress;
                 GpuStressResult gr = await stress.StressGpuVramAsync(45, gpuSensorBloqueado ? null : BumpDuring, ctsGpu.Token);
                 stress.Progress -= gpuProgress;   // o teste de RAM reporta na própria faixa (70)
@@ -218,7 +218,7 @@ internal sealed partial class RunContext
                         if (gg == Grade.Bom) gg = Grade.Alerta;
                         ga = (ga == "" ? "" : ga + " ") + "ATENÇÃO: esta máquina já travou (tela azul dxgkrnl.sys) ao ler sensores da GPU — sintoma clássico de driver de vídeo instável/corrompido. Reinstale o driver do zero (DDU + driver do fabricante). Se persistir, teste a GPU em bancada.";
                     }
-                    AddResult("Estresse de GPU", gg, gs, string.Join("\n", gr.SpecLines), ga);
+                    RecordStep("Estresse de GPU", gg, gs, string.Join("\n", gr.SpecLines), ga);
                 }
                 else
                 {
@@ -235,7 +235,7 @@ internal sealed partial class RunContext
                     var gpuStress = await gpuTask;
                     w.Line("  " + gpuStress.Replace("\n", "\n  "));
                     Grade gg = peakWinSat >= 95 ? Grade.Critico : peakWinSat >= 85 ? Grade.Alerta : Grade.Bom;
-                    AddResult("Estresse de GPU", gg,
+                    RecordStep("Estresse de GPU", gg,
                         peakWinSat > 0 ? $"Benchmark concluído; pico {peakWinSat:F0} °C (sem teste de VRAM)" : "Benchmark concluído (sem teste de VRAM)",
                         gpuStress,
                         peakWinSat >= 95
@@ -245,7 +245,7 @@ internal sealed partial class RunContext
             }
             catch (Exception ex)
             {
-                AddResult("Estresse de GPU", Grade.Alerta, "Não executado", ex.Message, "Falha inesperada no teste de GPU — reporte ao suporte BRAVOFEN.");
+                RecordStep("Estresse de GPU", Grade.Alerta, "Não executado", ex.Message, "Falha inesperada no teste de GPU — reporte ao suporte BRAVOFEN.");
             }
         }
     }
@@ -253,9 +253,9 @@ internal sealed partial class RunContext
     internal async Task RunRamTestAsync()
     {
         // MEM TEST
-        progress.Report(70, "Testando RAM...");
+        runner.Report(70, "Testando RAM...");
         // Progress text from the stress routine is forwarded at the RAM step's 70% mark.
-        stress.Progress += s => progress.Report(70, s);
+        stress.Progress += s => runner.Report(70, s);
         string memTest;
         try
         {
@@ -272,7 +272,7 @@ internal sealed partial class RunContext
         // failure.
         bool memErrors = memTest.Contains("PROBLEMA DETECTADO");
         bool memalloc = memTest.Contains("Não foi possível alocar");
-        AddResult("Memória RAM",
+        RecordStep("Memória RAM",
             memErrors ? Grade.Critico : (memalloc ? Grade.Alerta : Grade.Bom),
             memErrors ? "Corrupção de dados detectada na RAM" : (memalloc ? "Pouca memória livre para testar" : "Teste de padrões passou sem erros"),
             memTest,
@@ -284,7 +284,7 @@ internal sealed partial class RunContext
     internal async Task RunPeripheralsAsync()
     {
         // ============ PERIPHERALS ============
-        progress.Report(84, "Detectando periféricos...");
+        runner.Report(84, "Detectando periféricos...");
         // Detection runs on the thread pool. The token only prevents the start and does not
         // interrupt a detection already running.
         var peripherals = await Task.Run(() => PeripheralChecker.DetectAll(), ct);
@@ -294,7 +294,7 @@ internal sealed partial class RunContext
 
         int errCount = peripherals.Count(p => p.HasError);
         // 0 errors gives Bom, 1 or 2 give Alerta, and 3 or more give Ruim.
-        AddResult("Periféricos",
+        RecordStep("Periféricos",
             errCount > 2 ? Grade.Ruim : (errCount > 0 ? Grade.Alerta : Grade.Bom),
             errCount == 0 ? "Todos os periféricos detectados sem erro" : $"{errCount} periférico(s)/dispositivo(s) com erro de driver",
             string.Join("\n", peripherals.Select(p => $"{p.Category}: {p.Name} — {p.Status}")),

@@ -12,7 +12,7 @@ internal sealed partial class RunContext
         // ---- Event Viewer ----
         internal async Task ScanEventsAsync()
         {
-            Report(15, "Lendo Event Viewer...");
+            runner.Report(15, "Lendo Event Viewer...");
             r.Events = await Task.Run(() => new EventLogAnalyzer(90).Scan(), ct);
 
             int whea = r.Events.Count(e => e.Category == "Erro de hardware (WHEA)");
@@ -37,7 +37,7 @@ internal sealed partial class RunContext
                 : eg is Grade.Alerta ? $"{disk} erros de disco, {power} desligamentos abruptos"
                 : r.Events.Count > 0 ? $"{r.Events.Count} evento(s) sem gravidade"
                 : "Nenhum evento crítico nos últimos 90 dias";
-            Check("Histórico de falhas (Event Viewer)", eg, ed,
+            RecordStep("Histórico de falhas (Event Viewer)", eg, ed,
                 string.Join("\n", r.Events.Take(15).Select(e => $"{e.Timestamp:dd/MM HH:mm} | {e.Category} | {e.Summary}")),
                 eg >= Grade.Ruim
                     ? "Hardware reportando erros — veja as causas prováveis e considere teste de hardware em bancada."
@@ -47,7 +47,7 @@ internal sealed partial class RunContext
         // ---- Temperatura ----
         internal async Task ReadTemperaturesAsync()
         {
-            Report(32, "Lendo sensores de temperatura...");
+            runner.Report(32, "Lendo sensores de temperatura...");
             monitor.Initialize();
             if (monitor.Status != "Sensores de hardware ativos") w.Line($"  {monitor.Status}");
             var temps = monitor.ReadConsolidated();
@@ -76,7 +76,7 @@ internal sealed partial class RunContext
                 w.Line("  Sensores inacessíveis (execute como Administrador para leitura completa).");
                 // No reading is graded Bom, which keeps unreadable sensors from raising the
                 // overall grade to a warning.
-                Check("Temperatura", Grade.Bom, "Sensores inacessíveis sem elevação",
+                RecordStep("Temperatura", Grade.Bom, "Sensores inacessíveis sem elevação",
                     "Sem leitura de temperatura.",
                     "Execute como Administrador para monitorar CPU/GPU/disco.");
             }
@@ -91,7 +91,7 @@ internal sealed partial class RunContext
                 // Alerta, and 70–84 °C gives Bom.
                 Grade tg = max >= 95 ? Grade.Critico : max >= 85 ? Grade.Alerta : max >= 70 ? Grade.Bom : Grade.Otimo;
                 var primary = temps.First();
-                Check("Temperatura", tg, $"Máxima atual: {primary.Component} a {primary.Celsius:F0} °C",
+                RecordStep("Temperatura", tg, $"Máxima atual: {primary.Component} a {primary.Celsius:F0} °C",
                     string.Join("\n", temps.Select(t => $"{t.Component}: {t.Celsius:F0} °C")),
                     tg is Grade.Critico
                         ? "Superaquecimento severo — desligue e verifique cooler/pasta térmica/ventilação."
@@ -102,7 +102,7 @@ internal sealed partial class RunContext
         // ---- Performance ----
         internal async Task AnalyzePerformanceAsync()
         {
-            Report(42, "Analisando desempenho...");
+            runner.Report(42, "Analisando desempenho...");
             r.SlowdownFindings = await Task.Run(() => new PerformanceAnalyzer().AnalyzeAsync(), ct);
             foreach (var f in r.SlowdownFindings) w.Line($"  [{f.Severity}] {f.Title} — {f.Detail}");
             // ALTA maps to Ruim and MÉDIA to Alerta. BAIXA findings still appear in the evidence
@@ -110,7 +110,7 @@ internal sealed partial class RunContext
             Grade pg = r.SlowdownFindings.Any(f => f.Severity == "ALTA") ? Grade.Ruim
                      : r.SlowdownFindings.Any(f => f.Severity == "MÉDIA") ? Grade.Alerta : Grade.Otimo;
             var probs = r.SlowdownFindings.Where(f => f.Severity != "BAIXA").ToList();
-            Check("Desempenho do sistema", pg,
+            RecordStep("Desempenho do sistema", pg,
                 probs.Count == 0 ? "Sem gargalos detectados" : $"{probs.Count} gargalo(s): {string.Join("; ", probs.Select(f => f.Title))}",
                 string.Join("\n", r.SlowdownFindings.Select(f => $"[{f.Severity}] {f.Title} — {f.Detail}")),
                 string.Join(" ", probs.Select(f => f.Recommendation)));
@@ -119,20 +119,20 @@ internal sealed partial class RunContext
         // ---- Boot + Startup ----
         internal async Task AnalyzeStartupAsync()
         {
-            if (!RunProbeAttempt("Tempo de boot"))
+            if (!IsStepDone("Tempo de boot"))
             {
-                Report(45, "Analisando inicialização...");
+                runner.Report(45, "Analisando inicialização...");
                 var (bootGrade, bootDetail, bootEvidence, bootSeg) = await Task.Run(MeasureBootTime, ct);
                 // Only a positive measurement overwrites the value, so 0 still means the boot time
                 // is unknown.
                 if (bootSeg > 0) benchBootSeg = bootSeg;
                 w.Line($"  {bootDetail}");
                 if (!string.IsNullOrEmpty(bootEvidence)) w.Line($"  {bootEvidence.Replace("\n", "\n  ")}");
-                Check("Tempo de boot", bootGrade, bootDetail, bootEvidence,
+                RecordStep("Tempo de boot", bootGrade, bootDetail, bootEvidence,
                     bootGrade >= Grade.Alerta ? "Boot lento — revise programas na inicialização e considere SSD." : "");
             }
 
-            if (!RunProbeAttempt("Programas de inicialização"))
+            if (!IsStepDone("Programas de inicialização"))
             {
                 var (startupCount, startupItems) = await Task.Run(CountStartupItems, ct);
                 w.Line($"  Programas na inicialização: {startupCount}");
@@ -140,7 +140,7 @@ internal sealed partial class RunContext
                 // Only the first 8 items are listed. With 12 items this prints "+4 outros".
                 if (startupCount > 8) w.Line($"    ... +{startupCount - 8} outros");
                 // More than 15 items is Ruim and 11–15 is Alerta. For example, 12 gives Alerta.
-                Check("Programas de inicialização",
+                RecordStep("Programas de inicialização",
                     startupCount > 15 ? Grade.Ruim : startupCount > 10 ? Grade.Alerta : Grade.Otimo,
                     startupCount > 15 ? $"{startupCount} programas carregando no boot — excesso" : startupCount > 10 ? $"{startupCount} programas na inicialização" : $"{startupCount} itens — normal",
                     string.Join("\n", startupItems),
@@ -151,20 +151,20 @@ internal sealed partial class RunContext
         // ---- Network ----
         internal async Task CheckNetworkAsync()
         {
-            Report(50, "Testando rede...");
+            runner.Report(50, "Testando rede...");
             var (ng, nd, ndetails) = await Task.Run(() => NetworkCheck.RunAsync(), ct);
             foreach (var d in ndetails) w.Line($"  {d}");
-            Check("Rede", ng, nd, string.Join("\n", ndetails),
+            RecordStep("Rede", ng, nd, string.Join("\n", ndetails),
                 ng >= Grade.Alerta ? "Problemas de rede explicam lentidão e instabilidade — teste cabo/WiFi/roteador." : "");
         }
 
         // ---- Consumers + Software ----
         internal async Task CheckConsumersAndSoftwareAsync()
         {
-        progress.Report(54, "Verificando consumidores, software base e processos de IA...");
+        runner.Report(54, "Verificando consumidores, software base e processos de IA...");
         w.Line("[7/8] Consumidores de CPU, software base e processos de IA");
 
-        if (!RunProbeAttempt("Consumidores de CPU"))
+        if (!IsStepDone("Consumidores de CPU"))
         {
             await Task.Run(() =>
             {
@@ -179,13 +179,13 @@ internal sealed partial class RunContext
                         try { return (p.ProcessName, Cpu: p.TotalProcessorTime.TotalSeconds, Ram: p.WorkingSet64 / 1048576.0); }
                         catch { return (p.ProcessName, Cpu: 0, Ram: 0); }
                     }).Where(x => x.Cpu > 1).OrderByDescending(x => x.Cpu).Take(15).ToList();
-                    emitTopConsumersToWriter(procs, w);
+                    WriteTopConsumers(procs, w);
                 }
                 catch { }
             }, ct);
         }
 
-        if (!RunProbeAttempt("Software base"))
+        if (!IsStepDone("Software base"))
         {
             var (sg, sd, sdetails) = await Task.Run(() =>
             {
@@ -216,11 +216,11 @@ internal sealed partial class RunContext
             }, ct);
 
             foreach (var d in sdetails) w.Line($"  {d}");
-            Check("Software base", sg, sd, string.Join("\n", sdetails),
+            RecordStep("Software base", sg, sd, string.Join("\n", sdetails),
                 sg >= Grade.Ruim ? "Instale .NET Desktop Windows Runtime 10, VC++ 2022 x64 e DirectX." : "");
         }
 
-        if (!RunProbeAttempt("Serviços ativos"))
+        if (!IsStepDone("Serviços ativos"))
         {
             var services = await Task.Run(() =>
             {
@@ -272,12 +272,12 @@ internal sealed partial class RunContext
             foreach (var (_, display) in services) w.Line($"  {display}");
             // This check is informational and always graded Bom, so it can never push HealthScore
             // past Bom.
-            Check("Serviços ativos", Grade.Bom, $"{services.Count} serviços auto iniciáveis",
+            RecordStep("Serviços ativos", Grade.Bom, $"{services.Count} serviços auto iniciáveis",
                 string.Join("\n", services.Select(s => s.Item2)));
         }
 
         var aiAgents = Utils.DetectRunningAIAgents();
-        if (aiAgents.Count > 0 && !RunProbeAttempt("Processos de IA"))
+        if (aiAgents.Count > 0 && !IsStepDone("Processos de IA"))
         {
             double totalCpu = aiAgents.Sum(x => x.Cpu);
             double totalRam = aiAgents.Sum(x => x.Ram);
@@ -286,16 +286,16 @@ internal sealed partial class RunContext
                 w.Line($"    {pname} | CPU: {cpu:F1}s | RAM: {ram:F0}MB");
             // CPU is cumulative processor seconds, not a percentage. Three agents at 250 s each
             // total 750 s, which is over 600, so the grade is Alerta.
-            Check("Processos de IA", totalCpu > 600 ? Grade.Alerta : Grade.Bom,
+            RecordStep("Processos de IA", totalCpu > 600 ? Grade.Alerta : Grade.Bom,
                 $"{aiAgents.Count} agente(s) IA — CPU {totalCpu:F0}s, RAM {totalRam:F0}MB",
                 string.Join("\n", aiAgents.Select(a => $"{a.Name}: {a.Cpu:F1}s / {a.Ram:F0}MB")));
         }
-        // Because of short-circuiting, RunProbeAttempt("Processos de IA") is evaluated in only one
+        // Because of short-circuiting, IsStepDone("Processos de IA") is evaluated in only one
         // of the two branches, since the count tests exclude each other.
-        if (aiAgents.Count == 0 && !RunProbeAttempt("Processos de IA"))
+        if (aiAgents.Count == 0 && !IsStepDone("Processos de IA"))
         {
             w.Line("  Nenhum agente de IA detectado.");
-            Check("Processos de IA", Grade.Bom, "Nenhum agente IA ativo",
+            RecordStep("Processos de IA", Grade.Bom, "Nenhum agente IA ativo",
                 "Nenhum processo de IA encontrado.");
         }
         }

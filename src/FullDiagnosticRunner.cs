@@ -79,7 +79,7 @@ public partial class FullDiagnosticRunner
         w.Line(persistMsg);
         Report(2, persisted ? "Persistência ativada" : "Persistência falhou — veja o relatório");
 
-        // As etapas são os métodos do RunContext (.3 a .7): fecham sobre o estado desta execução.
+        // As etapas são os métodos do RunContext: fecham sobre o estado desta execução.
         var ctx = new RunContext { r = r, w = w, resuming = resuming, ct = ct, monitor = monitor, stress = stress, stepClock = stepClock, runner = this, benchBootSeg = -1 };
         try
         {
