@@ -37,7 +37,7 @@ public partial class FullDiagnosticRunner
 
         public Action<string> progressSink;
 
-        public System.Diagnostics.Stopwatch stepClock;
+        public Stopwatch stepClock;
 
         public FullDiagnosticRunner runner;
 
@@ -45,18 +45,16 @@ public partial class FullDiagnosticRunner
 
         internal void EmitLiveLine(string l)
         {
-            this.runner.LiveLine?.Invoke(obj: l);
+            this.runner.LiveLine?.Invoke(l);
         }
 
         internal void RecordStep(string name, Grade g, string summary, string detail, string suggestion = "")
         {
             // Duration is the time since the clock was last restarted, normally the previous
             // RecordStep. The restart here starts timing the next step.
-            double totalSeconds;
-            totalSeconds = this.stepClock.Elapsed.TotalSeconds;
+            double totalSeconds = this.stepClock.Elapsed.TotalSeconds;
             this.stepClock.Restart();
-            StepResult step;
-            step = new StepResult
+            var step = new StepResult
             {
                 StepName = name,
                 Grade = g,
@@ -75,7 +73,7 @@ public partial class FullDiagnosticRunner
             // CompletedSteps. IsStepDone and RunSectionAsync check that set when resuming.
             this.w.Line("  [STEP_DONE:" + name + "]");
             this.w.CompletedSteps.Add(name);
-            this.runner.StepCompleted?.Invoke(obj: step);
+            this.runner.StepCompleted?.Invoke(step);
             // A logging failure is swallowed so it cannot turn a finished step into a failed one.
             try
             {
@@ -111,7 +109,7 @@ public partial class FullDiagnosticRunner
                 // with no step names would always be skipped.
                 if (stepNames.Length != 0)
                 {
-                    if (stepNames.All(new Func<string, bool>(w.CompletedSteps.Contains)))
+                    if (stepNames.All(this.w.CompletedSteps.Contains))
                     {
                         this.w.Step(header);
                         this.w.Line("  (mantido da sessão interrompida — já executada)");
@@ -120,18 +118,17 @@ public partial class FullDiagnosticRunner
                 }
                 // TextBeforeDash is applied to both sides, so the interrupted header and this header
                 // only need to match on the step number.
-                if (this.w.InterruptedStep != null && FullDiagnosticRunner.TextBeforeDash(this.w.InterruptedStep) == FullDiagnosticRunner.TextBeforeDash(header))
+                if (this.w.InterruptedStep != null && TextBeforeDash(this.w.InterruptedStep) == TextBeforeDash(header))
                 {
                     this.w.Step(header);
                     this.w.Line("  *** ETAPA INTERROMPIDA — o PC travou/reiniciou aqui na sessão anterior ***");
-                    string text;
                     // The step blamed is the first one not yet completed; failing that, the first
                     // listed; failing that, the header itself.
-                    text = stepNames.FirstOrDefault((string n) => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                    string stepName = stepNames.FirstOrDefault(n => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
                     // Only the first 80 characters of the last line are sent to the log; the full
                     // line stays in the step detail.
-                    DiagPcApi.LogClient("etapa_travada", text + ((this.w.LastLineBeforeResume != null) ? " | ultima=" + this.w.LastLineBeforeResume.Substring(0, Math.Min(80, this.w.LastLineBeforeResume.Length)) : ""));
-                    this.RecordStep(text, Grade.Critico, "Interrompida por travamento — principal suspeita", "O diagnóstico anterior parou exatamente nesta etapa." + ((this.w.LastLineBeforeResume != null) ? ("\nÚltima linha antes de travar: " + this.w.LastLineBeforeResume) : ""), "O componente testado aqui é o principal suspeito do travamento. Repita supervisionado ou teste o componente em bancada.");
+                    DiagPcApi.LogClient("etapa_travada", stepName + ((this.w.LastLineBeforeResume != null) ? " | ultima=" + this.w.LastLineBeforeResume.Substring(0, Math.Min(80, this.w.LastLineBeforeResume.Length)) : ""));
+                    this.RecordStep(stepName, Grade.Critico, "Interrompida por travamento — principal suspeita", "O diagnóstico anterior parou exatamente nesta etapa." + ((this.w.LastLineBeforeResume != null) ? ("\nÚltima linha antes de travar: " + this.w.LastLineBeforeResume) : ""), "O componente testado aqui é o principal suspeito do travamento. Repita supervisionado ou teste o componente em bancada.");
                     // Returning here means the body that hung is never re-run, so a repeatable
                     // freeze cannot stop the resumed session at the same point.
                     return;
@@ -146,11 +143,10 @@ public partial class FullDiagnosticRunner
             }
             catch (TimeoutException)
             {
-                string text2;
-                text2 = stepNames.FirstOrDefault((string n) => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
-                DiagPcApi.LogClient("etapa_timeout", text2);
+                string stepName = stepNames.FirstOrDefault(n => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                DiagPcApi.LogClient("etapa_timeout", stepName);
                 this.w.Line("  *** ETAPA EXCEDEU 10 MINUTOS — provável hardware/driver travando ***");
-                this.RecordStep(text2, Grade.Critico, "Etapa travou (sem resposta em 10 min) — suspeita forte", "A etapa não respondeu e foi abandonada; o diagnóstico continuou.", "O componente testado nesta etapa é suspeito de travamento real — repita supervisionado.");
+                this.RecordStep(stepName, Grade.Critico, "Etapa travou (sem resposta em 10 min) — suspeita forte", "A etapa não respondeu e foi abandonada; o diagnóstico continuou.", "O componente testado nesta etapa é suspeito de travamento real — repita supervisionado.");
             }
             catch (OperationCanceledException)
             {
@@ -161,12 +157,11 @@ public partial class FullDiagnosticRunner
             catch (Exception ex)
             {
                 this.w.Line("  [FALHA NA ETAPA: " + ex.Message + "]");
-                string text3;
-                text3 = stepNames.FirstOrDefault((string n) => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
-                DiagPcApi.LogClient("etapa_falha", text3 + ": " + ex.Message);
+                string stepName = stepNames.FirstOrDefault(n => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                DiagPcApi.LogClient("etapa_falha", stepName + ": " + ex.Message);
                 // A collection error is recorded as Bom, so it does not lower the verdict the way
                 // a hardware finding would.
-                this.RecordStep(text3, Grade.Bom, "Etapa não executada — erro na coleta", ex.Message, "O diagnóstico continuou nas demais etapas; refaça esta se precisar do resultado.");
+                this.RecordStep(stepName, Grade.Bom, "Etapa não executada — erro na coleta", ex.Message, "O diagnóstico continuou nas demais etapas; refaça esta se precisar do resultado.");
             }
         }
 
@@ -182,16 +177,16 @@ public partial class FullDiagnosticRunner
             {
                 DumpInfo dump = MinidumpParser.Parse(dumpPath);
                 this.r.Dumps.Add(dump);
-                string value;
+                string line;
                 if (!dump.Parsed)
                 {
-                    value = $"  {Path.GetFileName(dumpPath)} | {dump.Timestamp:dd/MM/yyyy HH:mm} | {dump.ParseError}";
+                    line = $"  {Path.GetFileName(dumpPath)} | {dump.Timestamp:dd/MM/yyyy HH:mm} | {dump.ParseError}";
                 }
                 else
                 {
-                    value = $"  {Path.GetFileName(dumpPath)} | {dump.Timestamp:dd/MM/yyyy HH:mm} | {dump.BugCheckHex} {BugCheckNames.Get(dump.BugCheckCode)} | causador: {dump.FaultingModule ?? "núcleo/indeterminado"}";
+                    line = $"  {Path.GetFileName(dumpPath)} | {dump.Timestamp:dd/MM/yyyy HH:mm} | {dump.BugCheckHex} {BugCheckNames.Get(dump.BugCheckCode)} | causador: {dump.FaultingModule ?? "núcleo/indeterminado"}";
                 }
-                this.w.Line(value);
+                this.w.Line(line);
             }
             if (this.r.Dumps.Count == 0)
             {
@@ -199,8 +194,8 @@ public partial class FullDiagnosticRunner
             }
             // Only parsed dumps count toward the grade. Unparsed ones are listed above but ignored
             // here.
-            int total = this.r.Dumps.Count((DumpInfo d) => d.Parsed);
-            int recent = this.r.Dumps.Count((DumpInfo d) => d.Parsed && d.Timestamp > DateTime.Now.AddDays(-30.0));
+            int total = this.r.Dumps.Count(d => d.Parsed);
+            int recent = this.r.Dumps.Count(d => d.Parsed && d.Timestamp > DateTime.Now.AddDays(-30.0));
             // For example, 0 parsed gives Bom. Three or more in the last 30 days gives Critico,
             // and 1–2 recent gives Ruim. With none recent, 1–2 in total gives Alerta and 3 or more
             // gives Ruim.
@@ -208,10 +203,10 @@ public partial class FullDiagnosticRunner
             // Kernel-core faults are excluded, so only identifiable modules are named, most
             // frequent first, for example "x.sys (2x)".
             List<string> culprits = this.r.Dumps
-                .Where((DumpInfo d) => d.FaultingModule != null && !d.FaultInKernelCore)
-                .GroupBy((DumpInfo d) => d.FaultingModule)
-                .OrderByDescending((IGrouping<string, DumpInfo> g) => g.Count())
-                .Select((IGrouping<string, DumpInfo> g) => $"{g.Key} ({g.Count()}x)")
+                .Where(d => d.FaultingModule != null && !d.FaultInKernelCore)
+                .GroupBy(d => d.FaultingModule)
+                .OrderByDescending(g => g.Count())
+                .Select(g => $"{g.Key} ({g.Count()}x)")
                 .ToList();
             string summary;
             if (total != 0)
@@ -222,7 +217,7 @@ public partial class FullDiagnosticRunner
             {
                 summary = "Nenhuma tela azul registrada";
             }
-            string detail = string.Join("\n", this.r.Dumps.Select((DumpInfo d) => $"{d.Timestamp:dd/MM/yyyy} | {d.BugCheckHex} {BugCheckNames.Get(d.BugCheckCode)} | {d.FaultingModule ?? "?"}"));
+            string detail = string.Join("\n", this.r.Dumps.Select(d => $"{d.Timestamp:dd/MM/yyyy} | {d.BugCheckHex} {BugCheckNames.Get(d.BugCheckCode)} | {d.FaultingModule ?? "?"}"));
             string suggestion = (culprits.Count > 0) ? ("Atualize ou reinstale o(s) driver(s): " + string.Join(", ", culprits) + ".") : ((total > 0) ? "Causa indeterminada pelo cabeçalho — veja o veredicto final e considere análise com WinDbg." : "");
             this.RecordStep("Telas azuis (BSOD)", grade, summary, detail, suggestion);
         }
@@ -234,7 +229,7 @@ public partial class FullDiagnosticRunner
             this.w.Line("  " + slotSummary.Replace("\n", "\n  "));
             // Speeds differ when more than one distinct SpeedMhz appears. With zero slots this is
             // false, and the grade is Regular.
-            bool mixedSpeeds = slots.Select((RamSlot s) => s.SpeedMhz).Distinct().Count() > 1;
+            bool mixedSpeeds = slots.Select(s => s.SpeedMhz).Distinct().Count() > 1;
             Grade grade = slots.Count == 0 ? Grade.Regular : (mixedSpeeds ? Grade.Alerta : Grade.Bom);
             string headline;
             if (slots.Count == 0)
@@ -249,7 +244,7 @@ public partial class FullDiagnosticRunner
             {
                 // Because all speeds are equal here, the first slot's speed stands for all of
                 // them.
-                headline = $"{slots.Count} pente(s) {slots.Sum((RamSlot s) => s.CapacityGb):F0} GB @ {slots.First().SpeedMhz} MHz";
+                headline = $"{slots.Count} pente(s) {slots.Sum(s => s.CapacityGb):F0} GB @ {slots.First().SpeedMhz} MHz";
             }
             // The upgrade hint appears only for exactly one module under 8 GB.
             this.RecordStep("Pentes de RAM", grade, headline, slotSummary, (slots.Count == 1 && slots[0].CapacityGb < 8.0) ? "Upgrade de RAM recomendado — 8 GB é o mínimo para Windows 10/11." : "");
