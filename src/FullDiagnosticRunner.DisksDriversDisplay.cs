@@ -116,7 +116,7 @@ internal sealed partial class RunContext
             w.Line("  Medição ao vivo — " + line);
 
         runner.Report(52, "winsat (avaliação oficial do Windows)...");
-        var output = await RunProc("winsat.exe", "disk -drive " + sysDrive + " -seq -read", 120000, null);
+        var output = await RunProc("winsat.exe", "disk -drive " + sysDrive + " -seq -read", 120000);
         // Only the first speed in the output is used; a comma decimal is accepted and normalised
         // before parsing, e.g. "245,3" becomes 245.3.
         var match = Regex.Match(output, @"(\d+[\.,]\d+)\s*MB/s");

@@ -93,7 +93,7 @@ internal sealed partial class RunContext
             if (dedicated != null && gpus.Count(g => !g.IsDedicated) > 0)
             {
                 RecordStep("Placa de vídeo dedicada", Grade.Otimo, "Dedicada presente: " + dedicated.Name,
-                    string.Join("\n", gpus.Select(g2 => g2.Name + " — " + (g2.IsDedicated ? "dedicada" : "integrada"))),
+                    string.Join("\n", gpus.Select(g => g.Name + " — " + (g.IsDedicated ? "dedicada" : "integrada"))),
                     "Preferência global para GPU dedicada será aplicada nas correções.");
             }
             else if (dedicated != null)
@@ -103,7 +103,7 @@ internal sealed partial class RunContext
             else
             {
                 RecordStep("Placa de vídeo dedicada", Grade.Bom, "Somente GPU integrada",
-                    string.Join("\n", gpus.Select(g2 => g2.Name)),
+                    string.Join("\n", gpus.Select(g => g.Name)),
                     "Se o uso inclui jogos/edição, uma GPU dedicada — o upgrade de maior impacto gráfico.");
             }
         }
@@ -118,12 +118,12 @@ internal sealed partial class RunContext
             // When resuming, the BitLocker and GPU checks were skipped, so blActive and hasDgpu
             // are read again here. Otherwise the fixes would see an empty list and no dedicated
             // GPU.
-            if (resuming) { var bl0 = await WindowsTweaks.GetBitLockerStatusAsync(); blActive = bl0.Where(b => b.ProtectionOn || b.EncryptionInProgress).ToList(); hasDgpu = WindowsTweaks.DetectGpus().Any(g => g.IsDedicated); }
-            var tsFix = monitor.ReadConsolidated();
+            if (resuming) { blActive = (await WindowsTweaks.GetBitLockerStatusAsync()).Where(b => b.ProtectionOn || b.EncryptionInProgress).ToList(); hasDgpu = WindowsTweaks.DetectGpus().Any(g => g.IsDedicated); }
+            var temps = monitor.ReadConsolidated();
             // The hottest current reading is passed to the fixes (their tempAtual), with -1 when no
             // sensor reported anything.
-            double tpickFix = tsFix.Count>0? tsFix.Max(t=>t.Celsius) : -1;
-            var (fixLog, applied) = await runner.ApplyFixesAsync(defrag, r, pa.Volumes, blActive, hasDgpu, tpickFix, ct, m=>w.Line(m));
+            double tmax = temps.Count>0? temps.Max(t=>t.Celsius) : -1;
+            var (fixLog, applied) = await runner.ApplyFixesAsync(defrag, r, pa.Volumes, blActive, hasDgpu, tmax, ct, m=>w.Line(m));
             RecordStep("Correções automáticas", Grade.Bom,
                 applied.Count > 0 ? string.Join("; ", applied) : "Nenhuma correção necessária",
                 fixLog, "Reinicie o PC para concluir eventuais reparos pendentes.");
@@ -158,14 +158,14 @@ internal sealed partial class RunContext
 
             // A missing total counts as 0, which keeps the grade at Bom below.
             int total = cmp["total"]?.GetValue<int>() ?? 0;
-            var cobj = cmp["comp"] as System.Text.Json.Nodes.JsonObject;
+            var comp = cmp["comp"] as System.Text.Json.Nodes.JsonObject;
             w.Line($"  Base de comparação: {total} máquina(s) testadas");
             var det = new List<string> { $"CPU: {mach.Cpu}", $"RAM: {mach.RamGb:F0} GB", $"GPU: {mach.Gpu}", $"Disco: {mach.DiscoTipo}", $"SO: {mach.Os}" };
             // piorPct starts above 100, so the first valid percentage always replaces it.
             double somaPct = 0; int nPct = 0; int piorPct = 101; string? piorMetrica = null;
             void Aval(string key, string rotulo, string valor)
             {
-                var o = cobj?[key] as System.Text.Json.Nodes.JsonObject; if (o == null) return;
+                var o = comp?[key] as System.Text.Json.Nodes.JsonObject; if (o == null) return;
                 // Metrics missing from the reply, or with a negative or absent "melhor_que", are
                 // left out of the average.
                 int pct = o["melhor_que"]?.GetValue<int>() ?? -1; if (pct < 0) return;

@@ -18,7 +18,7 @@ public partial class FullDiagnosticRunner
     /// actions for the report. Each step checks its tool's text output. ct is used only for the
     /// Task.Run calls and the backup.
     /// </summary>
-    private async System.Threading.Tasks.Task<(string Output, List<string> Executed)> ApplyFixesAsync(
+    private async Task<(string Output, List<string> Executed)> ApplyFixesAsync(
         DefragTool defrag, DiagnosisReport r, List<VolumeInfo> volumes,
         List<WindowsTweaks.BitLockerStatus> blActive, bool hasDedicatedGpu, double tempAtual,
         CancellationToken ct, Action<string>? log = null)
@@ -174,8 +174,7 @@ public partial class FullDiagnosticRunner
         // ---- Desempenho máximo (igual ao BRAVOFEN/PowerShell) ----------------
         Report(90, "Configurando desempenho...");
         L("  Configurando plano de energia Alto desempenho...");
-        string r2 = await WindowsTweaks.SetHighPerformancePowerPlan();
-        L("  " + r2);
+        L("  " + await WindowsTweaks.SetHighPerformancePowerPlan());
         executed.Add("Plano Alto desempenho ativo");
 
         if (hasDedicatedGpu)
@@ -481,7 +480,7 @@ public partial class FullDiagnosticRunner
                     using (rec)
                     {
                         var xml = rec.ToXml();
-                        var m = System.Text.RegularExpressions.Regex.Match(xml, @"<Data Name=""BootTime"">(\d+)");
+                        var m = Regex.Match(xml, @"<Data Name=""BootTime"">(\d+)");
                         if (!m.Success) continue;
                         // The date shown is taken from the first event that has a BootTime, the
                         // same event as samples[0].
@@ -539,7 +538,7 @@ public partial class FullDiagnosticRunner
                 }
             }
             // Pasta Startup all users
-            var startupDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup));
+            var startupDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup);
             if (System.IO.Directory.Exists(startupDir))
                 names.AddRange(System.IO.Directory.GetFiles(startupDir).Select(System.IO.Path.GetFileName)!);
         }

@@ -90,9 +90,9 @@ internal sealed partial class RunContext
             {
                 // The AC values are written first and then applied with /setactive. Without the
                 // last call the current scheme keeps the old limits. Only the AC index is changed.
-                await RunProc("powercfg.exe", "/setacvalueindex SCHEME_CURRENT SUB_PROCESSOR PROCTHROTTLEMAX 90", 15000, null);
-                await RunProc("powercfg.exe", "/setacvalueindex SCHEME_CURRENT SUB_PROCESSOR PERFBOOSTMODE 0", 15000, null); // desativa turbo
-                await RunProc("powercfg.exe", "/setactive SCHEME_CURRENT", 15000, null);
+                await RunProc("powercfg.exe", "/setacvalueindex SCHEME_CURRENT SUB_PROCESSOR PROCTHROTTLEMAX 90", 15000);
+                await RunProc("powercfg.exe", "/setacvalueindex SCHEME_CURRENT SUB_PROCESSOR PERFBOOSTMODE 0", 15000); // desativa turbo
+                await RunProc("powercfg.exe", "/setactive SCHEME_CURRENT", 15000);
                 // This stores the throttle time in round-trip format. A write failure is ignored
                 // so the result is still recorded.
                 try { File.WriteAllText(Path.Combine(ReportWriter.ReportDir, "cpu_throttle.marker"), DateTime.Now.ToString("o")); } catch { }

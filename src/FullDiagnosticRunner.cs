@@ -83,15 +83,13 @@ public partial class FullDiagnosticRunner
         var ctx = new RunContext { r = r, w = w, resuming = resuming, ct = ct, monitor = monitor, stress = stress, stepClock = stepClock, runner = this, benchBootSeg = -1 };
         try
         {
-            var pa = ctx.pa;
-
             // ── 1. Saúde ─────────────────────────────────────────────────────────────
             await RunStep("1/12 — Sistema e saúde dos discos (SMART)", ctx.RunSystemHealthAsync, "Saúde dos discos (SMART)");
             // monitor de temperatura inicializa DEPOIS do SMART
-            if (resuming && pa.Volumes.Count == 0)
+            if (resuming && ctx.pa.Volumes.Count == 0)
             {
                 SmartChecker.Fill(r.Health);
-                await pa.AnalyzeAsync();
+                await ctx.pa.AnalyzeAsync();
             }
             monitor.Initialize();
 
@@ -187,9 +185,8 @@ public partial class FullDiagnosticRunner
             }
 
             // ── 8. Disco avançado ────────────────────────────────────────────────────
-            var defrag = ctx.defrag;
             // Tool progress goes straight to the live view and is not written by the ReportWriter.
-            defrag.Progress += msg => LiveLine?.Invoke(msg);    // monitoramento vem DIRETO da ferramenta
+            ctx.defrag.Progress += msg => LiveLine?.Invoke(msg);    // monitoramento vem DIRETO da ferramenta
             await RunStep("9/12 — Integridade e fragmentação dos discos", ctx.AnalyzeFragmentationAsync, "Fragmentação de disco");
 
             // ── 9. Periféricos / dispositivos ────────────────────────────────────────

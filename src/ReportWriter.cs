@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace DiagPC;
 
@@ -168,9 +169,9 @@ public class ReportWriter
             if (!File.Exists(path)) return null;
             string all = File.ReadAllText(path);
             // só a primeira linha (cabeçalho de status) tem o último status confiável
-            int firstEtapa = all.IndexOf('\n');
-            string header = firstEtapa >= 0 ? all[..firstEtapa] : all;
-            string content = firstEtapa >= 0 ? all[(firstEtapa + 1)..] : "";
+            int firstNewline = all.IndexOf('\n');
+            string header = firstNewline >= 0 ? all[..firstNewline] : all;
+            string content = firstNewline >= 0 ? all[(firstNewline + 1)..] : "";
 
             // The constructor still runs here: it creates the folder and picks a fresh timestamped
             // name. The initializer then points FilePath back at the interrupted file, so the
@@ -179,13 +180,13 @@ public class ReportWriter
             // The whole file is searched and the first match wins. Only a 36-character
             // hex-and-dash value is accepted, which matches the default Guid format written by
             // Begin. Otherwise the writer keeps the new Guid it was created with.
-            var sessaoM = System.Text.RegularExpressions.Regex.Match(all, @"\[SESSAO:([0-9a-fA-F-]{36})\]");
+            var sessaoM = Regex.Match(all, @"\[SESSAO:([0-9a-fA-F-]{36})\]");
             if (sessaoM.Success) rw.Sessao = sessaoM.Groups[1].Value;
-            var pedidoM = System.Text.RegularExpressions.Regex.Match(all, @"\[PEDIDO:([^\]]+)\]");
+            var pedidoM = Regex.Match(all, @"\[PEDIDO:([^\]]+)\]");
             if (pedidoM.Success) rw.Pedido = pedidoM.Groups[1].Value.Trim();
             // The step is read from the header only. A step name that appears in the body text
             // can't be mistaken for the interrupted one.
-            var curM = System.Text.RegularExpressions.Regex.Match(header, @"etapa atual: (.+?)\]");
+            var curM = Regex.Match(header, @"etapa atual: (.+?)\]");
             if (curM.Success) rw.InterruptedStep = curM.Groups[1].Value.Trim();
 
             // recupera etapas concluídas + notas (marcadores que sobrevivem no texto bruto)
@@ -202,10 +203,10 @@ public class ReportWriter
                 // summary. A step with no NOTA of its own inherits the previous
                 // step's values, starting from Bom with an empty summary. Either an em dash or a
                 // hyphen is accepted as the separator.
-                var mNota = System.Text.RegularExpressions.Regex.Match(l, @">>> NOTA:\s*(\S+)\s*[—\-]\s*(.*?)(?:  \([^()]*\))?\s*$");
+                var mNota = Regex.Match(l, @">>> NOTA:\s*(\S+)\s*[—\-]\s*(.*?)(?:  \([^()]*\))?\s*$");
                 // The continue means a NOTA line is never also counted as a finished step.
                 if (mNota.Success) { lastGrade = ParseGrade(mNota.Groups[1].Value); lastSummary = mNota.Groups[2].Value.Trim(); continue; }
-                var mDone = System.Text.RegularExpressions.Regex.Match(l, @"\[STEP_DONE:(.+?)\]");
+                var mDone = Regex.Match(l, @"\[STEP_DONE:(.+?)\]");
                 if (mDone.Success)
                 {
                     string name = mDone.Groups[1].Value.Trim();
@@ -255,7 +256,7 @@ public class ReportWriter
             {
                 string h = File.ReadAllText(f);
                 // The marker is searched anywhere in the file, not just in the first line.
-                if (h.Contains("[STATUS: " + "EM ANDAMENTO")) return f;
+                if (h.Contains("[STATUS: EM ANDAMENTO")) return f;
                 return null; // o mais recente já terminou — nada a retomar
             }
         }
@@ -546,7 +547,7 @@ public class ReportWriter
         string thermalStatus = thermalStep != null ? thermalStep.Summary : "Normal";
         string loadSub = !string.IsNullOrEmpty(r.Health.BatterySummary) ? r.Health.BatterySummary
             : r.Health.IsNotebook ? "Bateria presente" : "Desktop (fonte contínua)";
-        var customStep = r.Steps.FirstOrDefault(s => s.StepName == "Correções automáticas");
+        var fixesStep = r.Steps.FirstOrDefault(s => s.StepName == "Correções automáticas");
 
         sb.AppendLine("<div class='kpi-grid'>");
         // The description is the summary of the first step holding the worst grade.
@@ -555,7 +556,7 @@ public class ReportWriter
         sb.AppendLine($"<div class='kpi-card' style='border-top: 4px solid #10b981'><div class='kpi-label'>Armazenamento</div><div class='kpi-value' style='color:#059669'>{(r.Health.SmartOk == false ? "Falha no Disco" : "Discos Saudáveis")}</div><div class='kpi-desc'>{System.Net.WebUtility.HtmlEncode(diskStatus)}</div></div>");
         sb.AppendLine($"<div class='kpi-card' style='border-top: 4px solid #f59e0b'><div class='kpi-label'>Térmica</div><div class='kpi-value' style='color:#d97706'>Temperatura</div><div class='kpi-desc'>{System.Net.WebUtility.HtmlEncode(thermalStatus)}</div></div>");
         sb.AppendLine($"<div class='kpi-card' style='border-top: 4px solid #0284c7'><div class='kpi-label'>Bateria / Energia</div><div class='kpi-value' style='color:#0284c7'>{(r.Health.IsNotebook ? "Bateria" : "Alimentação")}</div><div class='kpi-desc'>{System.Net.WebUtility.HtmlEncode(loadSub)}</div></div>");
-        sb.AppendLine($"<div class='kpi-card' style='border-top: 4px solid #10b981'><div class='kpi-label'>Correções</div><div class='kpi-value' style='color:#059669'>{(customStep != null ? "Concluídas" : "Disponíveis")}</div><div class='kpi-desc'>{(customStep != null ? System.Net.WebUtility.HtmlEncode(customStep.Summary) : "Pronto para aplicar correções")}</div></div>");
+        sb.AppendLine($"<div class='kpi-card' style='border-top: 4px solid #10b981'><div class='kpi-label'>Correções</div><div class='kpi-value' style='color:#059669'>{(fixesStep != null ? "Concluídas" : "Disponíveis")}</div><div class='kpi-desc'>{(fixesStep != null ? System.Net.WebUtility.HtmlEncode(fixesStep.Summary) : "Pronto para aplicar correções")}</div></div>");
         sb.AppendLine("</div>");
 
         var plan = BuildActionPlan(r);
@@ -618,7 +619,7 @@ public class ReportWriter
         sb.AppendLine("</body></html>");
 
         // Written as UTF-8 to match the meta charset declared in the head.
-        File.WriteAllText(path, sb.ToString(), System.Text.Encoding.UTF8);
+        File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
         return path;
     }
 
