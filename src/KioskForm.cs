@@ -178,9 +178,9 @@ public class KioskForm : Form
         if (_mirrorTemps.Controls.Count != temps.Controls.Count)
         {
             _mirrorTemps.Controls.Clear();
-            foreach (object c in temps.Controls)
+            foreach (Control c in temps.Controls)
             {
-                string text = GetCardText((Control)c, out Color fore, out Color back);
+                string text = GetCardText(c, out Color fore, out Color back);
                 _mirrorTemps.Controls.Add(new Label
                 {
                     Text = text,

@@ -257,18 +257,18 @@ public class MainForm : Form
         blocoTopo.Controls.AddRange(new Control[] { _btnFix, osWrap, _btnAnalyze });
 
         // ---- bloco DIREITO (base): utilitários ----
-        var btnStop = MkSec("Parar", 62);
+        var btnStop = NewSecondaryBtn("Parar", 62);
         btnStop.Click += (_, _) => _runner.Cancel();
-        _btnExport = MkSec("Relatório", 84); _btnExport.Enabled = false;
+        _btnExport = NewSecondaryBtn("Relatório", 84); _btnExport.Enabled = false;
         _btnExport.Click += (_, _) => OpenReport();
-        _btnWhatsApp = MkSec("WhatsApp", 84); _btnWhatsApp.Enabled = false;
+        _btnWhatsApp = NewSecondaryBtn("WhatsApp", 84); _btnWhatsApp.Enabled = false;
         _btnWhatsApp.Click += (_, _) => SendWhatsAppSummary();
-        var btnAi = MkSec("IA", 44);
+        var btnAi = NewSecondaryBtn("IA", 44);
         btnAi.Click += async (_, _) => await RunAiAnalysisAsync();
-        var btnApps = MkSec("Apps", 56);
+        var btnApps = NewSecondaryBtn("Apps", 56);
         btnApps.Click += (_, _) => ShowAppsDialog();
-        _btnConta = MkSec("Entrar", 58);
-        _btnConta!.Click += (_, _) =>
+        _btnConta = NewSecondaryBtn("Entrar", 58);
+        _btnConta.Click += (_, _) =>
         {
             // When logged out, the click opens the login and refreshes the title on success. When
             // logged in, it asks before logging out.
@@ -796,7 +796,7 @@ public class MainForm : Form
             diagSw.Stop();
             // The overall grade is the largest Grade value among the steps, and a report with no
             // steps counts as Otimo. Elapsed minutes are truncated, so 7 min 50 s logs "7min".
-            var grade = report.Steps.Count > 0 ? (Grade)report.Steps.Max(s => s.Grade) : Grade.Otimo;
+            var grade = report.Steps.Count > 0 ? report.Steps.Max(s => s.Grade) : Grade.Otimo;
             DiagPcApi.LogClient("diag_fim", $"{(int)diagSw.Elapsed.TotalMinutes}min nota={FullDiagnosticRunner.GradeName(grade)}"
                 + (_runner.LastRunHadError ? " parcial" : ""));
             // Errors from this tweak are ignored, so they cannot turn a finished run into a
@@ -806,10 +806,9 @@ public class MainForm : Form
             // Envio final do relatório ao servidor.
             if (_diagWriter != null) await DiagPcApi.SyncReportFinalAsync(DiagPcApi.SavedToken, _diagWriter);
 
-            var grade0 = report.Steps.Count > 0 ? (Grade)report.Steps.Max(s => s.Grade) : Grade.Otimo;
             _txtDetail.Clear();
             var pedidoTxt = !string.IsNullOrWhiteSpace(_txtPedido.Text) ? $"  —  OS #{_txtPedido.Text.Trim()}" : "";
-            Append(_txtDetail, $"NOTA GERAL DO EQUIPAMENTO: {FullDiagnosticRunner.GradeName(grade0)}{pedidoTxt}\n\n",
+            Append(_txtDetail, $"NOTA GERAL DO EQUIPAMENTO: {FullDiagnosticRunner.GradeName(grade)}{pedidoTxt}\n\n",
                    bold: true, size: 13);
             // Causes are listed only when the top suspect has a known category, with at most five
             // suspects and three recommendations each.
@@ -1107,7 +1106,7 @@ public class MainForm : Form
             foreach (var e in DriverRollback.ListEntries())
             {
                 var dtAntes = e.Before is { } b ? $"v{b.Version} ({b.Date})" : "(sem driver)";
-                var dtDepois = e.After is { } d2 ? $"v{d2.Version} ({d2.Date})" : "?";
+                var dtDepois = e.After is { } a ? $"v{a.Version} ({a.Date})" : "?";
                 // Only day/month and time are shown; the year is not.
                 var it = new ListViewItem(e.When.ToString("dd/MM HH:mm"));
                 it.SubItems.Add(e.DeviceName);
@@ -1155,13 +1154,13 @@ public class MainForm : Form
     /// <summary>Avisa se o diagnóstico anterior foi interrompido.</summary>
     private void CheckInterruptedReport()
     {
-        var progress = ReportWriter.FindInterruptedReport();
-        if (progress == null) return;
+        var path = ReportWriter.FindInterruptedReport();
+        if (path == null) return;
 
-        var progressText = File.ReadAllText(progress);
+        var text = File.ReadAllText(path);
         // This is the same pattern as in RunFullDiagnosisAsync, so both depend on the "etapa
         // atual: ...]" text in the progress file.
-        var m = System.Text.RegularExpressions.Regex.Match(progressText, @"etapa atual: (.+?)\]");
+        var m = System.Text.RegularExpressions.Regex.Match(text, @"etapa atual: (.+?)\]");
         var lastStep = m.Success ? m.Groups[1].Value : "desconhecida";
 
         _txtDetail.Clear();
@@ -1169,7 +1168,7 @@ public class MainForm : Form
         Append(_txtDetail, $"Um diagnóstico anterior foi interrompido na etapa '{lastStep}'.\n\n");
         Append(_txtDetail, "Se o PC travou ou reiniciou nesse momento, a etapa em execução — a principal suspeita.\n\n");
         Append(_txtDetail, "Ao clicar em ▶ DIAGNÓSTICO COMPLETO você poderá CONTINUAR de onde parou (sem novo débito) — as etapas concluídas sóo mantidas e a etapa que travou — marcada como suspeita.\n\n");
-        Append(_txtDetail, $"Relatório parcial:\n{progress}\n");
+        Append(_txtDetail, $"Relatório parcial:\n{path}\n");
         _lblStatus.Text = "ATENÇÃO: diagnóstico anterior interrompido — veja o painel de detalhes.";
         _lblStatus.ForeColor = Color.FromArgb(255, 180, 80);
     }
@@ -1220,12 +1219,12 @@ public class MainForm : Form
         // Only steps with a matching card are shown, and unknown step names are skipped.
         foreach (var r in report.Steps)
             if (_cards.TryGetValue(r.StepName, out var c)) c.SetResult(r);
-        var grade0 = report.Steps.Count > 0 ? (Grade)report.Steps.Max(s => s.Grade) : Grade.Otimo;
+        var grade = report.Steps.Count > 0 ? report.Steps.Max(s => s.Grade) : Grade.Otimo;
 
         _txtDetail.Clear();
         Append(_txtDetail, $"ÚLTIMO RESULTADO — {quando}\n\n", bold: true, size: 12);
         var pedidoTxt = !string.IsNullOrWhiteSpace(report.PedidoId) ? $"  —  OS #{report.PedidoId.Trim()}" : "";
-        Append(_txtDetail, $"NOTA GERAL: {FullDiagnosticRunner.GradeName(grade0)}{pedidoTxt}\n\n", bold: true, size: 13);
+        Append(_txtDetail, $"NOTA GERAL: {FullDiagnosticRunner.GradeName(grade)}{pedidoTxt}\n\n", bold: true, size: 13);
         if (report.Suspects.Count > 0 && report.Suspects[0].Category != SuspectCategory.Unknown)
         {
             Append(_txtDetail, "CAUSAS PROVÁVEIS:\n\n", bold: true);
@@ -1247,7 +1246,7 @@ public class MainForm : Form
         _lblStatus.ForeColor = Color.FromArgb(200, 215, 235);
 
         // Relatório ao vivo → estado "pronto" legível.
-        WriteLiveEmptyState($"Último resultado: {quando} — nota {FullDiagnosticRunner.GradeName(grade0)}.");
+        WriteLiveEmptyState($"Último resultado: {quando} — nota {FullDiagnosticRunner.GradeName(grade)}.");
     }
 
     // ===== manual tests =====
@@ -1471,7 +1470,7 @@ public class MainForm : Form
     }
 
     /// <summary>Botão do cabeçalho (ação secundária, fundo escuro).</summary>
-    private static Button MkSec(string text, int w)
+    private static Button NewSecondaryBtn(string text, int w)
     {
         // Secondary buttons reuse NewBtn with a 30 px height, so two rows fit in the header.
         var b = NewBtn(text, w, Color.FromArgb(52, 72, 100), Color.FromArgb(215, 225, 240), 8.5f);

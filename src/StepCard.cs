@@ -39,7 +39,7 @@ public class StepCard
         _grade.ForeColor = Color.White;
         // Any other grade falls through to dark red.
         _grade.BackColor = s.Grade switch { Grade.Otimo => Color.FromArgb(30, 130, 30), Grade.Bom => Color.FromArgb(70, 130, 160), Grade.Alerta => Color.FromArgb(212, 148, 30), Grade.Ruim => Color.FromArgb(220, 90, 0), _ => Color.FromArgb(178, 34, 34) };
-        Panel.BackColor = Color.FromArgb(255, 255, 255);
+        Panel.BackColor = Color.White;
     }
 
     public void Reset()
