@@ -124,7 +124,7 @@ public class DefragTool
             {
                 sb.AppendLine("  SSD detectado → executando apenas TRIM/retrim.");
                 var r = await RetrimAsync(letter);
-                sb.AppendLine("  " + LastLine(r));
+                sb.AppendLine("  " + LastLines(r));
                 if (pct >= 20)
                 {
                     sb.AppendLine($"  ALERTA: fragmentação alta em SSD — a manutenção automática do Windows provavelmente está desativada. Verifique 'Otimizar Unidades' no agendador.");
@@ -136,7 +136,7 @@ public class DefragTool
                 {
                     sb.AppendLine($"  HDD com {pct:F0}% fragmentado → desfragmentando (pode levar minutos)...");
                     var r = await DefragVolumeAsync(letter);
-                    sb.AppendLine("  " + LastLine(r));
+                    sb.AppendLine("  " + LastLines(r));
                 }
                 else sb.AppendLine("  Fragmentação baixa — nada a fazer.");
             }
@@ -144,13 +144,13 @@ public class DefragTool
             {
                 sb.AppendLine("  Tipo de média desconhecido — usando otimização padrão do Windows.");
                 var r = await OptimizeVolumeAsync(letter);
-                sb.AppendLine("  " + LastLine(r));
+                sb.AppendLine("  " + LastLines(r));
             }
             sb.AppendLine();
         }
         return sb.ToString();
     }
     static string FirstLine(string s) => s.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))?.Trim() ?? "";
-    static string LastLine(string s) => string.Join(" | ", s.Split('\n').Where(l => !string.IsNullOrWhiteSpace(l)).TakeLast(3).Select(l => l.Trim()));
+    static string LastLines(string s) => string.Join(" | ", s.Split('\n').Where(l => !string.IsNullOrWhiteSpace(l)).TakeLast(3).Select(l => l.Trim()));
     public async Task<string> OptimizeAllAsync() { try { return await RunAsync("/C /O /V", 600_000); } catch (Exception ex) { return "Erro: " + ex.Message; } }
 }

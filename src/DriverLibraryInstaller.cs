@@ -52,8 +52,7 @@ public static class DriverLibraryInstaller
             {
                 string id = o["PNPDeviceID"]?.ToString() ?? "";
                 if (id.Length == 0) continue;
-                int code = 0;
-                int.TryParse(o["ConfigManagerErrorCode"]?.ToString(), out code);
+                int.TryParse(o["ConfigManagerErrorCode"]?.ToString(), out int code);
                 outp.Add(new ProblemDevice(id, o["Name"]?.ToString() ?? "Dispositivo desconhecido",
                     o["PNPClass"]?.ToString(), code));
             }
@@ -276,9 +275,9 @@ public static class DriverLibraryInstaller
                 if (reportados > 0) L($"    branch {branchInst}.x reportado como instavel (TDR) — servidor rebaixa no ranking.");
             }
             var kept = cands
-                .Where(d2 =>
+                .Where(cand =>
                 {
-                    string vd = d2["versao"]?.GetValue<string>() ?? "";
+                    string vd = cand["versao"]?.GetValue<string>() ?? "";
                     if (vd.Length > 0 && vd == verInst) return false; // já instalado
                     if (tdrGpu == true && vd.Length > 0 && verInst.Length > 0 && BranchOf(vd) == BranchOf(verInst)) return false;
                     return true;
@@ -297,17 +296,17 @@ public static class DriverLibraryInstaller
                 L($"  {dev.Name}: candidato '{nome}' (id {idCand}) — baixando...");
 
                 // Extrai num diretório próprio, limpo antes de cada rodada.
-                string barei = Path.Combine(Path.GetTempPath(), "DiagPC", "drv_" + idCand);
+                string extractDir = Path.Combine(Path.GetTempPath(), "DiagPC", "drv_" + idCand);
                 try
                 {
-                    try { if (Directory.Exists(barei)) Directory.Delete(barei, true); } catch { }
-                    Directory.CreateDirectory(barei);
-                    if (!await DownloadAsync(token, idCand, pick["arquivo"]?.GetValue<string>(), barei))
+                    try { if (Directory.Exists(extractDir)) Directory.Delete(extractDir, true); } catch { }
+                    Directory.CreateDirectory(extractDir);
+                    if (!await DownloadAsync(token, idCand, pick["arquivo"]?.GetValue<string>(), extractDir))
                     {
                         L("    download falhou — próximo da cascata.");
                         fail++; continue;
                     }
-                    workDir = barei;
+                    workDir = extractDir;
                 }
                 catch (Exception ex)
                 {
@@ -340,13 +339,13 @@ public static class DriverLibraryInstaller
                         (tdrGpu == true && wv.Length > 0 && verInst.Length > 0 && BranchOf(wv) == BranchOf(verInst)))
                     { semMatch++; L("    biblioteca so oferece a propria versao/branch problematica — instalacao abortada."); continue; }
                     int idw = wait["id"]!.GetValue<int>();
-                    string barei = Path.Combine(Path.GetTempPath(), "DiagPC", "drv_" + idw);
+                    string extractDir = Path.Combine(Path.GetTempPath(), "DiagPC", "drv_" + idw);
                     try
                     {
-                        try { if (Directory.Exists(barei)) Directory.Delete(barei, true); } catch { }
-                        Directory.CreateDirectory(barei);
-                        if (!await DownloadAsync(token, idw, wait["arquivo"]?.GetValue<string>(), barei)) { semMatch++; continue; }
-                        pick = wait; workDir = barei;
+                        try { if (Directory.Exists(extractDir)) Directory.Delete(extractDir, true); } catch { }
+                        Directory.CreateDirectory(extractDir);
+                        if (!await DownloadAsync(token, idw, wait["arquivo"]?.GetValue<string>(), extractDir)) { semMatch++; continue; }
+                        pick = wait; workDir = extractDir;
                     }
                     catch { semMatch++; continue; }
                 }
@@ -452,25 +451,25 @@ public static class DriverLibraryInstaller
         {
             if (dev.Classe != null && dev.Classe.StartsWith("DISPLAY", StringComparison.OrdinalIgnoreCase))
             {
-                string verBarulho = verInstaladas.TryGetValue(dev.PnpId, out var vb) ? vb : "";
-                string estadoBarulho = (await Task.Run(() => DriverRollback.QueryState(dev.PnpId)))?.Version ?? "";
-                if (verBarulho.Length > 0 && estadoBarulho.Length > 0 && estadoBarulho != verBarulho) continue;
-                if (verBarulho.Length == 0 && estadoBarulho.Length == 0) continue;
+                string verInstalada = verInstaladas.TryGetValue(dev.PnpId, out var vb) ? vb : "";
+                string verAtiva = (await Task.Run(() => DriverRollback.QueryState(dev.PnpId)))?.Version ?? "";
+                if (verInstalada.Length > 0 && verAtiva.Length > 0 && verAtiva != verInstalada) continue;
+                if (verInstalada.Length == 0 && verAtiva.Length == 0) continue;
                 try
                 {
-                    var hwidsGema = await Task.Run(() => DeviceHwids(dev.PnpId));
-                    var biblGema  = await LookupAsync(token, hwidsGema, "DISPLAY") as JsonObject;
-                    var candsGema = (biblGema?["drivers"] as JsonArray)?.OfType<JsonObject>().ToList() ?? new List<JsonObject>();
-                    string vereditGemaListas = string.Join("; ", candsGema.Take(5).Select(d =>
+                    var hwidsVideo = await Task.Run(() => DeviceHwids(dev.PnpId));
+                    var resposta = await LookupAsync(token, hwidsVideo, "DISPLAY") as JsonObject;
+                    var candsVideo = (resposta?["drivers"] as JsonArray)?.OfType<JsonObject>().ToList() ?? new List<JsonObject>();
+                    string candidatosTxt = string.Join("; ", candsVideo.Take(5).Select(d =>
                         (d["versao"]?.GetValue<string>() ?? "?") + (d["disponivel"]?.GetValue<bool>() == true ? " (disponivel)" : " (sem arquivo)")));
-                    if (vereditGemaListas.Length == 0) vereditGemaListas = "nenhum";
-                    string? vereditGema = await VereditoDriverAsync(token, dev.Name ?? "", hwidsGema.FirstOrDefault() ?? "",
-                        estadoBarulho.Length > 0 ? estadoBarulho : verBarulho, dev.Classe, vereditGemaListas);
-                    if (vereditGema != null)
+                    if (candidatosTxt.Length == 0) candidatosTxt = "nenhum";
+                    string? veredito = await VereditoDriverAsync(token, dev.Name ?? "", hwidsVideo.FirstOrDefault() ?? "",
+                        verAtiva.Length > 0 ? verAtiva : verInstalada, dev.Classe, candidatosTxt);
+                    if (veredito != null)
                     {
                         L("  Veredito da IA (orientacao para o tecnico):");
-                        foreach (string lGema in vereditGema.Split('\n', StringSplitOptions.RemoveEmptyEntries))
-                            L("    " + lGema.Trim());
+                        foreach (string linha in veredito.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                            L("    " + linha.Trim());
                     }
                 }
                 catch { }

@@ -36,8 +36,7 @@ public static class DriverUpdater
                 var drvs = new List<string>();
                 try
                 {
-                    var sess = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.Session")!);
-                    dynamic session = sess!;
+                    dynamic session = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.Session")!)!;
                     var searcher = session.CreateUpdateSearcher();
                     log?.Invoke("Consultando Windows Update por drivers...");
                     var results = searcher.Search("IsInstalled=0 and Type='Driver' and IsHidden=0");
@@ -69,8 +68,7 @@ public static class DriverUpdater
             {
                 try
                 {
-                    var sess = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.Session")!);
-                    dynamic session = sess!;
+                    dynamic session = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.Session")!)!;
                     var searcher = session.CreateUpdateSearcher();
                     log?.Invoke("Consultando Windows Update por drivers pendentes...");
                     var results = searcher.Search("IsInstalled=0 and Type='Driver' and IsHidden=0");
@@ -129,17 +127,17 @@ public static class DriverUpdater
                     }
 
                     // Instala os drivers baixados
-                    int dk = col.Count;
-                    if (dk == 0) { sb.AppendLine("  Nenhum driver baixado — instalação pulada."); return; }
-                    log?.Invoke($"Instalando {dk} driver(s)...");
-                    int ik = 0;
+                    int downloadedCount = col.Count;
+                    if (downloadedCount == 0) { sb.AppendLine("  Nenhum driver baixado — instalação pulada."); return; }
+                    log?.Invoke($"Instalando {downloadedCount} driver(s)...");
+                    int installCount = 0;
                     bool reboot = false;
                     foreach (dynamic upd in col)
                     {
-                        ik++;
+                        installCount++;
                         string name;
-                        try { name = (string)upd.Title; } catch { name = $"Driver #{ik}"; }
-                        log?.Invoke($"Instalando driver ({ik}/{dk}): {name}...");
+                        try { name = (string)upd.Title; } catch { name = $"Driver #{installCount}"; }
+                        log?.Invoke($"Instalando driver ({installCount}/{downloadedCount}): {name}...");
                         try
                         {
                             dynamic single = Activator.CreateInstance(updateColl!)!;
@@ -151,12 +149,12 @@ public static class DriverUpdater
                             // count as installed.
                             if (((int)result.ResultCode) == 2 || ((int)result.ResultCode) == 3)
                             {
-                                log?.Invoke($"✔ Instalado ({ik}/{dk}): {name}");
+                                log?.Invoke($"✔ Instalado ({installCount}/{downloadedCount}): {name}");
                                 sb.AppendLine($"    ✔ Instalado: {name} (código {result.ResultCode})");
                             }
                             else
                             {
-                                log?.Invoke($"✘ Falha instalação ({ik}/{dk}): {name}");
+                                log?.Invoke($"✘ Falha instalação ({installCount}/{downloadedCount}): {name}");
                                 sb.AppendLine($"    ✘ Falha instalação: {name} (código {result.ResultCode})");
                             }
                             // The reboot flag is collected across all drivers, including ones
@@ -166,12 +164,12 @@ public static class DriverUpdater
                         }
                         catch (Exception ex)
                         {
-                            log?.Invoke($"✘ Erro ao instalar ({ik}/{dk}): {name} — {ex.Message}");
+                            log?.Invoke($"✘ Erro ao instalar ({installCount}/{downloadedCount}): {name} — {ex.Message}");
                             sb.AppendLine($"    ✘ Erro ao instalar {name}: {ex.Message}");
                         }
                     }
-                    // dk counts drivers attempted, not drivers installed.
-                    sb.AppendLine($"  Instalação concluída: {dk} driver(s) processado(s).");
+                    // downloadedCount counts drivers attempted, not drivers installed.
+                    sb.AppendLine($"  Instalação concluída: {downloadedCount} driver(s) processado(s).");
                     if (reboot)
                         sb.AppendLine("  REINICIALIZAÇÃO NECESSÁRIA para concluir drivers.");
                 }
