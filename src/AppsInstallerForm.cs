@@ -50,13 +50,13 @@ public class AppsInstallerForm : Form
 
         // Barra de botões
         var pnlBtns = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, WrapContents = false, BackColor = Color.Transparent };
-        _btnInst = mq("▶ Instalar marcados", 155, Color.FromArgb(40, 140, 60), Color.White, true);
-        _btnTodos = mq("⚡ Instalar pendentes", 160, Color.FromArgb(30, 90, 160), Color.White, true);
-        _btnComuns = mq("★ Pacote Comum", 130, Color.FromArgb(80, 100, 125), Color.White);
-        _btnDesmarcar = mq("Desmarcar", 95, Color.FromArgb(110, 120, 135), Color.White);
-        _btnRefresh = mq("🔄 Atualizar", 100, Color.FromArgb(110, 120, 135), Color.White);
-        _btnLogs = mq("📁 Logs", 80, Color.FromArgb(110, 120, 135), Color.White);
-        _btnRollback = mq("↩ Reverter Driver", 125, Color.FromArgb(140, 90, 50), Color.White);
+        _btnInst = NewButton("▶ Instalar marcados", 155, Color.FromArgb(40, 140, 60), Color.White, true);
+        _btnTodos = NewButton("⚡ Instalar pendentes", 160, Color.FromArgb(30, 90, 160), Color.White, true);
+        _btnComuns = NewButton("★ Pacote Comum", 130, Color.FromArgb(80, 100, 125), Color.White);
+        _btnDesmarcar = NewButton("Desmarcar", 95, Color.FromArgb(110, 120, 135), Color.White);
+        _btnRefresh = NewButton("🔄 Atualizar", 100, Color.FromArgb(110, 120, 135), Color.White);
+        _btnLogs = NewButton("📁 Logs", 80, Color.FromArgb(110, 120, 135), Color.White);
+        _btnRollback = NewButton("↩ Reverter Driver", 125, Color.FromArgb(140, 90, 50), Color.White);
         pnlBtns.Controls.AddRange(new Control[] { _btnInst, _btnTodos, _btnComuns, _btnDesmarcar, _btnRefresh, _btnLogs, _btnRollback });
 
         _txtLog = new TextBox
@@ -221,7 +221,7 @@ public class AppsInstallerForm : Form
     }
 
     // Estilo dos botões
-    internal static Button mq(string text, int w, Color bg, Color fg, bool bold = false)
+    internal static Button NewButton(string text, int w, Color bg, Color fg, bool bold = false)
     {
         var b = new Button { Text = text, Width = w, Height = 34, BackColor = bg, ForeColor = fg, FlatStyle = FlatStyle.Flat,
             Font = new Font("Segoe UI", 9.0f, bold ? FontStyle.Bold : FontStyle.Regular), Margin = new Padding(0, 0, 8, 0), Cursor = Cursors.Hand };

@@ -55,9 +55,9 @@ public class DefragTool
         try
         {
             string o = await RunAsync($"{letter}: /A /V", 120000);
-            var m = Regex.Match(o, @"(\d+)\s*%", RegexOptions.IgnoreCase);
-            var m2 = Regex.Match(o, @"fragment\w*[^0-9]*(\d+)\s*%", RegexOptions.IgnoreCase);
-            double pct = m2.Success ? double.Parse(m2.Groups[1].Value) : (m.Success ? double.Parse(m.Groups[1].Value) : -1);
+            var anyPercent = Regex.Match(o, @"(\d+)\s*%", RegexOptions.IgnoreCase);
+            var fragPercent = Regex.Match(o, @"fragment\w*[^0-9]*(\d+)\s*%", RegexOptions.IgnoreCase);
+            double pct = fragPercent.Success ? double.Parse(fragPercent.Groups[1].Value) : (anyPercent.Success ? double.Parse(anyPercent.Groups[1].Value) : -1);
             return (pct, o);
         }
         catch (Exception ex) { return (-1, "Erro: " + ex.Message); }

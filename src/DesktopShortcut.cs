@@ -60,8 +60,8 @@ public static class DesktopShortcut
                 if (!ehNew && !ehExe) continue;
                 if (ehExe)
                 {
-                    System.Version? v = null;
-                    try { System.Version.TryParse(System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.GetFullPath(f)).FileVersion, out v); } catch { }
+                    Version? v = null;
+                    try { Version.TryParse(System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.GetFullPath(f)).FileVersion, out v); } catch { }
                     if (v == null || v > local) continue; // nunca apaga algo mais novo que a versão em uso
                 }
                 Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(f,

@@ -60,11 +60,11 @@ public static class DriverBackup
                                                  CancellationToken ct = default)
     {
         var sb = new StringBuilder();
-        void mx(string s) { sb.AppendLine(s); log?.Invoke(s); }
+        void L(string s) { sb.AppendLine(s); log?.Invoke(s); }
 
         // rate-limit: o stamp SÓ é gravado no fim bem-sucedido — se a execução anterior
         // estourou (TEMP curto, timeout), o backup volta a tentar na próxima execução
-        if (RodouRecentemente()) { mx("  Backup de drivers: já executado nos últimos 7 dias — pulado."); return sb.ToString(); }
+        if (RodouRecentemente()) { L("  Backup de drivers: já executado nos últimos 7 dias — pulado."); return sb.ToString(); }
 
         // safeguard de espaço ANTES de exportar (export pode gravar toda a loja)
         try {
@@ -72,7 +72,7 @@ public static class DriverBackup
             // 6L << 30 is 6 GiB (6,442,450,944 bytes). If the drive cannot be queried, the catch
             // lets the run go ahead.
             if (freeTemp < 6L << 30) {
-                mx($"  Backup de drivers: espaço insuficiente no TEMP " +
+                L($"  Backup de drivers: espaço insuficiente no TEMP " +
                    $"({freeTemp >> 30} GB livres, precisa ~6GB) — pulado.");
                 return sb.ToString();
             }
@@ -85,15 +85,15 @@ public static class DriverBackup
         try
         {
             // 1) driver store → estrutura <tmp>/<pkg>/<arq>.inf + arquivos .sys/.cat
-            mx("  Exportando driver store (pnputil /export-driver)...");
+            L("  Exportando driver store (pnputil /export-driver)...");
             await WindowsTweaks.RunProc("pnputil.exe", $"/export-driver * \"{tmp}\"", 600_000);
             // Only folders holding an .inf count. All are registered, so the known ones are skipped
             // and the 250-package cap applies to the new ones sent below.
             var pkgDirs = Directory.GetDirectories(tmp)
                 .Where(d => Directory.EnumerateFiles(d, "*.inf", SearchOption.TopDirectoryOnly).Any())
                 .ToList();
-            if (pkgDirs.Count == 0) { mx("  Nenhum pacote de driver exportado."); return sb.ToString(); }
-            mx($"  {pkgDirs.Count} pacote(s) exportado(s) — categorizando por HWID...");
+            if (pkgDirs.Count == 0) { L("  Nenhum pacote de driver exportado."); return sb.ToString(); }
+            L($"  {pkgDirs.Count} pacote(s) exportado(s) — categorizando por HWID...");
 
             // 2) cadastro (todas as entradas em lote, 100/chamada)
             var entries = new List<Dictionary<string, object?>>();
@@ -136,7 +136,7 @@ public static class DriverBackup
                 // list, which keeps the two indexes aligned.
                 dirPorIdx.Add(pkg);
             }
-            if (entries.Count == 0) { mx("  Nenhum pacote com HWID válido."); return sb.ToString(); }
+            if (entries.Count == 0) { L("  Nenhum pacote com HWID válido."); return sb.ToString(); }
 
             // 3) cadastra em blocos de 100 — só os novos sobem o arquivo
             var novosIds = new List<(int idx, int id)>();   // (índice-em-dirPorIdx, id servidor)
@@ -149,7 +149,7 @@ public static class DriverBackup
                 var chunk = entries.Skip(i).Take(100).ToList();
                 var resp = await PostEntriesAsync(token, chunk, ct);
                 if (resp?["items"] is not JsonArray items)
-                    { mx("  Falha ao registrar entradas no servidor."); return sb.ToString(); }
+                    { L("  Falha ao registrar entradas no servidor."); return sb.ToString(); }
                 // Server items are matched to the chunk by position, so the reply must keep the
                 // order of the entries sent. Index i + j points into both entries and dirPorIdx.
                 for (int j = 0; j < items.Count && i + j < dirPorIdx.Count; j++)
@@ -161,11 +161,11 @@ public static class DriverBackup
                     else dupes++;
                 }
             }
-            mx($"  {entries.Count} pacote(s): {novosIds.Count} novo(s) no catálogo, " +
+            L($"  {entries.Count} pacote(s): {novosIds.Count} novo(s) no catálogo, " +
                $"{dupes} já conhecido(s) — enviando arquivos novos...");
 
             // 4) zipa + envia SÓ os novos
-            long MaxUploadBytes = 800L << 20;   // bytes ENVIADOS por execução
+            const long MaxUploadBytes = 800L << 20;   // bytes ENVIADOS por execução
             int enviados = 0, falhas = 0;
             long bytes = 0;
             int adiados = 0;
@@ -185,7 +185,7 @@ public static class DriverBackup
                 else falhas++;
             }
             // bytes >> 20 truncates to whole MB.
-            mx($"  Backup concluído: {enviados} pacote(s) enviados ({bytes >> 20} MB), " +
+            L($"  Backup concluído: {enviados} pacote(s) enviados ({bytes >> 20} MB), " +
                $"{falhas} pulado(s)/falha(s)" +
                (adiados > 0 ? $", {adiados} adiado(s) p/ próxima execução (>800MB ou >{MaxPacotes} pacotes)." : "."));
             // carimbo (7 dias): só quando nada ficou adiado e houve envio ou nenhuma falha

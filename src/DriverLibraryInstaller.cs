@@ -217,15 +217,15 @@ public static class DriverLibraryInstaller
         var desatualizados = await Task.Run(OutdatedDevices);
 
 
-        var emGarantia = desatualizados.Where(d => !jaListados.Contains(d.PnpId)).Take(8).ToList();
-        devices.AddRange(emGarantia);
+        var desatualizadosNovos = desatualizados.Where(d => !jaListados.Contains(d.PnpId)).Take(8).ToList();
+        devices.AddRange(desatualizadosNovos);
 
         if (devices.Count == 0)
         {
             L("  Biblioteca de drivers: nenhum dispositivo com erro nem driver crítico desatualizado.");
             return sb.ToString();
         }
-        if (emGarantia.Count > 0) L($"  {comErro} dispositivo(s) com erro + {emGarantia.Count} driver(s) crítico(s) desatualizado(s) a verificar.");
+        if (desatualizadosNovos.Count > 0) L($"  {comErro} dispositivo(s) com erro + {desatualizadosNovos.Count} driver(s) crítico(s) desatualizado(s) a verificar.");
 
         int ok = 0, fail = 0, semMatch = 0;
 
@@ -351,9 +351,8 @@ public static class DriverLibraryInstaller
                 }
             }
 
-            int id; string nomeP;
-            id    = pick["id"]!.GetValue<int>();
-            nomeP = pick["nome"]?.GetValue<string>() ?? pick["provider"]?.GetValue<string>() ?? "driver";
+            int id = pick["id"]!.GetValue<int>();
+            string nomeP = pick["nome"]?.GetValue<string>() ?? pick["provider"]?.GetValue<string>() ?? "driver";
 
             // Snapshot ANTES de tudo — a instalação precisa de reversão.
             DriverRollback.DriverState estadoAntes =

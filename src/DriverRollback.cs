@@ -72,12 +72,12 @@ public static class DriverRollback
         try
         {
             Directory.CreateDirectory(dir);
-            string oem = await WindowsTweaks.RunProc("pnputil.exe", $"/export-driver \"{state.Inf}\" \"{dir}\"", 120_000);
+            string output = await WindowsTweaks.RunProc("pnputil.exe", $"/export-driver \"{state.Inf}\" \"{dir}\"", 120_000);
             // Success is judged by an exported .inf actually being on disk, not by pnputil's
             // output text.
             if (Directory.GetFiles(dir, "*.inf", SearchOption.AllDirectories).Length == 0)
             {
-                log?.Invoke("    backup do driver atual falhou (" + TrimOut(oem) + ") — instalação abortada por segurança");
+                log?.Invoke("    backup do driver atual falhou (" + TrimOut(output) + ") — instalação abortada por segurança");
                 try { Directory.Delete(dir, true); } catch { }
                 return null;
             }
@@ -155,11 +155,9 @@ public static class DriverRollback
             string del = await WindowsTweaks.RunProc("pnputil.exe",
                 $"/delete-driver \"{e.After.Inf}\" /uninstall /force", 120_000);
             L("    " + TrimOut(del));
-            if (!(del.Contains("não foi possível", StringComparison.OrdinalIgnoreCase) ||
-                  del.Contains("could not", StringComparison.OrdinalIgnoreCase) ||
-                  del.Contains("Falha", StringComparison.OrdinalIgnoreCase)))
-            { }
-            else
+            if (del.Contains("não foi possível", StringComparison.OrdinalIgnoreCase) ||
+                del.Contains("could not", StringComparison.OrdinalIgnoreCase) ||
+                del.Contains("Falha", StringComparison.OrdinalIgnoreCase))
                 L("    aviso: remoção do pacote novo pode ter falhado — rollback pode não colar");
         }
 

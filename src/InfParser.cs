@@ -29,7 +29,7 @@ public static class InfParser
 
         var p = new Parsed();
         string section = "";
-        var str = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var strings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var manufacturers = new List<string>();
 
         foreach (string line in lines)
@@ -46,7 +46,7 @@ public static class InfParser
             if (section.Equals("Strings", StringComparison.OrdinalIgnoreCase))
             {
                 var kv = t.Split('=', 2);
-                if (kv.Length == 2) str[kv[0].Trim()] = kv[1].Trim();
+                if (kv.Length == 2) strings[kv[0].Trim()] = kv[1].Trim();
                 continue;
             }
             if (section.Equals("Manufacturer", StringComparison.OrdinalIgnoreCase))
@@ -119,7 +119,7 @@ public static class InfParser
             }
         }
         // Provider/Class dados como %token% vêm da seção [Strings] (sem as aspas).
-        string? Resolve(string? v) => v != null && v.Length > 2 && v[0] == '%' && v[v.Length - 1] == '%' && str.TryGetValue(v.Substring(1, v.Length - 2), out var sv) ? sv.Trim('"') : v;
+        string? Resolve(string? v) => v != null && v.Length > 2 && v[0] == '%' && v[v.Length - 1] == '%' && strings.TryGetValue(v.Substring(1, v.Length - 2), out var sv) ? sv.Trim('"') : v;
         p.Provider = Resolve(p.Provider);
         p.Class = Resolve(p.Class);
         return p.Hwids.Count > 0 || p.Provider != null ? p : null;

@@ -95,9 +95,8 @@ public static class OemDriverAssistant
         bool isStoreApp = tool.WingetId.Length == 12 && !tool.WingetId.Contains('.');
         var storeFlag = isStoreApp ? "--source msstore" : "";
 
-        var wingetExe = "winget.exe";
         // winget gets up to 300 s, and the result is judged only by text in its output.
-        var r = await WindowsTweaks.RunProc(wingetExe,
+        var r = await WindowsTweaks.RunProc("winget.exe",
                 $"install {tool.WingetId} {storeFlag} --accept-package-agreements --accept-source-agreements --silent",
                 timeoutMs: 300_000);
 
@@ -226,7 +225,7 @@ public static class OemDriverAssistant
         };
         foreach (var drive in drives)
         {
-            var path = System.IO.Path.Combine(drive, vendorDir, appDir, exe);
+            var path = Path.Combine(drive, vendorDir, appDir, exe);
             if (File.Exists(path)) return path;
         }
         // Busca ampla nos paths acima
@@ -236,7 +235,7 @@ public static class OemDriverAssistant
             // the search and yields null.
             foreach (var drive in drives.Take(2))
             {
-                var vDir = System.IO.Path.Combine(drive, vendorDir);
+                var vDir = Path.Combine(drive, vendorDir);
                 if (!Directory.Exists(vDir)) continue;
                 foreach (var f in Directory.EnumerateFiles(vDir, exe, SearchOption.AllDirectories))
                     return f;
@@ -261,14 +260,14 @@ public static class OemDriverAssistant
         var sb = new System.Text.StringBuilder();
         try
         {
-            var manufacturer = OemDriverAssistant.DetectManufacturer();
+            var manufacturer = DetectManufacturer();
 
             // When several rows come back, the last row's Model is kept.
             string model = "";
             try
             {
-                using var s = new System.Management.ManagementObjectSearcher("SELECT Model FROM Win32_ComputerSystem");
-                foreach (System.Management.ManagementObject o in s.Get())
+                using var s = new ManagementObjectSearcher("SELECT Model FROM Win32_ComputerSystem");
+                foreach (ManagementObject o in s.Get())
                 {
                     model = (o["Model"]?.ToString() ?? "").Trim();
                 }
@@ -282,8 +281,8 @@ public static class OemDriverAssistant
             // from the last row remain.
             try
             {
-                using var s = new System.Management.ManagementObjectSearcher("SELECT Name, DriverVersion, PNPDeviceID FROM Win32_VideoController");
-                foreach (System.Management.ManagementObject o in s.Get())
+                using var s = new ManagementObjectSearcher("SELECT Name, DriverVersion, PNPDeviceID FROM Win32_VideoController");
+                foreach (ManagementObject o in s.Get())
                 {
                     gpuName   = (o["Name"]?.ToString() ?? "").Trim();
                     driverVer = (o["DriverVersion"]?.ToString() ?? "").Trim();

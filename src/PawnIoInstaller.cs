@@ -63,8 +63,8 @@ public static class PawnIoInstaller
     /// <summary>Instala o PawnIO via winget; null se o winget não existir.</summary>
     private static async Task<string?> InstallViaWingetAsync(CancellationToken ct)
     {
-        var (ver, _) = await Run("winget", "--version", 15_000, ct);
-        if (ver != 0) return null; // winget não existe — pula para o fallback GitHub
+        var (versionCode, _) = await Run("winget", "--version", 15_000, ct);
+        if (versionCode != 0) return null; // winget não existe — pula para o fallback GitHub
 
         string args = "install --id namazso.PawnIO -e --silent --disable-interactivity "
                     + "--accept-package-agreements --accept-source-agreements";

@@ -159,7 +159,7 @@ public static class ProgramInstaller
     static string Ultima(string s) => s.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0) ?? "sem saída";
 }
 
-/// <summary>Drivers do kit técnico local (pasta kit\drivers beside the exe): pastas ou .zip de pacotes.</summary>
+/// <summary>Drivers do kit técnico local (pasta kit\drivers ao lado do exe): pastas ou .zip de pacotes.</summary>
 public static class KitDriverSource
 {
     public static bool Disponivel() => Directory.Exists(ProgramInstaller.KitDrivers);

@@ -124,7 +124,7 @@ public static class Updater
             string reabrirCmd = reabrir
                 ? $"start \"\" \"{exe}\" --resume"
                 : "rem não reabre em modo --auto";
-            var cmd = Path.Combine(Path.GetTempPath(), "diagpc_upd_" + Guid.NewGuid().ToString("N") + ".bat");
+            var batPath = Path.Combine(Path.GetTempPath(), "diagpc_upd_" + Guid.NewGuid().ToString("N") + ".bat");
             var pid = Environment.ProcessId;
             var bat = $@"@echo off
 :wait
@@ -139,8 +139,8 @@ if exist ""{novo}"" (
 )
 {reabrirCmd}
 del ""%~f0"" >nul 2>&1";
-            File.WriteAllText(cmd, bat, System.Text.Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
-            Process.Start(new ProcessStartInfo("cmd", "/c \"" + cmd + "\"") { CreateNoWindow = true, UseShellExecute = false });
+            File.WriteAllText(batPath, bat, System.Text.Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
+            Process.Start(new ProcessStartInfo("cmd", "/c \"" + batPath + "\"") { CreateNoWindow = true, UseShellExecute = false });
             return true;
         }
         catch { return false; }
