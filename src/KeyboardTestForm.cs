@@ -53,7 +53,7 @@ public class KeyboardTestForm : Form
 
         var rows = new List<(float h, (string label, Keys key, float w)[] keys)>
         {
-            (24f, new[] { ("Esc", Keys.Escape, 1.2f) }.Concat(Enumerable.Range(1,12).Select(i => ($"F{i}", (Keys)(112+i-1), 1f))).ToArray()),
+            (24f, new[] { ("Esc", Keys.Escape, 1.2f) }.Concat(Enumerable.Range(1,12).Select(i => ($"F{i}", Keys.F1 + i - 1, 1f))).ToArray()),
             (32f, new[] { ("§",Keys.Oemtilde,1f),("1",Keys.D1,1f),("2",Keys.D2,1f),("3",Keys.D3,1f),("4",Keys.D4,1f),("5",Keys.D5,1f),("6",Keys.D6,1f),("7",Keys.D7,1f),("8",Keys.D8,1f),("9",Keys.D9,1f),("0",Keys.D0,1f),("-",Keys.OemMinus,1f),("=",Keys.Oemplus,1f),("Backspace",Keys.Back,2.2f) }),
             (32f, new[] { ("Tab",Keys.Tab,1.5f),("Q",Keys.Q,1f),("W",Keys.W,1f),("E",Keys.E,1f),("R",Keys.R,1f),("T",Keys.T,1f),("Y",Keys.Y,1f),("U",Keys.U,1f),("I",Keys.I,1f),("O",Keys.O,1f),("P",Keys.P,1f),("[",Keys.OemOpenBrackets,1f),("]",Keys.OemCloseBrackets,1f) }),
             (32f, new[] { ("Caps",Keys.CapsLock,1.8f),("A",Keys.A,1f),("S",Keys.S,1f),("D",Keys.D,1f),("F",Keys.F,1f),("G",Keys.G,1f),("H",Keys.H,1f),("J",Keys.J,1f),("K",Keys.K,1f),("L",Keys.L,1f),("ç",Keys.Oem1,1f),("´",Keys.Oem7,1f),("Enter",Keys.Enter,2.2f) }),
@@ -173,7 +173,7 @@ public class KeyboardTestForm : Form
             // consecutive ones. Presses at 0, 500, 540 and 1000 ms give gaps of 500, 40 and 460,
             // so 40 ms trips the warning. Holding a key sends repeated KeyDown events, which can
             // trip it too.
-            long minGap = recent.Skip(1).Select((t, i) => t - recent[i]).ToList().Min();
+            long minGap = recent.Skip(1).Select((t, i) => t - recent[i]).Min();
             if (minGap < 60)
             {
                 // Once flagged, a key stays suspect while the form is open. The label shows only

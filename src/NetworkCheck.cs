@@ -109,8 +109,7 @@ public static class NetworkCheck
             if (total == 0 || sw.ElapsedMilliseconds == 0) return 0;
             // Bits over seconds over a million. For example, 10,485,760 bytes in 4,000 ms gives
             // 83,886,080 / 4 / 1e6 ≈ 21 Mbps.
-            var mbps = (total * 8.0) / (sw.ElapsedMilliseconds / 1000.0) / 1_000_000.0;
-            return mbps;
+            return (total * 8.0) / (sw.ElapsedMilliseconds / 1000.0) / 1_000_000.0;
         }
         catch { return 0; }
     }

@@ -36,17 +36,17 @@ public static class SmartChecker
             bool alerta = false;
             foreach (ManagementBaseObject d in s.Get())
             {
-                int health_v = Convert.ToInt32(d["HealthStatus"]);
+                int healthStatus = Convert.ToInt32(d["HealthStatus"]);
                 string name = d["FriendlyName"]?.ToString() ?? "Disco";
                 double sizeGb = Convert.ToDouble(d["Size"] ?? 0) / 1e9;
-                string status = health_v switch { 0 => "Saudável", 1 => "Alerta", 2 => "Falha", _ => "?" };
+                string status = healthStatus switch { 0 => "Saudável", 1 => "Alerta", 2 => "Falha", _ => "?" };
                 health.DiskHealth.Add($"{name} ({sizeGb:F0} GB): {status}");
                 // A failing disk (2) forces false and nothing resets it. A warning (1) turns true
                 // back to null and keeps it there. Healthy (0) only sets true while the result is
                 // still null and no disk warned, whatever the order of the disks.
-                if (health_v == 2) health.SmartOk = false;
-                else if (health_v == 1 && health.SmartOk != false) { health.SmartOk = null; alerta = true; }
-                else if (health_v == 0 && health.SmartOk is null && !alerta) health.SmartOk = true;
+                if (healthStatus == 2) health.SmartOk = false;
+                else if (healthStatus == 1 && health.SmartOk != false) { health.SmartOk = null; alerta = true; }
+                else if (healthStatus == 0 && health.SmartOk is null && !alerta) health.SmartOk = true;
             }
         }
         catch { }

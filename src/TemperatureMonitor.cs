@@ -210,7 +210,7 @@ public class TemperatureMonitor : IDisposable
                     Component = g.Key,
                     Sensor = g.Count() > 1 ? $"{g.Count()} sensores" : best.Sensor,
                     Kind = best.Kind,
-                    Celsius = g.Count() == 1 ? best.Celsius : best.Celsius
+                    Celsius = best.Celsius
                 };
             })
             .OrderByDescending(t => t.Celsius)
@@ -278,9 +278,9 @@ public class TemperatureMonitor : IDisposable
             using var s = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT CurrentTemperature, InstanceName FROM MSAcpi_ThermalZoneTemperature"));
             foreach (ManagementBaseObject o in s.Get())
             {
-                double k = Convert.ToDouble(o["CurrentTemperature"]) / 10.0 - 273.15;
-                if (k is > 5 and < 110)
-                    list.Add(new TempReading { Component = "Zona térmica ACPI", Sensor = o["InstanceName"]?.ToString() ?? "TZ", Kind = "Acpi", Celsius = k });
+                double celsius = Convert.ToDouble(o["CurrentTemperature"]) / 10.0 - 273.15;
+                if (celsius is > 5 and < 110)
+                    list.Add(new TempReading { Component = "Zona térmica ACPI", Sensor = o["InstanceName"]?.ToString() ?? "TZ", Kind = "Acpi", Celsius = celsius });
             }
         }
         catch { }
@@ -318,7 +318,7 @@ public class TemperatureMonitor : IDisposable
     {
         try
         {
-            using var s = new System.Management.ManagementObjectSearcher(
+            using var s = new ManagementObjectSearcher(
                 "SELECT State FROM Win32_SystemDriver WHERE Name='PawnIO'");
             return s.Get().Count > 0;
         }
@@ -334,7 +334,7 @@ public class TemperatureMonitor : IDisposable
             if (s.Value is null) continue;
             float v = s.Value.Value;
             if (v <= -10 || v >= 118) continue;
-            list.Add(new TempReading { Component = hw.Name, Sensor = s.Name, Kind = hw.HardwareType.ToString(), Celsius = s.Value.Value });
+            list.Add(new TempReading { Component = hw.Name, Sensor = s.Name, Kind = hw.HardwareType.ToString(), Celsius = v });
         }
     }
 
