@@ -36,7 +36,7 @@ internal static class Program
 
         // --reset-sensors: limpa o guard de falha do LibreHardwareMonitor (o cliente
         // desliga o acesso ao hardware sozinho após ler zero em todos os canais, e
-        // depois reporta "sensor não respondeu" mesmo com o hardware ok — issue #1).
+        // depois reporta "sensor não respondeu" mesmo com o hardware ok).
         if (args.Contains("--reset-sensors"))
             TemperatureMonitor.ResetGuard();
 
@@ -225,9 +225,8 @@ internal static class Program
             try
             {
                 var resumo = ReportWriter.BuildExecutiveSummary(report);
-                var pc = Environment.MachineName;
                 // A failed notification does not change the exit code.
-                await DiagPcApi.NotifyAdminAsync(token, resumo, pc);
+                await DiagPcApi.NotifyAdminAsync(token, resumo, Environment.MachineName);
             }
             catch { /* notificação best-effort */ }
 

@@ -131,7 +131,7 @@ namespace DiagPC
             // turns the matching rule off without any error.
             int disk = r.Events.Count(e => e.Category == "Erro de disco" || e.Category == "Sistema de arquivos");
             // Every event from this provider counts, whatever its event ID.
-            int truncados = r.Events.Count(e => e.Provider == "Microsoft-Windows-Kernel-Power");
+            int desligamentosAbruptos = r.Events.Count(e => e.Provider == "Microsoft-Windows-Kernel-Power");
             int bsodEvents = r.Events.Count(e => e.BugCheckCode.HasValue);
 
             if (whea > 0)
@@ -152,11 +152,11 @@ namespace DiagPC
             // Abrupt shutdowns count only when there is no crash evidence at all, neither a bug
             // check event nor a parsed dump, since a crash would already explain them. Each one
             // adds 10, capped at 50.
-            if (truncados > 0 && bsodEvents == 0 && withDump.Count == 0)
+            if (desligamentosAbruptos > 0 && bsodEvents == 0 && withDump.Count == 0)
             {
                 var s = Get(SuspectCategory.CpuPower, TitleFor(SuspectCategory.CpuPower));
-                s.Confidence += Math.Min(50, truncados * 10);
-                s.Evidence.Add($"{truncados} desligamento(s) abrupto(s) sem tela azul — típico de queda de energia, fonte, bateria ou travamento de hardware.");
+                s.Confidence += Math.Min(50, desligamentosAbruptos * 10);
+                s.Evidence.Add($"{desligamentosAbruptos} desligamento(s) abrupto(s) sem tela azul — típico de queda de energia, fonte, bateria ou travamento de hardware.");
             }
 
             // ---- 3) SMART ----
