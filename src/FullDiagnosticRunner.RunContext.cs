@@ -45,15 +45,15 @@ public partial class FullDiagnosticRunner
 
         internal void EmitLiveLine(string l)
         {
-            this.runner.LiveLine?.Invoke(l);
+            runner.LiveLine?.Invoke(l);
         }
 
         internal void RecordStep(string name, Grade g, string summary, string detail, string suggestion = "")
         {
             // Duration is the time since the clock was last restarted, normally the previous
             // RecordStep. The restart here starts timing the next step.
-            double totalSeconds = this.stepClock.Elapsed.TotalSeconds;
-            this.stepClock.Restart();
+            double totalSeconds = stepClock.Elapsed.TotalSeconds;
+            stepClock.Restart();
             var step = new StepResult
             {
                 StepName = name,
@@ -63,17 +63,17 @@ public partial class FullDiagnosticRunner
                 Suggestion = suggestion,
                 DurationSeconds = totalSeconds
             };
-            this.r.Steps.Add(step);
-            this.w.Line($"  >>> NOTA: {GradeName(g)} — {summary}  ({FormatDuration(totalSeconds)})");
+            r.Steps.Add(step);
+            w.Line($"  >>> NOTA: {GradeName(g)} — {summary}  ({FormatDuration(totalSeconds)})");
             if (!string.IsNullOrEmpty(suggestion))
             {
-                this.w.Line("      Ação: " + suggestion);
+                w.Line("      Ação: " + suggestion);
             }
             // This marker is written to the report after the grade lines, and the name is added to
             // CompletedSteps. IsStepDone and RunSectionAsync check that set when resuming.
-            this.w.Line("  [STEP_DONE:" + name + "]");
-            this.w.CompletedSteps.Add(name);
-            this.runner.StepCompleted?.Invoke(step);
+            w.Line("  [STEP_DONE:" + name + "]");
+            w.CompletedSteps.Add(name);
+            runner.StepCompleted?.Invoke(step);
             // A logging failure is swallowed so it cannot turn a finished step into a failed one.
             try
             {
@@ -87,9 +87,9 @@ public partial class FullDiagnosticRunner
         internal bool IsStepDone(string n)
         {
             // Outside a resume, every step counts as not done.
-            if (this.resuming)
+            if (resuming)
             {
-                return this.w.CompletedSteps.Contains(n);
+                return w.CompletedSteps.Contains(n);
             }
             return false;
         }
@@ -102,39 +102,39 @@ public partial class FullDiagnosticRunner
         internal async Task RunSectionAsync(string header, Func<Task> body, string[] stepNames)
         {
             // After Parar no further section starts, also when the previous body returned on cancel.
-            this.ct.ThrowIfCancellationRequested();
-            if (this.resuming)
+            ct.ThrowIfCancellationRequested();
+            if (resuming)
             {
                 // The length check is needed because All() is true on an empty array, so a section
                 // with no step names would always be skipped.
                 if (stepNames.Length != 0)
                 {
-                    if (stepNames.All(this.w.CompletedSteps.Contains))
+                    if (stepNames.All(w.CompletedSteps.Contains))
                     {
-                        this.w.Step(header);
-                        this.w.Line("  (mantido da sessão interrompida — já executada)");
+                        w.Step(header);
+                        w.Line("  (mantido da sessão interrompida — já executada)");
                         return;
                     }
                 }
                 // TextBeforeDash is applied to both sides, so the interrupted header and this header
                 // only need to match on the step number.
-                if (this.w.InterruptedStep != null && TextBeforeDash(this.w.InterruptedStep) == TextBeforeDash(header))
+                if (w.InterruptedStep != null && TextBeforeDash(w.InterruptedStep) == TextBeforeDash(header))
                 {
-                    this.w.Step(header);
-                    this.w.Line("  *** ETAPA INTERROMPIDA — o PC travou/reiniciou aqui na sessão anterior ***");
+                    w.Step(header);
+                    w.Line("  *** ETAPA INTERROMPIDA — o PC travou/reiniciou aqui na sessão anterior ***");
                     // The step blamed is the first one not yet completed; failing that, the first
                     // listed; failing that, the header itself.
-                    string stepName = stepNames.FirstOrDefault(n => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                    string stepName = stepNames.FirstOrDefault(n => !w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
                     // Only the first 80 characters of the last line are sent to the log; the full
                     // line stays in the step detail.
-                    DiagPcApi.LogClient("etapa_travada", stepName + ((this.w.LastLineBeforeResume != null) ? " | ultima=" + this.w.LastLineBeforeResume.Substring(0, Math.Min(80, this.w.LastLineBeforeResume.Length)) : ""));
-                    this.RecordStep(stepName, Grade.Critico, "Interrompida por travamento — principal suspeita", "O diagnóstico anterior parou exatamente nesta etapa." + ((this.w.LastLineBeforeResume != null) ? ("\nÚltima linha antes de travar: " + this.w.LastLineBeforeResume) : ""), "O componente testado aqui é o principal suspeito do travamento. Repita supervisionado ou teste o componente em bancada.");
+                    DiagPcApi.LogClient("etapa_travada", stepName + ((w.LastLineBeforeResume != null) ? " | ultima=" + w.LastLineBeforeResume.Substring(0, Math.Min(80, w.LastLineBeforeResume.Length)) : ""));
+                    RecordStep(stepName, Grade.Critico, "Interrompida por travamento — principal suspeita", "O diagnóstico anterior parou exatamente nesta etapa." + ((w.LastLineBeforeResume != null) ? ("\nÚltima linha antes de travar: " + w.LastLineBeforeResume) : ""), "O componente testado aqui é o principal suspeito do travamento. Repita supervisionado ou teste o componente em bancada.");
                     // Returning here means the body that hung is never re-run, so a repeatable
                     // freeze cannot stop the resumed session at the same point.
                     return;
                 }
             }
-            this.w.Step(header);
+            w.Step(header);
             try
             {
                 // WaitAsync stops waiting but does not stop the body. After a timeout the body may
@@ -143,10 +143,10 @@ public partial class FullDiagnosticRunner
             }
             catch (TimeoutException)
             {
-                string stepName = stepNames.FirstOrDefault(n => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                string stepName = stepNames.FirstOrDefault(n => !w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
                 DiagPcApi.LogClient("etapa_timeout", stepName);
-                this.w.Line("  *** ETAPA EXCEDEU 10 MINUTOS — provável hardware/driver travando ***");
-                this.RecordStep(stepName, Grade.Critico, "Etapa travou (sem resposta em 10 min) — suspeita forte", "A etapa não respondeu e foi abandonada; o diagnóstico continuou.", "O componente testado nesta etapa é suspeito de travamento real — repita supervisionado.");
+                w.Line("  *** ETAPA EXCEDEU 10 MINUTOS — provável hardware/driver travando ***");
+                RecordStep(stepName, Grade.Critico, "Etapa travou (sem resposta em 10 min) — suspeita forte", "A etapa não respondeu e foi abandonada; o diagnóstico continuou.", "O componente testado nesta etapa é suspeito de travamento real — repita supervisionado.");
             }
             catch (OperationCanceledException)
             {
@@ -156,27 +156,27 @@ public partial class FullDiagnosticRunner
             }
             catch (Exception ex)
             {
-                this.w.Line("  [FALHA NA ETAPA: " + ex.Message + "]");
-                string stepName = stepNames.FirstOrDefault(n => !this.w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                w.Line("  [FALHA NA ETAPA: " + ex.Message + "]");
+                string stepName = stepNames.FirstOrDefault(n => !w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
                 DiagPcApi.LogClient("etapa_falha", stepName + ": " + ex.Message);
                 // A collection error is recorded as Bom, so it does not lower the verdict the way
                 // a hardware finding would.
-                this.RecordStep(stepName, Grade.Bom, "Etapa não executada — erro na coleta", ex.Message, "O diagnóstico continuou nas demais etapas; refaça esta se precisar do resultado.");
+                RecordStep(stepName, Grade.Bom, "Etapa não executada — erro na coleta", ex.Message, "O diagnóstico continuou nas demais etapas; refaça esta se precisar do resultado.");
             }
         }
 
         internal Task RunSection(string header, Action body, string[] stepNames)
         {
-            return this.RunSectionAsync(header, () => Task.Run(body), stepNames);
+            return RunSectionAsync(header, () => Task.Run(body), stepNames);
         }
 
         internal void AnalyzeMinidumps()
         {
-            this.runner.Report(25, "Analisando minidumps...");
+            runner.Report(25, "Analisando minidumps...");
             foreach (string dumpPath in MinidumpParser.FindDumps())
             {
                 DumpInfo dump = MinidumpParser.Parse(dumpPath);
-                this.r.Dumps.Add(dump);
+                r.Dumps.Add(dump);
                 string line;
                 if (!dump.Parsed)
                 {
@@ -186,23 +186,23 @@ public partial class FullDiagnosticRunner
                 {
                     line = $"  {Path.GetFileName(dumpPath)} | {dump.Timestamp:dd/MM/yyyy HH:mm} | {dump.BugCheckHex} {BugCheckNames.Get(dump.BugCheckCode)} | causador: {dump.FaultingModule ?? "núcleo/indeterminado"}";
                 }
-                this.w.Line(line);
+                w.Line(line);
             }
-            if (this.r.Dumps.Count == 0)
+            if (r.Dumps.Count == 0)
             {
-                this.w.Line("  Nenhum dump encontrado — sem telas azuis registradas.");
+                w.Line("  Nenhum dump encontrado — sem telas azuis registradas.");
             }
             // Only parsed dumps count toward the grade. Unparsed ones are listed above but ignored
             // here.
-            int total = this.r.Dumps.Count(d => d.Parsed);
-            int recent = this.r.Dumps.Count(d => d.Parsed && d.Timestamp > DateTime.Now.AddDays(-30.0));
+            int total = r.Dumps.Count(d => d.Parsed);
+            int recent = r.Dumps.Count(d => d.Parsed && d.Timestamp > DateTime.Now.AddDays(-30.0));
             // For example, 0 parsed gives Bom. Three or more in the last 30 days gives Critico,
             // and 1–2 recent gives Ruim. With none recent, 1–2 in total gives Alerta and 3 or more
             // gives Ruim.
             Grade grade = total == 0 ? Grade.Bom : (recent >= 3 ? Grade.Critico : (recent >= 1 ? Grade.Ruim : (total <= 2 ? Grade.Alerta : Grade.Ruim)));
             // Kernel-core faults are excluded, so only identifiable modules are named, most
             // frequent first, for example "x.sys (2x)".
-            List<string> culprits = this.r.Dumps
+            List<string> culprits = r.Dumps
                 .Where(d => d.FaultingModule != null && !d.FaultInKernelCore)
                 .GroupBy(d => d.FaultingModule)
                 .OrderByDescending(g => g.Count())
@@ -217,16 +217,16 @@ public partial class FullDiagnosticRunner
             {
                 summary = "Nenhuma tela azul registrada";
             }
-            string detail = string.Join("\n", this.r.Dumps.Select(d => $"{d.Timestamp:dd/MM/yyyy} | {d.BugCheckHex} {BugCheckNames.Get(d.BugCheckCode)} | {d.FaultingModule ?? "?"}"));
+            string detail = string.Join("\n", r.Dumps.Select(d => $"{d.Timestamp:dd/MM/yyyy} | {d.BugCheckHex} {BugCheckNames.Get(d.BugCheckCode)} | {d.FaultingModule ?? "?"}"));
             string suggestion = (culprits.Count > 0) ? ("Atualize ou reinstale o(s) driver(s): " + string.Join(", ", culprits) + ".") : ((total > 0) ? "Causa indeterminada pelo cabeçalho — veja o veredicto final e considere análise com WinDbg." : "");
-            this.RecordStep("Telas azuis (BSOD)", grade, summary, detail, suggestion);
+            RecordStep("Telas azuis (BSOD)", grade, summary, detail, suggestion);
         }
 
         internal async Task CheckRamSlotsAsync()
         {
-            List<RamSlot> slots = await Task.Run(() => MemorySlots.Get(), this.ct);
+            List<RamSlot> slots = await Task.Run(() => MemorySlots.Get(), ct);
             string slotSummary = MemorySlots.Summarize(slots);
-            this.w.Line("  " + slotSummary.Replace("\n", "\n  "));
+            w.Line("  " + slotSummary.Replace("\n", "\n  "));
             // Speeds differ when more than one distinct SpeedMhz appears. With zero slots this is
             // false, and the grade is Regular.
             bool mixedSpeeds = slots.Select(s => s.SpeedMhz).Distinct().Count() > 1;
@@ -247,7 +247,7 @@ public partial class FullDiagnosticRunner
                 headline = $"{slots.Count} pente(s) {slots.Sum(s => s.CapacityGb):F0} GB @ {slots.First().SpeedMhz} MHz";
             }
             // The upgrade hint appears only for exactly one module under 8 GB.
-            this.RecordStep("Pentes de RAM", grade, headline, slotSummary, (slots.Count == 1 && slots[0].CapacityGb < 8.0) ? "Upgrade de RAM recomendado — 8 GB é o mínimo para Windows 10/11." : "");
+            RecordStep("Pentes de RAM", grade, headline, slotSummary, (slots.Count == 1 && slots[0].CapacityGb < 8.0) ? "Upgrade de RAM recomendado — 8 GB é o mínimo para Windows 10/11." : "");
         }
 
         internal async Task CheckBatteryAsync()
@@ -255,11 +255,11 @@ public partial class FullDiagnosticRunner
             BatteryInfo battery = await BatteryReport.GetAsync();
             if (battery == null)
             {
-                this.w.Line("  Bateria detectada mas sem dados — execute como administrador.");
-                this.RecordStep("Bateria", Grade.Bom, "Dados indisponíveis", "", "");
+                w.Line("  Bateria detectada mas sem dados — execute como administrador.");
+                RecordStep("Bateria", Grade.Bom, "Dados indisponíveis", "", "");
                 return;
             }
-            this.w.Line("  " + battery.Summary);
+            w.Line("  " + battery.Summary);
             // Health of 80% or more is Bom, 50% up to 80% is Alerta, and below 50% is Ruim.
             Grade grade = battery.HealthPercent >= 80.0 ? Grade.Bom : (battery.HealthPercent >= 50.0 ? Grade.Alerta : Grade.Ruim);
             string suggestion;
@@ -275,38 +275,38 @@ public partial class FullDiagnosticRunner
             {
                 suggestion = "";
             }
-            this.RecordStep("Bateria", grade, battery.Summary, $"Design: {battery.DesignMwh:N0} mWh | Carga atual: {battery.FullMwh:N0} mWh | Ciclos: {battery.CycleCount}", suggestion);
+            RecordStep("Bateria", grade, battery.Summary, $"Design: {battery.DesignMwh:N0} mWh | Carga atual: {battery.FullMwh:N0} mWh | Ciclos: {battery.CycleCount}", suggestion);
         }
 
         internal async Task CheckDpcLatencyAsync()
         {
-            (Grade grade, string summary, List<string> lines) = await Task.Run(() => DpcCheck.Run(), this.ct);
+            (Grade grade, string summary, List<string> lines) = await Task.Run(() => DpcCheck.Run(), ct);
             foreach (string line in lines)
             {
-                this.w.Line("  " + line);
+                w.Line("  " + line);
             }
             // The suggestion is given for any grade whose Grade value compares at or above Alerta.
-            this.RecordStep("Latência DPC", grade, summary, string.Join("\n", lines), (grade >= Grade.Alerta) ? "Driver de dispositivo causando atrasos — áudio/vídeo podem travar. Identifique o driver com LatencyMon." : "");
+            RecordStep("Latência DPC", grade, summary, string.Join("\n", lines), (grade >= Grade.Alerta) ? "Driver de dispositivo causando atrasos — áudio/vídeo podem travar. Identifique o driver com LatencyMon." : "");
         }
 
         internal void ReportGpuProgress(string m)
         {
-            this.runner.Report(63, "GPU/VRAM: " + m);
+            runner.Report(63, "GPU/VRAM: " + m);
         }
 
         internal void ReportRamProgress(string m)
         {
-            this.runner.Report(70, "RAM: " + m);
+            runner.Report(70, "RAM: " + m);
         }
 
         internal void ReportDefragProgress(string m)
         {
-            this.runner.Report(82, "defrag: " + m);
+            runner.Report(82, "defrag: " + m);
         }
 
         internal void WriteLine(string m)
         {
-            this.w.Line(m);
+            w.Line(m);
         }
     }
 }
