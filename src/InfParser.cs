@@ -102,8 +102,7 @@ public static class InfParser
             }
             if (section.StartsWith("MODELS:"))
             {
-                string clean = Regex.Replace(t, @";.*$", "").Trim();
-                var kv = clean.Split('=', 2);
+                var kv = t.Split('=', 2);
                 if (kv.Length < 2) continue;
                 // A model line is "description = install, id1, id2". Everything after the first
                 // comma is taken as hardware IDs, and lines without a comma are skipped.
