@@ -5,6 +5,8 @@
 # arguments (--auto, --auto-fix, --resume, --safe, --reset-sensors, --skip-update) with HOME, TMPDIR
 # and the working directory in .scratch/run. Stops the server (and Xvfb) when the program exits,
 # or after the copy that an update restarts has exited, and returns the first program's exit code.
+# Mono's X input method is turned off (MONO_WINFORMS_XIM_STYLE=disabled): in libX11 it crashes
+# the program on the Windows key.
 # DIAGPC_UPDATE_VERSION=x.y.z makes the server offer an update to that version (the same build).
 set -uo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
@@ -23,7 +25,7 @@ trap 'kill $server 2>/dev/null' EXIT
 for _ in $(seq 50); do [ -s "$scratch/server.port" ] && break; sleep 0.1; done
 echo "http://127.0.0.1:$(cat "$scratch/server.port")/api/diagpc.php" > "$bin/api_url.txt"
 cd "$scratch" || exit 1
-export HOME="$scratch" TMPDIR="$scratch" MONO_REGISTRY_PATH="$scratch/registry" MONO_IOMAP=all PATH="$root/stubs/bin:$PATH"
+export HOME="$scratch" TMPDIR="$scratch" MONO_REGISTRY_PATH="$scratch/registry" MONO_IOMAP=all MONO_WINFORMS_XIM_STYLE=disabled PATH="$root/stubs/bin:$PATH"
 mono "$bin/DiagPC.exe" "$@"
 rc=$?
 # An update ends the program and has cmd (stubs/bin) start the new copy once it is gone.
