@@ -101,6 +101,9 @@ public partial class FullDiagnosticRunner
         /// </summary>
         internal async Task RunSectionAsync(string header, Func<Task> body, string[] stepNames)
         {
+            // The step blamed is the first one not yet completed; failing that, the first listed;
+            // failing that, the header itself.
+            string BlamedStep() => stepNames.FirstOrDefault(n => !w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
             // After Parar no further section starts, also when the previous body returned on cancel.
             ct.ThrowIfCancellationRequested();
             if (resuming)
@@ -122,9 +125,7 @@ public partial class FullDiagnosticRunner
                 {
                     w.Step(header);
                     w.Line("  *** ETAPA INTERROMPIDA — o PC travou/reiniciou aqui na sessão anterior ***");
-                    // The step blamed is the first one not yet completed; failing that, the first
-                    // listed; failing that, the header itself.
-                    string stepName = stepNames.FirstOrDefault(n => !w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                    string stepName = BlamedStep();
                     // Only the first 80 characters of the last line are sent to the log; the full
                     // line stays in the step detail.
                     DiagPcApi.LogClient("etapa_travada", stepName + ((w.LastLineBeforeResume != null) ? " | ultima=" + w.LastLineBeforeResume.Substring(0, Math.Min(80, w.LastLineBeforeResume.Length)) : ""));
@@ -143,7 +144,7 @@ public partial class FullDiagnosticRunner
             }
             catch (TimeoutException)
             {
-                string stepName = stepNames.FirstOrDefault(n => !w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                string stepName = BlamedStep();
                 DiagPcApi.LogClient("etapa_timeout", stepName);
                 w.Line("  *** ETAPA EXCEDEU 10 MINUTOS — provável hardware/driver travando ***");
                 RecordStep(stepName, Grade.Critico, "Etapa travou (sem resposta em 10 min) — suspeita forte", "A etapa não respondeu e foi abandonada; o diagnóstico continuou.", "O componente testado nesta etapa é suspeito de travamento real — repita supervisionado.");
@@ -157,7 +158,7 @@ public partial class FullDiagnosticRunner
             catch (Exception ex)
             {
                 w.Line("  [FALHA NA ETAPA: " + ex.Message + "]");
-                string stepName = stepNames.FirstOrDefault(n => !w.CompletedSteps.Contains(n)) ?? stepNames.FirstOrDefault() ?? header;
+                string stepName = BlamedStep();
                 DiagPcApi.LogClient("etapa_falha", stepName + ": " + ex.Message);
                 // A collection error is recorded as Bom, so it does not lower the verdict the way
                 // a hardware finding would.
